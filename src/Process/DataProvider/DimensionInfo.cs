@@ -1,0 +1,19 @@
+using EDMs;
+using Shared;
+using System.Collections.Generic;
+using System.Data.Entity;
+using System.Diagnostics;
+using System.Web.Script.Serialization;
+using BLL.DAL;
+using Jint;
+using System.Data.SqlClient;
+
+namespace BLL.Process.DataProvider
+{
+    public class DimensionInfo
+    {
+        public bool canDrill { get; set; }
+        public List<string> captions { get; set; }
+        public List<string> values { get; set; }
+    }
+}

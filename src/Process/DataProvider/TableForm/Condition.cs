@@ -1,0 +1,12 @@
+using BLL.Process.Export;
+using BLL.Process.Filter;
+using System.Collections.Generic;
+
+namespace BLL.Process.DataProvider.TableForm
+{
+    public class Condition
+    {
+        public List<string[]> Parameters { get; set; }
+        public string ConditionString { get; set; }
+    }
+}

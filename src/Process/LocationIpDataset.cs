@@ -1,0 +1,11 @@
+namespace BLL.Process
+{
+    public class LocationIpDataset
+    {
+        public LocationIpDataset()
+        {
+        }
+
+        public string[] set = new string[] { };
+    }
+}

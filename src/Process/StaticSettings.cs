@@ -1,0 +1,6 @@
+namespace BLL.Process {
+    public class StaticSettings {
+        public static string ServerRootPath { get; set; }
+        public static string ServerRootUrl { get; set; }
+    }
+}
