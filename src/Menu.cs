@@ -9,11 +9,7 @@ using System.Web.Script.Serialization;
 
 using BLL;
 using System.Web.Mvc;
-using BLL.Control;
 using BLL.Log;
-using BLL.DynamicDetector;
-using BLL.GlobalVariable;
-using BLL.FilterVariable;
 using DocumentFormat.OpenXml.Bibliography;
 using System.Dynamic;
 
@@ -107,7 +103,7 @@ namespace BLL
                     db.SaveChanges();
                     menus.ForEach(menu =>
                     {
-                        BLL.Language.Messages.DeleteMessages((int)BLL.Language.Type.Title, menu.Id);
+                        BLL.Language.Messages.DeleteMessages(BLL.Language.Messages.TYPE_MENU, menu.Id);
                     });
                     LogManager.Instance.Log(routeInfo, "Menu", "Delete", "Ok", null, JsonConvert.SerializeObject(menus.Select(m => new { m.Id, m.Name }).ToList()));
                     return ids;
@@ -202,7 +198,7 @@ namespace BLL
                     db.SaveChanges();
                     m.Sign = Security.Integrity.Instance.CalcSign(m);
                     db.SaveChanges();
-                    BLL.Language.Messages.SetMessage(lang, (int)BLL.Language.Type.Title, m.Id, menuName);
+                    BLL.Language.Messages.SetMessage(lang, BLL.Language.Messages.TYPE_MENU, m.Id, menuName);
                     LogManager.Instance.Log(routeInfo, "Menu", "New", "Ok", menuName, new { m.Name, m.Link, m.Id, m.Order, m.MenuCategoryId, MenuCategoryLable = m.tbl_Menu_MenuCategory?.FirstOrDefault()?.tbl_MenuCategories?.Name });
 
                     return m;

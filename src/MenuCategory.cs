@@ -7,11 +7,7 @@ using Newtonsoft.Json;
 using System.Web.Script.Serialization;
 using BLL;
 using System.Web.Mvc;
-using BLL.Control;
 using BLL.Log;
-using BLL.DynamicDetector;
-using BLL.GlobalVariable;
-using BLL.FilterVariable;
 using DocumentFormat.OpenXml.Bibliography;
 
 

@@ -92,7 +92,7 @@ namespace BLL.ApplicationLicense
                 // development system
                 return true;
             }
-            bool status = (CpuId == null && systemInfo.CpuId == null) || (CpuId.Equals(systemInfo.CpuId) && HddId == null && systemInfo.HddId == null) || (HddId.Equals(systemInfo.HddId) && OS == null && systemInfo.OS == null) || OS.Equals(systemInfo.OS);
+            bool status = ((CpuId == null && systemInfo.CpuId == null) || CpuId.Equals(systemInfo.CpuId)) && ((HddId == null && systemInfo.HddId == null) || HddId.Equals(systemInfo.HddId)) && ((OS == null && systemInfo.OS == null) || OS.Equals(systemInfo.OS));
 
             if(systemInfo.CpuId=="NOINFO" && systemInfo.HddId=="NOINFO" && systemInfo.OS == "NOINFO")
             {

@@ -1,9 +1,6 @@
-using BLL.Forms.owin.Middlewares.Application;
 using BLL.Process;
-using BLL.Process.CommonUtils;
-using BLL.Tree;
+using static BLL.Process.CommonUtils;
 using EDMs;
-using MD.PersianDateTime.Standard;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -11,7 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using static BLL.Forms.Control;
-using Task = EDMs.Task;
 
 namespace BLL.Forms
 {
@@ -79,9 +75,9 @@ namespace BLL.Forms
             // A multi-row form holding exactly one row whose controls all have empty values counts
             // as an untouched blank row and passes without validating its cells; nested control
             // groups are flattened so each inner control is checked.
-            if (type == (int)UIItemType.MultiRowForm && multiRowForm.rows.Count == 1 && !(multiRowForm.rows[0]?.SelectMany(x => x.controlGroup?.controls ?? new List<Control> { x }).ToList().Any(m => !string.IsNullOrEmpty(m.getValue())) ?? false))
+            if (type == Model.CONTROL_TYPE_MULTI_ROW && multiRowForm.rows.Count == 1 && !(multiRowForm.rows[0]?.SelectMany(x => x.controlGroup?.controls ?? new List<Control> { x }).ToList().Any(m => !string.IsNullOrEmpty(m.getValue())) ?? false))
             { return true; }
-            if (type == (int)UIItemType.MultiRowForm)
+            if (type == Model.CONTROL_TYPE_MULTI_ROW)
             {
                 // Each row is validated as its own set of controls against the child table derived
                 // from this form, and all row errors are joined into one message, so a single bad
@@ -114,13 +110,13 @@ namespace BLL.Forms
             {
                 // Required multi-row forms are already covered by the per-row validation above, so
                 // later checks are skipped for them.
-                if (type == (int)UIItemType.MultiRowForm)
+                if (type == Model.CONTROL_TYPE_MULTI_ROW)
                 {
                     return true;
                 }
                 // Multi-select dropdowns keep their choices in listValue, not in value, so
                 // emptiness is judged on the list.
-                if (type == (int)UIItemType.DropDown && dropdown.multiSelectDropdown)
+                if (type == Model.CONTROL_TYPE_DROP_DOWN && dropdown.multiSelectDropdown)
                 {
                     if (dropdown?.listValue == null || dropdown.listValue.Count == 0)
                     {
@@ -133,7 +129,7 @@ namespace BLL.Forms
                         return false;
                     }
                 }
-                else if (type == (int)UIItemType.Attachment)
+                else if (type == Model.CONTROL_TYPE_FILE_ATTACHMENT)
                 {
                     // The message is set before the result is known, so it stays on the control
                     // even when the upload count passes.
@@ -156,7 +152,7 @@ namespace BLL.Forms
                 // Length limits apply only to text and mobile-number types, and an empty value
                 // skips them; minLen and maxLen are both inclusive, e.g. with 3 and 10 a
                 // 3-character value passes and an 11-character one fails.
-                if (type == (int)UIItemType.ShortAnswerQuestion || type == (int)UIItemType.LongAnswerQuestion || type == (int)UIItemType.MobileNumber)
+                if (type == Model.CONTROL_TYPE_TEXT_SINGLE_LINE || type == Model.CONTROL_TYPE_TEXT_MULTI_LINE || type == Model.CONTROL_TYPE_MOBILE_NUMBER)
                 {
                     if (!string.IsNullOrEmpty(value))
                     {
@@ -173,7 +169,7 @@ namespace BLL.Forms
             }
             if (validations.checkNumber)
             {
-                if (type == (int)UIItemType.ShortAnswerQuestion)
+                if (type == Model.CONTROL_TYPE_TEXT_SINGLE_LINE)
                 {
                     // Parsing uses the current culture, so the accepted decimal separator depends
                     // on the thread's culture settings.
@@ -221,7 +217,7 @@ namespace BLL.Forms
         /// </summary>
         public void CalcValueIfNeeded()
         {
-            if (type == (int)UIItemType.MultiRowForm)
+            if (type == Model.CONTROL_TYPE_MULTI_ROW)
             {
                 multiRowForm.rows.ForEach(m => m.SelectMany(x => x.controlGroup?.controls ?? new List<Control> { x }).ToList().ForEach(n => n.CalcValueIfNeeded()));
                 return;
@@ -236,7 +232,7 @@ namespace BLL.Forms
         /// </summary>
         public string getValue()
         {
-            if (type == (int)UIItemType.DropDown)
+            if (type == Model.CONTROL_TYPE_DROP_DOWN)
             {
                 if (dropdown?.multiSelectDropdown ?? false)
                 {

@@ -7,7 +7,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BLL.Workflow;
-using BLL.UI;
 using System.Data.Entity.Core.EntityClient;
 using System.Data;
 using Newtonsoft.Json.Linq;
@@ -23,7 +22,7 @@ namespace BLL.Forms
         /// only, with the outer controls passed as parents.
         /// </summary>
         public static void checkAccessControl(List<Control> controls, List<int> userRoles, bool forceAccess = false, List<UsersProperty> props = null, Model serverModel = null, bool withValue = true
-            , List<Control> ParentControls = null, WorkflowHelper.WorkflowAccessModelInfo processAccess = null, int formState = (int)FormData.FormState.Edit)
+            , List<Control> ParentControls = null, WorkflowHelper.WorkflowAccessModelInfo processAccess = null, int formState = AccessInfo.FORMSTATE_EDIT)
         {
             foreach (var c in controls)
             {
@@ -36,7 +35,7 @@ namespace BLL.Forms
                     checkAccessRule(c, userRoles, props, controls, withValue, ParentControls, formState);
                     setAccessFromProcess(processAccess, c);
 
-                    if (c.type == Control.FormType.MultiRowForm)
+                    if (c.type == Model.CONTROL_TYPE_MULTI_ROW)
                     {
                         if (c.multiRowForm.rows?.Count() > 0)
                         {
@@ -64,7 +63,7 @@ namespace BLL.Forms
         {
             // A checked CheckBox on a saved record locks the form. Editing is refused unless the
             // user has the control's edit roles or a role in one of its workflow-state rules.
-            if (control.type == Control.FormType.CheckBox && control.value == "true" && control.rowId > 0)
+            if (control.type == Model.CONTROL_TYPE_PREVENT_EDIT && control.value == "true" && control.rowId > 0)
             {
                 var haveRoleEdit = control.accessControlEditRoles.Intersect(userRoles).Any();
                 var haveAccessRoleEdit = control.access?.Where(m => m.baseon == (int)AccessInfo.BaseType.WorkflowState).SelectMany(m => m.roles).Intersect(userRoles).Any() == true;
@@ -137,19 +136,19 @@ namespace BLL.Forms
 
 
 
-                if (childControl.type == Control.FormType.ControlGroup)
+                if (childControl.type == Model.CONTROL_TYPE_GROUP)
                 {
                     setAccessFromProcess(processAccess, childControl);
                     setOverallAccess(childControl, childControl.controlGroup.controls, userRoles, props, AllControls, withValue, forceAccess, ParentControls);
                 }
 
-                if (childControl.type == Control.FormType.MultiRowForm)
+                if (childControl.type == Model.CONTROL_TYPE_MULTI_ROW)
                 {
                     setAccessFromProcess(processAccess, childControl);
                     var emptyRow = childControl.multiRowForm.rows?.FirstOrDefault();
                     setOverallAccess(childControl, emptyRow, userRoles, props, AllControls, withValue, forceAccess, ParentControls);
 
-                    childControl.multiRowForm.rows?.FirstOrDefault()?.Where(m => m.type == Control.FormType.ControlGroup).ToList().ForEach(item =>
+                    childControl.multiRowForm.rows?.FirstOrDefault()?.Where(m => m.type == Model.CONTROL_TYPE_GROUP).ToList().ForEach(item =>
                     {
                         setOverallAccess(item, item.controlGroup.controls, userRoles, props, AllControls, withValue, forceAccess, ParentControls);
                         // The outer container's denial is applied again to grouped row controls,
@@ -194,7 +193,7 @@ namespace BLL.Forms
         }
 
         private static void checkAccessRule(Control control, List<int> userRoles, List<UsersProperty> props, List<Control> controls, bool withValue,
-            List<Control> ParentControls = null, int _formState = (int)FormData.FormState.Edit)
+            List<Control> ParentControls = null, int _formState = AccessInfo.FORMSTATE_EDIT)
         {
 
 
@@ -224,7 +223,7 @@ namespace BLL.Forms
                         // string.Compare ignores case only for Number controls, and returns a
                         // negative, zero or positive value that is not guaranteed to be exactly -1
                         // or 1.
-                        var compare = string.Compare(formControl.value, m.value, formControl.type == Control.FormType.Number);
+                        var compare = string.Compare(formControl.value, m.value, formControl.type == Model.CONTROL_TYPE_NUMBER);
                         if (m.operand >= 2)
                         {
                             // With operand values 2 and above, both sides are left-padded with
@@ -236,7 +235,7 @@ namespace BLL.Forms
                             compare = string.Compare(("000000000" + formControl.value).Substring(formControl.value?.Length ?? 0), ("000000000" + m.value).Substring(m.value?.Length ?? 0));
                         }
 
-                        var compare1 = string.Compare(formControl.value, m.value2, formControl.type == Control.FormType.Number);
+                        var compare1 = string.Compare(formControl.value, m.value2, formControl.type == Model.CONTROL_TYPE_NUMBER);
                         if (m.operand >= 2)
                         {
                             compare1 = string.Compare(("000000000" + formControl.value).Substring(formControl.value?.Length ?? 0), ("000000000" + m.value2).Substring(m.value2?.Length ?? 0));
@@ -346,11 +345,11 @@ namespace BLL.Forms
                     var isprohibitedEditWF = accessEdit.Where(m => m.type == (int)AccessInfo.Type.Prohibited).Any();
                     // Any form state other than Edit is treated as Add when choosing which
                     // edit-mode rules apply.
-                    var isFormEdit = _formState == (int)FormData.FormState.Edit;
+                    var isFormEdit = _formState == AccessInfo.FORMSTATE_EDIT;
 
 
-                    var haveRoleProhibitedViewWF = !isprohibitedViewWF || accessEdit.Where(m => m.type == (int)AccessInfo.Type.Allowed && ((isFormEdit && m.formState == (int)FormData.FormState.Edit) || (!isFormEdit && m.formState == (int)FormData.FormState.Add))).Any();
-                    var haveRoleProhibitedEditWF = !isprohibitedEditWF || accessEdit.Where(m => m.type == (int)AccessInfo.Type.Prohibited && ((isFormEdit && m.formState == (int)FormData.FormState.Edit) || (!isFormEdit && m.formState == (int)FormData.FormState.Add))).Any();
+                    var haveRoleProhibitedViewWF = !isprohibitedViewWF || accessEdit.Where(m => m.type == (int)AccessInfo.Type.Allowed && ((isFormEdit && m.formState == AccessInfo.FORMSTATE_EDIT) || (!isFormEdit && m.formState == AccessInfo.FORMSTATE_NEW))).Any();
+                    var haveRoleProhibitedEditWF = !isprohibitedEditWF || accessEdit.Where(m => m.type == (int)AccessInfo.Type.Prohibited && ((isFormEdit && m.formState == AccessInfo.FORMSTATE_EDIT) || (!isFormEdit && m.formState == AccessInfo.FORMSTATE_NEW))).Any();
 
                     control.canView = (control.canView && haveRoleProhibitedViewWF);
                     control.canEdit = (control.canEdit && haveRoleProhibitedEditWF);
@@ -364,7 +363,7 @@ namespace BLL.Forms
         /// </summary>
         public static List<Control> filterCanViewAndEdit(List<Control> serverControls, security_Users user)
         {
-            serverControls.Where(m => m.type == Control.FormType.MultiRowForm).ToList().ForEach(m =>
+            serverControls.Where(m => m.type == Model.CONTROL_TYPE_MULTI_ROW).ToList().ForEach(m =>
             {
                 if (m.multiRowForm.rows?.Count() > 0)
                 {
@@ -379,7 +378,7 @@ namespace BLL.Forms
             {
                 m.canEdit = true;
                 m.value = m.defaultValue;
-                if (m.type == Control.FormType.DropDown)
+                if (m.type == Model.CONTROL_TYPE_DROP_DOWN)
                     m.dropdown.listValue = m.defaultValue?.Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries).ToList();
             });
 
@@ -393,7 +392,7 @@ namespace BLL.Forms
                 var tableName = form.TableName;
                 // Multi-row forms set values on their first-row template against the child table,
                 // and the container itself is skipped.
-                if (c.type == Control.FormType.MultiRowForm && c.multiRowForm.rows?.Count() > 0)
+                if (c.type == Model.CONTROL_TYPE_MULTI_ROW && c.multiRowForm.rows?.Count() > 0)
                 {
                     foreach (var innerControl in c.multiRowForm.rows[0])
                     {
@@ -449,13 +448,13 @@ namespace BLL.Forms
                 {
                     return c;
                 }
-                else if (c.type == Control.FormType.MultiRowForm)
+                else if (c.type == Model.CONTROL_TYPE_MULTI_ROW)
                 {
                     var rows = c.multiRowForm.rows.FirstOrDefault();
                     List<Control> rowsFlat = new List<Control>();
                     rows.ForEach(r =>
                     {
-                        if (r.type == Control.FormType.ControlGroup)
+                        if (r.type == Model.CONTROL_TYPE_GROUP)
                         {
                             if (r.controlGroup?.controls != null)
                                 rowsFlat.AddRange(r.controlGroup.controls);
@@ -487,14 +486,14 @@ namespace BLL.Forms
                 {
                     return null;
                 }
-                else if (c.type == Control.FormType.MultiRowForm)
+                else if (c.type == Model.CONTROL_TYPE_MULTI_ROW)
                 {
                     var rows = c.multiRowForm.rows.FirstOrDefault();
                     List<Control> rowsFlat = new List<Control>();
                     for (int i = 0; i < rows.Count; i++)
                     {
                         var r = rows[i];
-                        if (r.type == Control.FormType.ControlGroup)
+                        if (r.type == Model.CONTROL_TYPE_GROUP)
                         {
                             if (r.controlGroup?.controls != null && FindControl(r.controlGroup.controls, name) != null)
                                 return c;
@@ -526,7 +525,7 @@ namespace BLL.Forms
                 {
                     return c;
                 }
-                else if (c.type == Control.FormType.MultiRowForm)
+                else if (c.type == Model.CONTROL_TYPE_MULTI_ROW)
                 {
                     var rows = c.multiRowForm.rows.FirstOrDefault();
                     var res = FindControlByCaption(rows, name);
@@ -587,7 +586,7 @@ namespace BLL.Forms
             var roles = user.security_Roles.Select(m => m.Id).ToList();
             var props = Users.GetUserProperties(user, true);
             checkAccessControl(allControls, roles, false, props, model, accessWithValue, null, processAccess);
-            allControls.Where(m => m.type == Control.FormType.MultiRowForm).ToList().ForEach(
+            allControls.Where(m => m.type == Model.CONTROL_TYPE_MULTI_ROW).ToList().ForEach(
                 m =>
                 {
                     // An empty row list gets a null placeholder so FirstOrDefault has a slot. The
@@ -617,7 +616,7 @@ namespace BLL.Forms
 
              });
 
-            allControls.Where(m => m.type == Control.FormType.MultiRowForm).ToList().ForEach(
+            allControls.Where(m => m.type == Model.CONTROL_TYPE_MULTI_ROW).ToList().ForEach(
                 m =>
                 {
                     // Keeps only rows bound to a saved record, which drops the empty template row
@@ -637,7 +636,7 @@ namespace BLL.Forms
                 // becomes a join to the lookup's source form. A token with no mapping gives null
                 // and throws on .type.
                 var columns = new Regex(@"\[.*?\]").Matches(formula).Cast<Match>().Select(m => m.Value).ToList()
-                    .Select(f => map.FirstOrDefault(m => "[" + m.column + "]" == f)).Where(m => m.type == Control.FormType.Lookup).ToList();
+                    .Select(f => map.FirstOrDefault(m => "[" + m.column + "]" == f)).Where(m => m.type == Model.CONTROL_TYPE_FORM_LOOKUP).ToList();
 
                 List<JoinInfo> joinInfo = null;
 
@@ -859,13 +858,13 @@ namespace BLL.Forms
                             {
                                 m.value = reader[idx] == DBNull.Value ? null : reader[idx].ToString();
 
-                                if (m.type == Control.FormType.MultiLine && m.dataType == "miladi")
+                                if (m.type == Model.CONTROL_TYPE_DATE_TIME && m.dataType == "miladi")
                                 {
                                     // Gregorian dates are formatted with slashes so the value is
                                     // the same for every culture.
                                     m.value = string.IsNullOrEmpty(reader[idx].ToString()) ? null : (reader[idx] as DateTime?).Value.ToString("yyyy/MM/dd HH:mm:ss");
                                 }
-                                if (m.type == Control.FormType.Date && m.dataType == "miladi")
+                                if (m.type == Model.CONTROL_TYPE_DATE && m.dataType == "miladi")
                                 {
                                     m.value = string.IsNullOrEmpty(reader[idx].ToString()) ? null : (reader[idx] as DateTime?).Value.ToString("yyyy/MM/dd");
                                 }
@@ -890,10 +889,10 @@ namespace BLL.Forms
                     }
                 }
             }
-            controls.Where(m => m.type == Control.FormType.Lookup && !string.IsNullOrEmpty(m.value))
+            controls.Where(m => m.type == Model.CONTROL_TYPE_FORM_LOOKUP && !string.IsNullOrEmpty(m.value))
                 .ToList().ForEach(m => { m.rowId = rowId; getBindedValueLookup(db, m); });
 
-            controls.Where((m) => m.type == Control.FormType.MultiRowForm && m.multiRowForm.rows?.Count() > 0)
+            controls.Where((m) => m.type == Model.CONTROL_TYPE_MULTI_ROW && m.multiRowForm.rows?.Count() > 0)
                 .ToList().ForEach(m =>
                 {
                     m.rowId = rowId;
@@ -943,7 +942,7 @@ namespace BLL.Forms
 
                 });
 
-            controls.Where((m) => m.type == Control.FormType.DropDown && m.dropdown.multiSelectDropdown).ToList()
+            controls.Where((m) => m.type == Model.CONTROL_TYPE_DROP_DOWN && m.dropdown.multiSelectDropdown).ToList()
                 .ForEach(m =>
                 {
                     var tableNameMRF = Tables.getTablenameBaseOnMultiRowForm(tableName, m);
@@ -977,7 +976,7 @@ namespace BLL.Forms
 
             // Attachments are read by the parent record id and joined to tbl_files for the file
             // names.
-            controls.Where((m) => m.type == Control.FormType.Attachment).ToList()
+            controls.Where((m) => m.type == Model.CONTROL_TYPE_FILE_ATTACHMENT).ToList()
                 .ForEach(m =>
                 {
                     var tableNameMRF = Tables.getTablenameBaseOnMultiRowForm(tableName, m);

@@ -1,7 +1,5 @@
 using BLL.Log;
-using BLL.Over;
 using BLL.Process.DataSource;
-using BLL.Util;
 using EDMs;
 using System;
 using System.Collections.Generic;
@@ -121,6 +119,8 @@ namespace BLL.Forms
         public const int CONTROL_TYPE_COMMENT = 23;
         public const int CONTROL_TYPE_ALERT = 24;
         public const int CONTROL_TYPE_NUMBERING = 26;
+        // Mobile numbers get the text length check; no control of the builder has this code yet.
+        public const int CONTROL_TYPE_MOBILE_NUMBER = 27;
 
         /// <summary>
         /// Top-level form definition: its pages, access settings, print settings, triggers and
@@ -129,7 +129,7 @@ namespace BLL.Forms
         public List<Page> pages { get; set; }
         public string name { get; set; }
         public Filters filters { get; set; }
-        public Process process { get; set; }
+        public ProcessInfo process { get; set; }
         public bool showSubmitedInfo { get; set; }
         public string modalSize { get; set; }
         public List<Trigger> triggers { get; set; }
@@ -476,7 +476,7 @@ namespace BLL.Forms
         public string variable { get; set; }
     }
 
-    public class Process
+    public class ProcessInfo
     {
         public bool enable { get; set; }
         public bool goNext { get; set; }
@@ -589,6 +589,10 @@ namespace BLL.Forms
         /// </summary>
         public const int FORMSTATE_NEW = 1;
         public const int FORMSTATE_EDIT = 2;
+        public enum BaseType { View, Edit, WorkflowState, Result }
+        public enum Type { Allowed, Prohibited }
+        public enum OperandType { Equal, Notequal, Greater, Greater_equal, Less, Less_equal, In }
+        public enum AndType { NotExist, And, Or }
 
         public int operand { get; set; }
         public int baseon { get; set; }
@@ -603,6 +607,14 @@ namespace BLL.Forms
         public string variable { get; set; }
         public int formState { get; set; }
         public List<int> roles { get; set; }
+    }
+
+    /// <summary>
+    /// Actions a workflow state gives a control; 0 in a state's settings means its defaultAction.
+    /// </summary>
+    public class FormAccess
+    {
+        public enum AccessType { View = 1, Hide = 2, Edit = 3 }
     }
 
     /// <summary>
@@ -740,6 +752,7 @@ namespace BLL.Forms
 
     public class SolmerioTask
     {
+        public enum TaskType { smsManager = 1, Email = 2 }
         public int type { get; set; }
         public string webserviceUrl { get; set; }
         public string script { get; set; }

@@ -18,6 +18,7 @@ namespace BLL.Forms
         public List<Control> emptyRow { get; set; }
         public List<int> deletedIds { get; set; }
         public string addKeyText { get; set; }
+        public int pageSize { get; set; }
 
 
         /// <summary>

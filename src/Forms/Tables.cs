@@ -14,7 +14,6 @@ using EDMs;
 using BLL.Security;
 using LumenWorks.Framework.IO.Csv;
 using System.Data.SqlClient;
-using BLL.Security.Encryption;
 using System.Web;
 using System.Security.Cryptography;
 using System.Data.Entity;
@@ -384,7 +383,7 @@ namespace BLL.Forms
 
         public static void DeleteForm(int id, LogManager.RouteInfo routeInfo, DashboardAppDataEntities db)
         {
-            Permissions.HasPermissionForActionWithException((int)Process.PermV2.FormBuilder, id, Process.ActionType.Delete, routeInfo.username, routeInfo);
+            Permissions.HasPermissionForActionWithException(Permissions.Types.Form, id, Permissions.Actions.Delete, routeInfo.username, routeInfo);
             var form = db.tbl_Forms.Find(id);
             db.tbl_Forms.Remove(form);
             db.SaveChanges();
@@ -460,11 +459,11 @@ namespace BLL.Forms
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             if (id > 0)
             {
-                Permissions.HasPermissionForActionWithException((int)Process.PermV2.FormBuilder, id, Process.ActionType.Update, routeInfo.username, routeInfo);
+                Permissions.HasPermissionForActionWithException(Permissions.Types.Form, id, Permissions.Actions.Edit, routeInfo.username, routeInfo);
             }
             else
             {
-                Permissions.HasFunctionalPermissionWithException((int)Process.PermV2Functionals.FormBuilder, routeInfo.username, routeInfo);
+                Permissions.HasFunctionalPermissionWithException(Permissions.Permission.FormAdd, routeInfo.username, routeInfo);
             }
 
             var user = Users.getUserByUsername(routeInfo.username);
@@ -1026,7 +1025,7 @@ namespace BLL.Forms
                 , con);
             for (int i = 0; i < cols.Count; i++)
             {
-                command.Parameters.AddWithValue("@p" + i, cols[i].getValue() ?? DBNull.Value);
+                command.Parameters.AddWithValue("@p" + i, (object)cols[i].getValue() ?? DBNull.Value);
             }
             SqlDataReader reader = command.ExecuteReader();
             bool result = reader.Read();
@@ -1114,7 +1113,7 @@ namespace BLL.Forms
 
             ds.Schema = textWriter.GetStringBuilder().ToString();
 
-            ds.Type = (int)Process.DataSource.SourceType.MsSql;
+            ds.Type = Process.DataSources.Types.MSSQL;
             ds.LastRefresh = DateTime.Now;
             ds.ModelType = model;
             ds.SystemType = isRoot ? 1 : 2;
@@ -1161,7 +1160,7 @@ namespace BLL.Forms
             table.WriteXml(textWriter);
 
             ds.Schema = textWriter.GetStringBuilder().ToString();
-            ds.Type = (int)Process.DataSource.SourceType.MsSql;
+            ds.Type = Process.DataSources.Types.MSSQL;
             ds.LastRefresh = DateTime.Now;
             ds.SystemType = 2;
 
@@ -1183,7 +1182,7 @@ namespace BLL.Forms
                     existed.Name = item.name;
                     existed.DatasourceId = ds.Id;
                     existed.ColumnType = 0; // MSSQL
-                    existed.DataType = (int)ColumnTypes.String;
+                    existed.DataType = (int)Microsoft.AnalysisServices.Tabular.DataType.String;
                     existed.FormulaType = 1; /* SQLSERVER  */
 
                     db.SaveChanges();
@@ -1233,7 +1232,7 @@ namespace BLL.Forms
             table.WriteXml(textWriter);
 
             ds.Schema = textWriter.GetStringBuilder().ToString();
-            ds.Type = (int)Process.DataSource.SourceType.MsSql;
+            ds.Type = Process.DataSources.Types.MSSQL;
             ds.LastRefresh = DateTime.Now;
             ds.SystemType = 2;
 

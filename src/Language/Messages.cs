@@ -7,8 +7,7 @@ using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using BLL.Process.Alert;
 using EDMs;
-using BLL.Security.Users;
-using static BLL.Process.Packages.PackageHelper;
+using BLL.Security;
 
 namespace BLL.Language
 {

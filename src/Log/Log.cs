@@ -41,7 +41,7 @@ namespace BLL.Log
                     if (item == null)
                     {
                         item = new EDMs.tbl_Settings();
-                        item.Language = (int)ClsMain.SysLanguage.Auto;
+                        item.Language = Process.Settings.Language_Persian;
                         item.Brand = ConfigurationManager.AppSettings["title"];
                         _dbContext.tbl_Settings.Add(item);
                         _dbContext.SaveChanges();
@@ -51,7 +51,7 @@ namespace BLL.Log
                     // since SaveChanges is not called again.
                     if (!item.Language.HasValue)
                     {
-                        item.Language = (int)ClsMain.SysLanguage.Auto;
+                        item.Language = Process.Settings.Language_Persian;
                     }
                     if (item.Brand == null)
                     {

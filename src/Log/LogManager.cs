@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using BLL.Security;
 using System.Configuration;
-using MD.PersianDateTime;
 using System.Text.RegularExpressions;
 using System.Data.Entity;
 using System.Net.Http;
@@ -238,7 +237,7 @@ namespace BLL.Log
         }
 
         public void Log(string username, string agent, string ip, String entityType, String operation, String resultCode
-            , String subjectName, String Detail = null, DashboardAppDataEntities db = null)
+            , String subjectName = null, String Detail = null, DashboardAppDataEntities db = null)
         {
             // These synchronous overloads block until the write completes. Running on Task.Run
             // keeps the awaited continuation off the caller's synchronization context.
@@ -356,7 +355,7 @@ namespace BLL.Log
             // fail verification.
             var text = log.ClientAgent + log.ClientIp + log.Date.ToString() + log.Detail + log.EntityType + log.Operation + log.ResultCode + log.Username;
 
-            return BLL.Security.Integrity.Instance.CheckSign(text, log.Sign);
+            return BLL.Security.Integrity.Instance.CheckSign(text, log.Sign, EntityType.Logs, null);
         }
 
         bool needLog(String entityType, String operation, String resultCode)

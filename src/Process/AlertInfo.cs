@@ -1,4 +1,3 @@
-using MD.PersianDateTime.Standard;
 using Newtonsoft.Json;
 using RestSharp;
 using System.Collections.Generic;

@@ -45,7 +45,7 @@ namespace BLL.Process
 
             if (datasource.Type == 1 && model.Query == null)
             {
-                BLL.Process.DataSource.DataSources.GetImpersonateConnection(model.Username, model.Password);
+                BLL.Process.DataSources.GetImpersonateConnection(model.Username, model.Password);
                 userDetail = new Security.Users.EditUserModel(user);
                 this.olapCs = model.GetConnectionString(userDetail.Lang);
             }
@@ -330,7 +330,7 @@ namespace BLL.Process
                     {
                         Hierarchy h = cube.GetSchemaObject(SchemaObjectType.ObjectTypeHierarchy, Uniquename) as Hierarchy;
                         List<DataObjects.Member> list = new List<DataObjects.Member>();
-                        if (h.HierarchyOrigin != HierarchyOrigin.UserDefined)
+                        if (h.HierarchyOrigin != HierarchyOrigin.UserHierarchy)
                         {
                             MemberCollection mc = h.Levels[1].GetMembers(0, MaxCount);
                             if (mc != null) foreach (Member i in mc) list.Add(new DataObjects.Member(i.Caption, i.UniqueName));
@@ -594,7 +594,7 @@ namespace BLL.Process
                     Name = item.Caption,
                     UniqueName = item.UniqueName,
                     DisplayFolder = item.DisplayFolder,
-                    IsUserHierarchy = item.HierarchyOrigin == HierarchyOrigin.UserDefined,
+                    IsUserHierarchy = item.HierarchyOrigin == HierarchyOrigin.UserHierarchy,
                     Levels = LevelList(CubeName, DimensionName, item.Name, WithMembers, con)
                 };
                 rlt.Add(hir);
@@ -630,7 +630,7 @@ namespace BLL.Process
 
                 // if hierarchy is all and have one member all -getchildrenfirst
                 if (con.Cubes[CubeName].Dimensions[s[0]].Hierarchies[s[1]].Levels[s[2]].MemberCount == 1 &&
-                    con.Cubes[CubeName].Dimensions[s[0]].Hierarchies[s[1]].HierarchyOrigin == HierarchyOrigin.UserDefined &&
+                    con.Cubes[CubeName].Dimensions[s[0]].Hierarchies[s[1]].HierarchyOrigin == HierarchyOrigin.UserHierarchy &&
                     con.Cubes[CubeName].Dimensions[s[0]].Hierarchies[s[1]].Levels[s[2]].GetMembers()[0].Name == "All")
                     mc = con.Cubes[CubeName].Dimensions[s[0]].Hierarchies[s[1]].Levels[s[2]].GetMembers()[0].GetChildren(0, Count);
                 else
@@ -799,7 +799,7 @@ namespace BLL.Process
                     UniqueName = h2.UniqueName;
                     Name = h2.Caption;
                     DisplayFolder = h2.DisplayFolder;
-                    IsUserHierarchy = h2.HierarchyOrigin == HierarchyOrigin.UserDefined;
+                    IsUserHierarchy = h2.HierarchyOrigin == HierarchyOrigin.UserHierarchy;
                 }
 
                 public string Name { get; set; }

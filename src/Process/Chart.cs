@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using static BLL.Process.Alert;
+using BLL.Process.Alert;
 
 namespace BLL.Process
 {

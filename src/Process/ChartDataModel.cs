@@ -319,7 +319,7 @@ namespace BLL.Process
                 format = Regex.Replace(format, "(m+)", "{1:$1}").Replace("m", "0");
                 // The trailing Replace calls then turn the letters inside each slot into zero
                 // padding, giving "{2:0000}/{1:00}/{0:00}".
-                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "00");
+                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "0");
 
                 System.Globalization.PersianCalendar oCulture = new System.Globalization.PersianCalendar();
                 DateTime dt = new DateTime(now.GetYear(DateTime.Now), 1, 1, oCulture);
@@ -357,7 +357,7 @@ namespace BLL.Process
                 System.Globalization.PersianCalendar now = new System.Globalization.PersianCalendar();
                 format = Regex.Replace(format, "(d+)", "{0:$1}").Replace("d", "0");
                 format = Regex.Replace(format, "(m+)", "{1:$1}").Replace("m", "0");
-                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "00");
+                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "0");
                 return string.Format(format, now.GetDayOfMonth(DateTime.Now), now.GetMonth(DateTime.Now), (Regex.IsMatch(format, "{2:00}") ? now.GetYear(DateTime.Now) % 100 : now.GetYear(DateTime.Now)));
             }
 
@@ -366,7 +366,7 @@ namespace BLL.Process
                 System.Globalization.PersianCalendar now = new System.Globalization.PersianCalendar();
                 format = Regex.Replace(format, "(d+)", "{0:$1}").Replace("d", "0");
                 format = Regex.Replace(format, "(m+)", "{1:$1}").Replace("m", "0");
-                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "00");
+                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "0");
 
                 DateTime dt = DateTime.Now;
                 // The count is parsed as a double, so fractional and negative day counts are
@@ -405,7 +405,7 @@ namespace BLL.Process
                 System.Globalization.PersianCalendar now = new System.Globalization.PersianCalendar();
                 format = Regex.Replace(format, "(d+)", "{0:$1}").Replace("d", "0");
                 format = Regex.Replace(format, "(m+)", "{1:$1}").Replace("m", "0");
-                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "00");
+                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "0");
                 return string.Format(format, now.GetDayOfMonth(DateTime.Now), now.GetMonth(DateTime.Now), (Regex.IsMatch(format, "{2:00}") ? now.GetYear(DateTime.Now) % 100 : now.GetYear(DateTime.Now)));
             }
 
@@ -414,7 +414,7 @@ namespace BLL.Process
                 System.Globalization.PersianCalendar now = new System.Globalization.PersianCalendar();
                 format = Regex.Replace(format, "(d+)", "{0:$1}").Replace("d", "0");
                 format = Regex.Replace(format, "(m+)", "{1:$1}").Replace("m", "0");
-                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "00");
+                format = Regex.Replace(format, "(y+)", "{2:$1}").Replace("y", "0");
 
                 DateTime dt = DateTime.Now;
                 // The months are subtracted on the Persian calendar, so month lengths follow

@@ -125,7 +125,7 @@ namespace BLL.Process
                 }
             }
         }
-        public static void createTimeTableIfNeed(SqlConnection destination, SqlTransaction t)
+        public static void createTimeTableIfNeed(SqlConnection destination, SqlTransaction t = null)
         {
             if (destination.State != ConnectionState.Open)
                 destination.Open();
@@ -250,11 +250,11 @@ namespace BLL.Process
                     Ids.ForEach(m => {
                         try
                         {
-                            Security.Permissions.HasPermissionForActionWithException((int)Security.Permissions.Tables.Datasource, m, (int)Security.Permissions.ActionType.Edit, routeInfo.username, routeInfo);
+                            Security.Permissions.HasPermissionForActionWithException((int)Security.Permissions.Types.DataSource, m, (int)Security.Permissions.Actions.Edit, routeInfo.username, routeInfo);
                             deleterelation_impl(m, db);
                             var item = db.tbl_DatasourceInterRelationMeta.Find(m);
                             db.tbl_DatasourceInterRelationMeta.Remove(item);
-                            deleted.Add(new PackageInfoModel.Item { id = m, type = (int)Security.Permissions.Tables.additionalRelation });
+                            deleted.Add(new PackageInfoModel.Item { id = m, type = (int)Packages.PriorityDataSource.Relation });
                             deletedNames.Add(item.Name);
                             db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == m).ToList().ForEach(k => {
                                 changedDatasource.Add(k.LeftDatasourceId);
@@ -325,7 +325,7 @@ namespace BLL.Process
         public static List<EDMs.tbl_DataSources> GetList(string username)
         {
             var result = new _Manager().DashboardManager.tbl_DataSources.ToList();
-            var authIds = Security.Permissions.HasPermissionForAction((int)Security.Permissions.Tables.Datasource, result.Select(m => (int)m.Id).ToList(), (int)Security.Permissions.ActionType.View, username);
+            var authIds = Security.Permissions.HasPermissionForAction((int)Security.Permissions.Types.DataSource, result.Select(m => (int)m.Id).ToList(), (int)Security.Permissions.Actions.View, username);
             return result.Where(m => authIds.Contains((int)m.Id)).ToList();
         }
         /// <summary>
@@ -434,7 +434,7 @@ namespace BLL.Process
             }
 
             long dsid = Datasource?.Id ?? 0;
-            var permissionsOnDS = db.security_PermissionsInRoles.Where(r => r.ObjectId == dsid && r.ObjectType == (int)Security.Permissions.Tables.Datasource).ToList();
+            var permissionsOnDS = db.security_PermissionsInRoles.Where(r => r.ObjectId == dsid && r.ObjectType == (int)Security.Permissions.Types.DataSource).ToList();
             if (permissionsOnDS != null)
             {
                 foreach (var pm in permissionsOnDS)

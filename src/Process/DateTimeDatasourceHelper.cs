@@ -11,9 +11,7 @@ using BLL.Workflow;
 using Newtonsoft.Json;
 using System.IO;
 using BLL.Forms;
-using BLL.Forms.Base;
 using BLL.Process.DataSource;
-using BLL.Import;
 using BLL.Log;
 using BLL.Process.OLAP;
 using BLL.Process.DataProvider.TableForm;
@@ -91,20 +89,20 @@ namespace BLL.Process
             // Column layout of the time table, kept as XML schema on the data source.
             var dt = WorkflowHelper.getSchema(new List<Control>
             {
-                new Control{columnName = "Miladi",type = controlType.Date ,label = "میلادی"},
-                new Control{columnName = "MiladiString",type = controlType.TextBox ,label = "میلادی - رشته‌ای"},
-                new Control{columnName = "Shamsi-yyyy",type = controlType.TextBox ,label = "تاریخ"},
-                new Control{columnName = "Shamsi-yy",type = controlType.TextBox ,label = "تاریخ - سال دو رقمی"},
-                new Control{columnName = "ShamsiYear",type = controlType.TextBox ,label = "سال"},
-                new Control{columnName = "ShamsiMonth",type = controlType.Number ,label = "ماه"},
-                new Control{columnName = "ShamsiMonthName",type = controlType.TextBox ,label = "نام ماه"},
-                new Control{columnName = "ShamsiDayOfMonth",type = controlType.Number ,label = "روز ماه"},
-                new Control{columnName = "ShamsiDayOfWeek",type = controlType.Number ,label = "روز هفته"},
-                new Control{columnName = "ShamsiDayOfYear",type = controlType.Number ,label = "روز سال"},
-                new Control{columnName = "ShamsiWeekOfYear",type = controlType.Number ,label = "هفته سال"},
-                new Control{columnName = "ShamsiSeason",type = controlType.Number ,label = "فصل"},
-                new Control{columnName = "ShamsiSeasonName",type = controlType.TextBox ,label = "نام فصل"},
-                new Control{columnName = "ShamsiDayName",type = controlType.TextBox ,label = "نام روز"}
+                new Control{columnName = "Miladi",type = Model.CONTROL_TYPE_DATE ,label = "میلادی"},
+                new Control{columnName = "MiladiString",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "میلادی - رشته‌ای"},
+                new Control{columnName = "Shamsi-yyyy",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "تاریخ"},
+                new Control{columnName = "Shamsi-yy",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "تاریخ - سال دو رقمی"},
+                new Control{columnName = "ShamsiYear",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "سال"},
+                new Control{columnName = "ShamsiMonth",type = Model.CONTROL_TYPE_NUMBER ,label = "ماه"},
+                new Control{columnName = "ShamsiMonthName",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "نام ماه"},
+                new Control{columnName = "ShamsiDayOfMonth",type = Model.CONTROL_TYPE_NUMBER ,label = "روز ماه"},
+                new Control{columnName = "ShamsiDayOfWeek",type = Model.CONTROL_TYPE_NUMBER ,label = "روز هفته"},
+                new Control{columnName = "ShamsiDayOfYear",type = Model.CONTROL_TYPE_NUMBER ,label = "روز سال"},
+                new Control{columnName = "ShamsiWeekOfYear",type = Model.CONTROL_TYPE_NUMBER ,label = "هفته سال"},
+                new Control{columnName = "ShamsiSeason",type = Model.CONTROL_TYPE_NUMBER ,label = "فصل"},
+                new Control{columnName = "ShamsiSeasonName",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "نام فصل"},
+                new Control{columnName = "ShamsiDayName",type = Model.CONTROL_TYPE_TEXT_SINGLE_LINE ,label = "نام روز"}
             });
 
             ds = new tbl_DataSources();

@@ -5,7 +5,6 @@ using EDMs;
 using BLL.Process.DataSource;
 using Logger = BLL.Process.DataSource.Logger;
 using Newtonsoft.Json;
-using Point = BLL.Forms.Base.Point;
 using System.Data;
 using Jint;
 using BLL.Log;

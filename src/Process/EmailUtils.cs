@@ -31,7 +31,7 @@ namespace BLL.Process
                     catch (Exception) { }
                     if (mail.host == null)
                     {
-                        LogManager.Instance.Log(routeInfo, typeForLog: "Email", titleForLog: "Check", statusForLog: "Failed", descForLog: "تنظیمات ایمیل در سرور درست نیست");
+                        LogManager.Instance.Log(routeInfo, entityType: "Email", operation: "Check", resultCode: "Failed", subjectName: null, Detail: "تنظیمات ایمیل در سرور درست نیست");
                         throw new Exception("تنظیمات ایمیل در سرور درست نیست");
                     }
 
@@ -39,7 +39,7 @@ namespace BLL.Process
                     if (contact.Count == 0)
                     {
                         string errorMsg = "لیست کاربران خالی است";
-                        LogManager.Instance.Log(routeInfo, typeForLog: "Email", titleForLog: "Check", statusForLog: "Failed", descForLog: errorMsg);
+                        LogManager.Instance.Log(routeInfo, entityType: "Email", operation: "Check", resultCode: "Failed", subjectName: null, Detail: errorMsg);
                         return;
                     }
 
@@ -97,11 +97,11 @@ namespace BLL.Process
                     try
                     {
                         smtp.Send(message);
-                        LogManager.Instance.Log(routeInfo, typeForLog: "Email", titleForLog: "Send", statusForLog: "Ok", descForLog: JsonConvert.SerializeObject(new { Contact = contact, From = mail.username, Subject = subject, Body = body }));
+                        LogManager.Instance.Log(routeInfo, entityType: "Email", operation: "Send", resultCode: "Ok", subjectName: null, Detail: JsonConvert.SerializeObject(new { Contact = contact, From = mail.username, Subject = subject, Body = body }));
                     }
                     catch (Exception e)
                     {
-                        LogManager.Instance.Log(routeInfo, typeForLog: "Email", titleForLog: "Send", statusForLog: "Failed", descForLog: JsonConvert.SerializeObject(new { Contact = contact, From = mail.username, Subject = subject, Body = body, Error = e.Message }));
+                        LogManager.Instance.Log(routeInfo, entityType: "Email", operation: "Send", resultCode: "Failed", subjectName: null, Detail: JsonConvert.SerializeObject(new { Contact = contact, From = mail.username, Subject = subject, Body = body, Error = e.Message }));
                         throw e;
                     }
                 }

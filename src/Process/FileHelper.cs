@@ -86,7 +86,7 @@ namespace BLL.Process
             string name = Regex.Replace(i, @"data\:(.*?);base64,.*", "$1");
             checkName(name);
             byte[] content = Convert.FromBase64String(Regex.Replace(i, @"data.*?;base64,", ""));
-            CheckFileExtension(content, new List<string>() { "png", "jpg", "jpeg" });
+            if (!CheckFileExtension(content, new List<string>() { "png", "jpg", "jpeg" })) ExceptionThrow();
             string tmp = System.IO.Path.Combine(HostingEnvironment.MapPath("~/tmp"), Path.GetFileName(name));
             System.IO.File.WriteAllBytes(tmp, content);
             checkVirus(tmp);
@@ -137,7 +137,7 @@ namespace BLL.Process
         {
             try
             {
-                var p = Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Windows Defender\MpCmdRun.exe")) { UseShellExecute = false, Arguments = "-Scan -ScanType 3 -File \"" + filePath + "\" -DisableRemediation", RedirectStandardOutput = true });
+                var p = System.Diagnostics.Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"Windows Defender\MpCmdRun.exe")) { UseShellExecute = false, Arguments = "-Scan -ScanType 3 -File \"" + filePath + "\" -DisableRemediation", RedirectStandardOutput = true });
 
                 p.WaitForExit();
                 Boolean result = p.ExitCode == 2;

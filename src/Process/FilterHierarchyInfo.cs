@@ -1,4 +1,3 @@
-using BLL.Process.ChartTable;
 
 using System;
 using System.Collections.Generic;

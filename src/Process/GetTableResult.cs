@@ -1,4 +1,3 @@
-using BLL.ClientResources;
 using BLL.Forms;
 using BLL.Log;
 using BLL.Process.Alert;

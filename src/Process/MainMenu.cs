@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Web.UI.WebControls;
-using static BLL.SqlDTO;
 
 namespace BLL.Process
 {

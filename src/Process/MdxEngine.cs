@@ -1,9 +1,9 @@
-using AnalysisHelper.DataObjects;
-using BLL.Log.LogManager;
+using static BLL.Process.AnalysisHelper.DataObjects;
+using static BLL.Log.LogManager;
 using BLL.Process.DataProvider.OlapForm;
 using BLL.Process.DataSource;
 using BLL.Security;
-using Microsoft.AnalysisServices.AdomdClient;
+using AdomdConnection = Microsoft.AnalysisServices.AdomdClient.AdomdConnection;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -8,8 +8,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Net;
-using static BLL.Dashboard;
-using static BLL.Security.ChatUsers;
 using static BLL.Security.Permissions;
 
 namespace BLL.Process
@@ -20,6 +18,13 @@ namespace BLL.Process
         public const int SCOPE_DATASOURCE = 2;
         public const int SCOPE_DATASOURCE_RELATION = 3;
         public const int SCOPE_FORM = 4;
+        /// <summary>
+        /// Permission object types of the items a folder holds; a relation has no permission type of its own.
+        /// </summary>
+        public class PriorityDataSource : Permissions.Types
+        {
+            public const int Relation = SCOPE_DATASOURCE_RELATION;
+        }
 
         public static DataSources.DeleteItemInfo DeletePackages(List<int> Ids, string username, DashboardAppDataEntities db, bool permanent = true, LogManager.RouteInfo routeInfo = null)
         {
@@ -56,7 +61,7 @@ namespace BLL.Process
             db.SaveChanges();
             // This line runs after every delete, including successful ones, and always logs
             // "Failed".
-            LogManager.Instance.Log(routeInfo, "Package", "Delete", "Failed", model: new { Ids = Ids });
+            LogManager.Instance.Log(routeInfo, "Package", "Delete", "Failed", null, Detail: new { Ids = Ids });
             return new DataSources.DeleteItemInfo
             {
                 errors = infoList.SelectMany(m => m.errors).ToList(),
@@ -252,7 +257,7 @@ namespace BLL.Process
             if (Permissions.getObjectPemissions(type, childs, routeInfo?.username)
                            .Any(m => !m.EditPermission))
             {
-                LogManager.Instance.Log(routeInfo, "Package", "Move", "Failed", model: model);
+                LogManager.Instance.Log(routeInfo, "Package", "Move", "Failed", null, Detail: model);
                 throw new UserErrorException("رد دسترسی");
             }
         }
@@ -292,7 +297,7 @@ namespace BLL.Process
             {
                 // Edit permission is required on every item directly in the folder. After that the
                 // check recurses into each subfolder with the same scope.
-                if (Permissions.HasPermissionForAction(type, childs, AccessType.Edit, routeInfo.username, null).Count != childs.Count)
+                if (Permissions.HasPermissionForAction(type, childs, Actions.Edit, routeInfo.username, null).Count != childs.Count)
                     throw new SolmerioException("رد دسترسی", "شما مجوز این عملیات برای تمام آیتم‌های این پوشه را ندارید");
 
             }

@@ -8,7 +8,7 @@ using System.Text.RegularExpressions;
 using System.Web;
 using System.Web.Script.Serialization;
 using BLL.Security;
-using static BLL.Process.DataProvider;
+using BLL.Process.DataProvider;
 
 namespace BLL.Process
 {

@@ -2,11 +2,9 @@ using BLL.Log;
 using BLL.Process.NotificationMnagaer;
 using BLL.Security;
 using EDMs;
-using MD.PersianDateTime;
 using MySql.Data.MySqlClient;
 using MySql.Data.Types;
 using Newtonsoft.Json;
-using RestSchema;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
@@ -359,7 +357,7 @@ namespace BLL.Process
                 {
                     return false;
                 }
-                byte[] ipbytes = IPAddress.Parse(string.Join(".", ipItems.Reverse().ToList())).GetAddressBytes();
+                byte[] ipbytes = IPAddress.Parse(string.Join(".", Enumerable.Reverse(ipItems).ToList())).GetAddressBytes();
                 var address = BitConverter.ToUInt32(ipbytes, 0);
                 using (var db = new DashboardAppDataEntities())
                 {
@@ -416,7 +414,7 @@ namespace BLL.Process
                 IPAddress ipAddress1 = IPAddress.Parse(ipAddress);
                 int prefixLength = networkLength;
 
-                var maskBytes = BitConverter.GetBytes(prefixLength == 0 ? 0u : uint.MaxValue << (32 - prefixLength)).Reverse().ToArray();
+                var maskBytes = Enumerable.Reverse(BitConverter.GetBytes(prefixLength == 0 ? 0u : uint.MaxValue << (32 - prefixLength))).ToArray();
 
                 byte[] network = new byte[ipAddress1.GetAddressBytes().Length];
                 byte[] broadcast = new byte[ipAddress1.GetAddressBytes().Length];

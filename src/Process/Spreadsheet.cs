@@ -1,4 +1,4 @@
-using BLL.Tools;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using EDMs;

@@ -34,7 +34,7 @@ namespace BLL.Process
                         var Id = (long)reader[0];
                         var detail = (string)reader[1];
                         var data = DataSourceDetailNew.Decode(detail);
-                        data.Password = BLL.Security.Obfuscator.Obfuscate(data.Password);
+                        data.Password = BLL.Security.Obfuscator.Obfuscate(data.Password, null);
                         var detailNew = DataSourceDetailNew.Encode(data);
                         // Single quotes are doubled because the value is placed inside an N'...'
                         // literal. For example, a'b is stored as N'a''b'.
@@ -72,7 +72,7 @@ namespace BLL.Process
                             var detailSave = detail;
                             var chartInfo = ChartInfo.GetChartInfo(Id);
                             var callGetOlapResult = new GetOlapResult("Admin");
-                            callGetOlapResult.SetChartInfo(chartInfo);
+                            callGetOlapResult.SetChartInfo(chartInfo, default);
                             var xx = await callGetOlapResult.getResult(new Stack<KeyValue>(), new List<BLL.Security.UsersProperty>(), null, null);
                             var serializer = new JavaScriptSerializer();
                             dynamic objDetail = serializer.DeserializeObject(detail);

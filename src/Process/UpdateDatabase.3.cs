@@ -1,9 +1,6 @@
 using BLL.Log;
 using BLL.Process.DataSource;
-using BLL.Process.Miscellaneous;
-using BLL.Search;
 using BLL.Security;
-using BLL.Services;
 using EDMs;
 using Jint;
 using Microsoft.AnalysisServices;
@@ -167,7 +164,7 @@ namespace BLL.Process
             // tbl_DataSources.
             var allSource = ctx.tbl_DataSources.ToList();
             foreach (var ds in allSource)
-                if (ds.Type == (byte)DataSourceType.AdomdPivotTable)
+                if (ds.Type == (byte)DataSources.Types.MsOlap)
                 {
                     // A refresh failure is swallowed so one broken pivot source does not stop the
                     // upgrade; its charts then keep their old CubeName unless TableName is set.
@@ -226,7 +223,7 @@ namespace BLL.Process
                     // First() throws when a chart has no data source, which the catch turns into a
                     // skip; the null test below never sees a missing source.
                     var dataSource = chart.tbl_DataSources.First();
-                    if (dataSource != null && dataSource.Type == (int)DataSourceType.AdomdPivotTable)
+                    if (dataSource != null && dataSource.Type == (int)DataSources.Types.MsOlap)
                     {
                         // Pivot sources with an empty query have no schema to map names against,
                         // so their charts stay unconverted.

@@ -41,7 +41,7 @@ namespace BLL.Process
                         // Each control's column name is seeded from its name, so existing forms
                         // keep mapping to the same columns.
                         control.columnName = control.name;
-                        if (control.type == FormControlType.multiRowForm)
+                        if (control.type == Model.CONTROL_TYPE_MULTI_ROW)
                         {
                             // Only the first row of a multi-row form is updated. If there are no
                             // rows, FirstOrDefault gives null and the loop below throws.

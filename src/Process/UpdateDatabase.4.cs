@@ -1,16 +1,11 @@
 using BLL.Forms;
-using BLL.Forms.Pocos;
-using BLL.ITManager.CMDB;
 using BLL.Process;
-using BLL.Process.ClassGenerator;
-using BLL.Z.Controllers.Api;
 using EDMs;
 using Jint;
 using LumenWorks.Framework.IO.Csv;
 using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.Win32;
-using MD.PersianDateTime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;
@@ -21,8 +16,6 @@ using System.Linq;
 using System.Net.NetworkInformation;
 using System.Web;
 using System.Web.Util;
-using static BLL.Process.DataCompare;
-using static BLL.Service.MonitorTables;
 
 namespace BLL.Process
 {
@@ -543,7 +536,7 @@ namespace BLL.Process
                     {
                         changeTableType(control, TableName, conn, t);
 
-                        if (control.type == (int)Forms.ControlType.Multirow)
+                        if (control.type == Forms.Model.CONTROL_TYPE_MULTI_ROW)
                         {
                             // Only the first row of a multirow control is used as the column
                             // template for the child table. A null or empty rows list throws here
@@ -566,7 +559,7 @@ namespace BLL.Process
 
             private void changeTableType(Forms.Control control, string v, SqlConnection conn, SqlTransaction t)
             {
-                if (control.type == (int)Forms.ControlType.Number || control.type == (int)Forms.ControlType.Float || control.type == (int)Forms.ControlType.Slider)
+                if (control.type == Forms.Model.CONTROL_TYPE_NUMBER)
                 {
                     // The column is named by control.name, not columnName. Interpolating it into
                     // the statement means a name containing "]" breaks the statement.
@@ -600,7 +593,7 @@ namespace BLL.Process
                     {
                         changeTableType(control, TableName, conn, t);
 
-                        if (control.type == (int)Forms.ControlType.Multirow)
+                        if (control.type == Forms.Model.CONTROL_TYPE_MULTI_ROW)
                         {
                             foreach (var item in control.multiRowForm.rows.FirstOrDefault())
                             {
@@ -617,7 +610,7 @@ namespace BLL.Process
 
             private void changeTableType(Forms.Control control, string v, SqlConnection conn, SqlTransaction t)
             {
-                if (control.type == (int)Forms.ControlType.Number || control.type == (int)Forms.ControlType.Float || control.type == (int)Forms.ControlType.Slider)
+                if (control.type == Forms.Model.CONTROL_TYPE_NUMBER)
                 {
                     // decimal(28,8) keeps 8 fractional digits and 20 integer digits. A stored
                     // value with more than 20 integer digits makes the ALTER fail, and the whole

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using Nito.AsyncEx;
-using static BLL.Util;
 
 namespace BLL.Process
 {

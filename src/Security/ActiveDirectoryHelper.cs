@@ -202,7 +202,7 @@ namespace BLL.Security
                 throw new SolmerioException()
                 {
                     title = ex.Message,
-                    type = cert2 == null ? SolmerioException.Type.General : SolmerioException.Type.Certificate
+                    type = cert2 == null ? SolmerioException.TYPE_DEFAULT : SolmerioException.TYPE_INAVLID_CERT
                 };
             }
 

@@ -152,7 +152,7 @@ namespace BLL.Security
             result = result && nameValid && caPathValid && keyUsageValid;
             if (!result)
             {
-                BLL.Log.LogManager.Instance.Log(routeInfo, EntityType, BLL.Log.LogManager.LogEventEnum.CheckCertificate.ToString(), "Failed", null, Newtonsoft.Json.JsonConvert.SerializeObject(new { errors, log = logObj, sn = xcert.SerialNumber, Issuer = xcert.Issuer, Subject = xcert.Subject }));
+                BLL.Log.LogManager.Instance.Log(routeInfo, EntityType, BLL.Log.LogManager.Operation.CheckCertificate, "Failed", null, Newtonsoft.Json.JsonConvert.SerializeObject(new { errors, log = logObj, sn = xcert.SerialNumber, Issuer = xcert.Issuer, Subject = xcert.Subject }));
             }
 
             // The fingerprint is computed from a fresh default chain build, not from x509Chain
@@ -163,7 +163,7 @@ namespace BLL.Security
 
                 if (HashInFly.Equals(approveHash ?? ""))
                 {
-                    BLL.Log.LogManager.Instance.Log(routeInfo, EntityType, BLL.Log.LogManager.LogEventEnum.AcceptInvalidCertificate.ToString(), "Ok", null, Newtonsoft.Json.JsonConvert.SerializeObject(new {  log = logObj, sn = xcert.SerialNumber, Issuer = xcert.Issuer, Subject = xcert.Subject }));
+                    BLL.Log.LogManager.Instance.Log(routeInfo, EntityType, BLL.Log.LogManager.Operation.AcceptInvalidCertificate, "Ok", null, Newtonsoft.Json.JsonConvert.SerializeObject(new {  log = logObj, sn = xcert.SerialNumber, Issuer = xcert.Issuer, Subject = xcert.Subject }));
 
                     return true;
 

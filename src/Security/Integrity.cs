@@ -39,9 +39,9 @@ namespace BLL.Security
                 Log.LogManager.Instance.Log(routeInfo, "DataIntegrity", "Check", "Ok", type, routeInfo.path);
             if (!result && routeInfo != null)
             {
-                if ((GeneralSetting.GetInstance()).integrityFailActions?.Contains((int)GeneralSetting.IntegrityFailActions.Log) ?? true)
+                if ((GeneralSetting.GetInstance()).integrityFailActions?.Contains(GeneralSetting.INTEGRITY_FAIL_ACTION_LOG) ?? true)
                     Log.LogManager.Instance.Log(routeInfo, "DataIntegrity", "Check", "Failed", type, row);
-                if ((GeneralSetting.GetInstance()).integrityFailActions?.Contains((int)GeneralSetting.IntegrityFailActions.Email) ?? false)
+                if ((GeneralSetting.GetInstance()).integrityFailActions?.Contains(GeneralSetting.INTEGRITY_FAIL_ACTION_ALERT) ?? false)
                 {
                     var users = Users.GetAdminUserEmails();
                     Task.Factory.StartNew(() =>
@@ -79,7 +79,7 @@ namespace BLL.Security
             if (r == null)
                 return false;
             var row = getRow(r);
-            return CheckSign(row, r.Sign, Permissions.Types.getName(Permissions.Types.security_Users) + " - " + r.Username, routeInfo);
+            return CheckSign(row, r.Sign, Permissions.Types.getName(Permissions.Types.Users) + " - " + r.Username, routeInfo);
         }
 
         public byte[] CalcSign(security_Users r)
@@ -100,7 +100,7 @@ namespace BLL.Security
             if (r == null)
                 return false;
             var row = getRow(r);
-            return CheckSign(row, r.Sign, Permissions.Types.getName(Permissions.Types.DataSources) + " - " + r.Name, routeInfo);
+            return CheckSign(row, r.Sign, Permissions.Types.getName(Permissions.Types.DataSource) + " - " + r.Name, routeInfo);
         }
 
         public byte[] CalcSign(tbl_DataSources r)

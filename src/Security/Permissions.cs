@@ -278,7 +278,7 @@ namespace BLL.Security
         /// right, then chart extras, then ownership, then role-hierarchy ownership. An
         /// admin-on-type or Administrator grant returns early with every id allowed.
         /// </summary>
-        public static List<ObjectPemission> getObjectPemissions(int type, List<int> ObjectIds, List<int> userRoles, int userId)
+        public static List<ObjectPemission> getObjectPemissions(int type, List<int> ObjectIds, List<int> userRoles, int userId = 0)
         {
             bool isReadOnly = false;
             using (EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities())

@@ -87,7 +87,7 @@ namespace BLL.Security
             var users = (from r in db.security_Roles
                          where parentRoles.Contains(r.Id)
                          from p in r.security_PermissionsInRoles
-                         where p.ObjectType == Permissions.ObjectTypeUser
+                         where p.ObjectType == Permissions.Types.Users
                          select p.ObjectId).ToList();
             ret.AddRange(users);
             return ret.Distinct().ToList();
@@ -107,12 +107,12 @@ namespace BLL.Security
                 foreach (var item in Model.Users)
                     newrole.security_Users.Add(db.security_Users.Find(item));
 
-            appPermisionToRole(newrole, Model.ChartActions, Permissions.ObjectTypeChart);
-            appPermisionToRole(newrole, Model.DatasourceActions, Permissions.ObjectTypeDataSource);
-            appPermisionToRole(newrole, Model.MenuMainActions, Permissions.ObjectTypeMenuMain);
-            appPermisionToRole(newrole, Model.MenuCategoryActions, Permissions.ObjectTypeMenuCategory);
-            appPermisionToRole(newrole, Model.MenuActions, Permissions.ObjectTypeMenu);
-            appPermisionToRole(newrole, Model.FunctionalActions, Permissions.ObjectTypeLayers);
+            appPermisionToRole(newrole, Model.ChartActions, Permissions.Types.Chart);
+            appPermisionToRole(newrole, Model.DatasourceActions, Permissions.Types.DataSource);
+            appPermisionToRole(newrole, Model.MenuMainActions, Permissions.Types.MainMenu);
+            appPermisionToRole(newrole, Model.MenuCategoryActions, Permissions.Types.MenuCategory);
+            appPermisionToRole(newrole, Model.MenuActions, Permissions.Types.Menu);
+            appPermisionToRole(newrole, Model.FunctionalActions, Permissions.Types.Functional);
 
             var ser = new JavaScriptSerializer();
             string encoded = ser.Serialize(new RoleDetail() { FirstMenuId = Model.FirstMenuId + "" });
@@ -136,12 +136,12 @@ namespace BLL.Security
             list.Select(m => m.Split('-')).Where(m => m != null && m.Length >= 2 && m[0] != "null" && m[1] != "null").Select(m => new { Action = int.Parse(m[0]), ObjectId = int.Parse(m[1]) }).Select(m =>
             {
                 var ret = new List<int>();
-                if (m.Action == Permissions.RoleView || m.Action == Permissions.RoleEdit || m.Action == Permissions.RoleDelete)
-                    ret.Add(Permissions.RoleView);
-                if (m.Action == Permissions.RoleEdit || m.Action == Permissions.RoleDelete)
-                    ret.Add(Permissions.RoleEdit);
-                if (m.Action == Permissions.RoleDelete)
-                    ret.Add(Permissions.RoleDelete);
+                if (m.Action == Permissions.Actions.View || m.Action == Permissions.Actions.Edit || m.Action == Permissions.Actions.Delete)
+                    ret.Add(Permissions.Actions.View);
+                if (m.Action == Permissions.Actions.Edit || m.Action == Permissions.Actions.Delete)
+                    ret.Add(Permissions.Actions.Edit);
+                if (m.Action == Permissions.Actions.Delete)
+                    ret.Add(Permissions.Actions.Delete);
                 return new { actions = ret, ObjectId = m.ObjectId };
             }).Select(m =>
             {
@@ -169,10 +169,10 @@ namespace BLL.Security
                 db.SaveChanges();
             }
 
-            if (action == Permissions.RoleDelete || action == Permissions.RoleEdit || action == Permissions.RoleView)
+            if (action == Permissions.Actions.Delete || action == Permissions.Actions.Edit || action == Permissions.Actions.View)
             {
                 var per = new security_PermissionsInRoles();
-                per.Action = Permissions.RoleView;
+                per.Action = Permissions.Actions.View;
                 per.ObjectId = objectId;
                 per.ObjectType = ObjectType;
                 per.RoleId = role.Id;
@@ -180,10 +180,10 @@ namespace BLL.Security
                     role.security_PermissionsInRoles.Add(per);
             }
 
-            if (action == Permissions.RoleDelete || action == Permissions.RoleEdit)
+            if (action == Permissions.Actions.Delete || action == Permissions.Actions.Edit)
             {
                 var per = new security_PermissionsInRoles();
-                per.Action = Permissions.RoleEdit;
+                per.Action = Permissions.Actions.Edit;
                 per.ObjectId = objectId;
                 per.ObjectType = ObjectType;
                 per.RoleId = role.Id;
@@ -191,7 +191,7 @@ namespace BLL.Security
                     role.security_PermissionsInRoles.Add(per);
             }
 
-            if (action >= Permissions.RoleDelete)
+            if (action >= Permissions.Actions.Delete)
             {
                 var per = new security_PermissionsInRoles();
                 per.Action = action;
@@ -253,7 +253,7 @@ namespace BLL.Security
             }
 
 
-            var oldManageableUser = (role.security_PermissionsInRoles?.Where(m => m.ObjectType == Permissions.ObjectTypeUser).Select(m => m.ObjectId)?.ToList()) ?? (new List<int>());
+            var oldManageableUser = (role.security_PermissionsInRoles?.Where(m => m.ObjectType == Permissions.Types.Users).Select(m => m.ObjectId)?.ToList()) ?? (new List<int>());
             var oldPermission = role.security_PermissionsInRoles.ToList();
             role.security_PermissionsInRoles.ToList().ForEach(o =>
                 {
@@ -261,13 +261,13 @@ namespace BLL.Security
                 });
             Model.forms?.ForEach(form =>
             {
-                appPermisionToRoleByActionV2(role, new List<Permissions.RoleAction>() { new Permissions.RoleAction() { action = form.action, id = form.id } }, Permissions.ObjectTypeForm);
+                appPermisionToRoleByActionV2(role, new List<Permissions.RoleAction>() { new Permissions.RoleAction() { action = form.action, id = form.id } }, Permissions.Types.Form);
                 form.recordPermission?.ForEach(record =>
                 {
                     security_PermissionsInRoles p = new security_PermissionsInRoles()
                     {
                         Action = record,
-                        ObjectType = Permissions.ObjectTypeForm,
+                        ObjectType = Permissions.Types.Form,
                         ObjectId = form.id,
                         RoleId = role.Id
                     };
@@ -278,20 +278,20 @@ namespace BLL.Security
             var chartExtraPermissions = Model.ChartExtraPermissions?.Select(extra => extra?.permissions?.Select(p => new security_PermissionsInRoles()
             {
                 Action = p,
-                ObjectType = Permissions.ObjectTypeChart,
+                ObjectType = Permissions.Types.Chart,
                 ObjectId = extra.id,
                 RoleId = role.Id
             })).Where(m => m != null).SelectMany(m => m).ToList();
             chartExtraPermissions?.ForEach(m => db.security_PermissionsInRoles.Add(m));
 
-            appPermisionToRoleByActionV2(role, Model.themes, Permissions.ObjectTypeTheme);
-            appPermisionToRoleByActionV2(role, Model.mainmenus, Permissions.ObjectTypeMenuMain);
-            appPermisionToRoleV2(role, Model.ChartActions, Permissions.ObjectTypeChart);
-            appPermisionToRoleV2(role, Model.DatasourceActions, Permissions.ObjectTypeDataSource);
-            appPermisionToRoleV2(role, Model.MenuCategoryActions, Permissions.ObjectTypeMenuCategory);
-            appPermisionToRoleV2(role, Model.MenuActions, Permissions.ObjectTypeMenu);
-            appPermisionToRole(role, Model.FunctionalActions, Permissions.ObjectTypeLayers);
-            appPermisionToRoleV2(role, Model.ManageableUsers.Select(m => $"{Permissions.RoleView}-{m}").ToList(), Permissions.ObjectTypeUser);
+            appPermisionToRoleByActionV2(role, Model.themes, Permissions.Types.Theme);
+            appPermisionToRoleByActionV2(role, Model.mainmenus, Permissions.Types.MainMenu);
+            appPermisionToRoleV2(role, Model.ChartActions, Permissions.Types.Chart);
+            appPermisionToRoleV2(role, Model.DatasourceActions, Permissions.Types.DataSource);
+            appPermisionToRoleV2(role, Model.MenuCategoryActions, Permissions.Types.MenuCategory);
+            appPermisionToRoleV2(role, Model.MenuActions, Permissions.Types.Menu);
+            appPermisionToRole(role, Model.FunctionalActions, Permissions.Types.Functional);
+            appPermisionToRoleV2(role, Model.ManageableUsers.Select(m => $"{Permissions.Actions.View}-{m}").ToList(), Permissions.Types.Users);
 
             var oldDetail = RoleDetail.Decode(role.Detail);
             oldDetail.FirstMenuId = Model.FirstMenuId + "";
@@ -328,12 +328,12 @@ namespace BLL.Security
             permissions.Select(m =>
             {
                 var ret = new List<int>();
-                if (m.action == Permissions.RoleView || m.action == Permissions.RoleEdit || m.action == Permissions.RoleDelete)
-                    ret.Add(Permissions.RoleView);
-                if (m.action == Permissions.RoleEdit || m.action == Permissions.RoleDelete)
-                    ret.Add(Permissions.RoleEdit);
-                if (m.action == Permissions.RoleDelete)
-                    ret.Add(Permissions.RoleDelete);
+                if (m.action == Permissions.Actions.View || m.action == Permissions.Actions.Edit || m.action == Permissions.Actions.Delete)
+                    ret.Add(Permissions.Actions.View);
+                if (m.action == Permissions.Actions.Edit || m.action == Permissions.Actions.Delete)
+                    ret.Add(Permissions.Actions.Edit);
+                if (m.action == Permissions.Actions.Delete)
+                    ret.Add(Permissions.Actions.Delete);
                 return new { actions = ret, id = m.id };
             }).Select(m =>
             {
@@ -385,14 +385,14 @@ namespace BLL.Security
                 userId = user.Id;
             }
 
-            check(Permissions.ObjectTypeDataSource, model, roles, userId);
-            check(Permissions.ObjectTypeChart, model, roles, userId);
-            check(Permissions.ObjectTypeMenu, model, roles, userId);
-            check(Permissions.ObjectTypeMenuCategory, model, roles, userId);
-            check(Permissions.ObjectTypeMenuMain, model, roles, userId);
-            check(Permissions.ObjectTypeTheme, model, roles, userId);
+            check(Permissions.Types.DataSource, model, roles, userId);
+            check(Permissions.Types.Chart, model, roles, userId);
+            check(Permissions.Types.Menu, model, roles, userId);
+            check(Permissions.Types.MenuCategory, model, roles, userId);
+            check(Permissions.Types.MainMenu, model, roles, userId);
+            check(Permissions.Types.Theme, model, roles, userId);
 
-            var permittedChart = Permissions.getObjectPemissions(Permissions.ObjectTypeChart, model.ChartExtraPermissions.Select(m => m.id).ToList(), roles, userId).Select(m => ((Permissions.ChartObjectPemission)m)).ToList();
+            var permittedChart = Permissions.getObjectPemissions(Permissions.Types.Chart, model.ChartExtraPermissions.Select(m => m.id).ToList(), roles, userId).Select(m => ((Permissions.ChartObjectPemission)m)).ToList();
             foreach (var form in model.ChartExtraPermissions)
             {
                 form.permissions = form.permissions ?? new List<int>();
@@ -431,13 +431,13 @@ namespace BLL.Security
                 permission = new Permissions.ObjectPemission()
                 {
                     Id = m.id,
-                    ViewPermission = m.action >= Permissions.RoleView,
-                    EditPermission = m.action >= Permissions.RoleEdit,
-                    DeletePermission = m.action >= Permissions.RoleDelete,
+                    ViewPermission = m.action >= Permissions.Actions.View,
+                    EditPermission = m.action >= Permissions.Actions.Edit,
+                    DeletePermission = m.action >= Permissions.Actions.Delete,
                 },
                 recordPermission = m.recordPermission ?? new List<int>()
             }).ToList();
-            var permittedFroms = Permissions.getObjectPemissions(Permissions.ObjectTypeForm, forms.Select(m => m.id).ToList(), roles, userId).Select(m => (Permissions.FormObjectPemission)m).ToList();
+            var permittedFroms = Permissions.getObjectPemissions(Permissions.Types.Form, forms.Select(m => m.id).ToList(), roles, userId).Select(m => (Permissions.FormObjectPemission)m).ToList();
             foreach (var form in forms)
             {
                 var permit = permittedFroms.FirstOrDefault(m => m.Id == form.id);
@@ -445,13 +445,13 @@ namespace BLL.Security
                 if (!permit.ViewPermission && form.permission.ViewPermission) exception(form.id);
                 if (!permit.EditPermission && form.permission.EditPermission) exception(form.id);
                 if (!permit.DeletePermission && form.permission.DeletePermission) exception(form.id);
-                if (!permit.AddRecordPermission && form.recordPermission.Contains(Permissions.RoleAddRecord)) exception(form.id);
-                if (!permit.EditRecordPermission && form.recordPermission.Contains(Permissions.RoleEditRecord)) exception(form.id);
-                if (!permit.DeleteRecordPermission && form.recordPermission.Contains(Permissions.RoleDeleteRecord)) exception(form.id);
+                if (!permit.AddRecordPermission && form.recordPermission.Contains(Permissions.Actions.From_AddRecord)) exception(form.id);
+                if (!permit.EditRecordPermission && form.recordPermission.Contains(Permissions.Actions.From_EditRecord)) exception(form.id);
+                if (!permit.DeleteRecordPermission && form.recordPermission.Contains(Permissions.Actions.From_DeleteRecord)) exception(form.id);
             }
             if (model.ParentRole != 0)
             {
-                var parentFunction = EditRoleModel.putActionIntLists(model.ParentRole, Permissions.ObjectTypeLayers);
+                var parentFunction = EditRoleModel.putActionIntLists(model.ParentRole, Permissions.Types.Functional);
                 if (model.FunctionalActions?.Except(parentFunction ?? new List<int>()).Any() == true)
                     throw new Exception("شما مجوز اعطای دسترسی روی آیتم زیر را ندارید.  مجوزها حتما باید در نقش پدر مستقیم وجود داشته باشند. مجوزهای نامعتبر=" + string.Join(", ", model.FunctionalActions.Except(parentFunction ?? new List<int>())
                         .Select(m => Permissions.Permission.getName(m))));
@@ -474,24 +474,24 @@ namespace BLL.Security
 
         private static void exception(int id)
         {
-            throw new Exception("شما مجوز اعطای دسترسی روی آیتم زیر را ندارید.  مجوزها حتما باید در نقش پدر مستقیم وجود داشته باشند. مجوزهای نامعبر=" + getName(Permissions.ObjectTypeForm, id));
+            throw new Exception("شما مجوز اعطای دسترسی روی آیتم زیر را ندارید.  مجوزها حتما باید در نقش پدر مستقیم وجود داشته باشند. مجوزهای نامعبر=" + getName(Permissions.Types.Form, id));
         }
 
         private static void check(int type, EditRoleModel model, List<int> roles, int userId)
         {
-            var list = (type == Permissions.ObjectTypeDataSource ? model.DatasourceActions :
-                type == Permissions.ObjectTypeChart ? model.ChartActions :
-                type == Permissions.ObjectTypeMenu ? model.MenuActions :
-                type == Permissions.ObjectTypeMenuCategory ? model.MenuCategoryActions : new List<string>());
+            var list = (type == Permissions.Types.DataSource ? model.DatasourceActions :
+                type == Permissions.Types.Chart ? model.ChartActions :
+                type == Permissions.Types.Menu ? model.MenuActions :
+                type == Permissions.Types.MenuCategory ? model.MenuCategoryActions : new List<string>());
 
             var grants = list.Select(m => decodePermission(m)).Where(m => m != null).ToList();
-            if (type == Permissions.ObjectTypeMenuMain || type == Permissions.ObjectTypeTheme)
-                grants = ((type == Permissions.ObjectTypeMenuMain) ? model.mainmenus : model.themes).Select(m => new Permissions.ObjectPemission()
+            if (type == Permissions.Types.MainMenu || type == Permissions.Types.Theme)
+                grants = ((type == Permissions.Types.MainMenu) ? model.mainmenus : model.themes).Select(m => new Permissions.ObjectPemission()
                 {
                     Id = m.id,
-                    ViewPermission = m.action >= Permissions.RoleView,
-                    EditPermission = m.action >= Permissions.RoleEdit,
-                    DeletePermission = m.action >= Permissions.RoleDelete,
+                    ViewPermission = m.action >= Permissions.Actions.View,
+                    EditPermission = m.action >= Permissions.Actions.Edit,
+                    DeletePermission = m.action >= Permissions.Actions.Delete,
                 }).ToList();
             checkImpl(grants, roles, userId, type);
         }
@@ -509,19 +509,19 @@ namespace BLL.Security
             var db = new DashboardAppDataEntities();
             var name = "";
             var typeName = Permissions.Types.getName(type);
-            if (type == Permissions.ObjectTypeChart)
+            if (type == Permissions.Types.Chart)
                 name = db.tbl_Charts.FirstOrDefault(m => m.Id == id)?.Name;
-            if (type == Permissions.ObjectTypeDataSource)
+            if (type == Permissions.Types.DataSource)
                 name = db.tbl_DataSources.FirstOrDefault(m => m.Id == id)?.Name;
-            if (type == Permissions.ObjectTypeMenu)
+            if (type == Permissions.Types.Menu)
                 name = db.tbl_Menus.FirstOrDefault(m => m.Id == id)?.Name;
-            if (type == Permissions.ObjectTypeMenuCategory)
+            if (type == Permissions.Types.MenuCategory)
                 name = db.tbl_MenuCategories.FirstOrDefault(m => m.Id == id)?.Name;
-            if (type == Permissions.ObjectTypeForm)
+            if (type == Permissions.Types.Form)
                 name = db.tbl_Forms.FirstOrDefault(m => m.Id == id)?.Name;
-            if (type == Permissions.ObjectTypeMenuMain)
+            if (type == Permissions.Types.MainMenu)
                 name = db.tbl_MainMenus.FirstOrDefault(m => m.Id == id)?.Name;
-            if (type == Permissions.ObjectTypeTheme)
+            if (type == Permissions.Types.Theme)
                 name = db.tbl_Themes.FirstOrDefault(m => m.Id == id)?.Name;
             return $"{typeName} = {name}";
         }
@@ -559,9 +559,9 @@ namespace BLL.Security
             return new Permissions.ObjectPemission()
             {
                 Id = id,
-                ViewPermission = a >= Permissions.RoleView,
-                EditPermission = a >= Permissions.RoleEdit,
-                DeletePermission = a >= Permissions.RoleDelete,
+                ViewPermission = a >= Permissions.Actions.View,
+                EditPermission = a >= Permissions.Actions.Edit,
+                DeletePermission = a >= Permissions.Actions.Delete,
             };
         }
 
@@ -684,21 +684,21 @@ namespace BLL.Security
 
 
                 BLL.Security.Users.getUserByUsername(username);
-                this.ChartActions = putActionObjectLists(role, Permissions.ObjectTypeChart, username);
+                this.ChartActions = putActionObjectLists(role, Permissions.Types.Chart, username);
                 times.Add($"3={(sw.ElapsedMilliseconds / 1000)}");
-                this.DatasourceActions = putActionObjectLists(role, Permissions.ObjectTypeDataSource, username);
+                this.DatasourceActions = putActionObjectLists(role, Permissions.Types.DataSource, username);
                 times.Add($"4={(sw.ElapsedMilliseconds / 1000)}");
-                this.MenuActions = putActionListsAsString(role, Permissions.ObjectTypeMenu);
+                this.MenuActions = putActionListsAsString(role, Permissions.Types.Menu);
                 times.Add($"5={(sw.ElapsedMilliseconds / 1000)}");
-                this.MenuCategoryActions = putActionListsAsString(role, Permissions.ObjectTypeMenuCategory);
+                this.MenuCategoryActions = putActionListsAsString(role, Permissions.Types.MenuCategory);
                 times.Add($"6={(sw.ElapsedMilliseconds / 1000)}");
-                this.themes = putActionLists(role, Permissions.ObjectTypeTheme);
+                this.themes = putActionLists(role, Permissions.Types.Theme);
                 times.Add($"7={(sw.ElapsedMilliseconds / 1000)}");
-                this.mainmenus = putActionLists(role, Permissions.ObjectTypeMenuMain);
+                this.mainmenus = putActionLists(role, Permissions.Types.MainMenu);
                 times.Add($"8={(sw.ElapsedMilliseconds / 1000)}");
-                this.FunctionalActions = putActionIntLists(role.Id, Permissions.ObjectTypeLayers);
+                this.FunctionalActions = putActionIntLists(role.Id, Permissions.Types.Functional);
                 times.Add($"9={(sw.ElapsedMilliseconds / 1000)}");
-                this.ManageableUsers = putActionListsAsString(role, Permissions.ObjectTypeUser)?.Select(m => int.Parse(Regex.Replace(m, @"\d+-(\d+)", "$1")))?.ToList() ?? new List<int>();
+                this.ManageableUsers = putActionListsAsString(role, Permissions.Types.Users)?.Select(m => int.Parse(Regex.Replace(m, @"\d+-(\d+)", "$1")))?.ToList() ?? new List<int>();
                 times.Add($"10={(sw.ElapsedMilliseconds / 1000)}");
                 if (!string.IsNullOrEmpty(role.Detail))
                 {
@@ -781,7 +781,7 @@ namespace BLL.Security
             }
             private List<ExtraPermission> getChartExtra(security_Roles role)
             {
-                return role.security_PermissionsInRoles.Where(p => p.ObjectType == Permissions.ObjectTypeChart && p.Action >= 8).GroupBy(m => m.ObjectId).Select(m => new ExtraPermission()
+                return role.security_PermissionsInRoles.Where(p => p.ObjectType == Permissions.Types.Chart && p.Action >= 8).GroupBy(m => m.ObjectId).Select(m => new ExtraPermission()
                 {
                     id = m.Key,
                     permissions = m.Select(v => v.Action).ToList()
@@ -791,9 +791,9 @@ namespace BLL.Security
             public static List<FormPermission> getFormInfo(security_Roles role)
             {
                 var db = new DashboardAppDataEntities();
-                var actions = new int[] { Permissions.RoleView, Permissions.RoleEdit, Permissions.RoleDelete };
-                var recordPermissions = new int[] { Permissions.RoleAddRecord, Permissions.RoleEditRecord, Permissions.RoleDeleteRecord, 13, 12 };
-                return role.security_PermissionsInRoles.Where(p => p.ObjectType == Permissions.ObjectTypeForm).GroupBy(m => m.ObjectId).Select(m =>
+                var actions = new int[] { Permissions.Actions.View, Permissions.Actions.Edit, Permissions.Actions.Delete };
+                var recordPermissions = new int[] { Permissions.Actions.From_AddRecord, Permissions.Actions.From_EditRecord, Permissions.Actions.From_DeleteRecord, 13, 12 };
+                return role.security_PermissionsInRoles.Where(p => p.ObjectType == Permissions.Types.Form).GroupBy(m => m.ObjectId).Select(m =>
                 {
                     var tmp = m.Where(v => actions.Contains(v.Action));
                     var action = tmp.Count() == 0 ? 0 : tmp.Max(v => v.Action);
@@ -822,19 +822,19 @@ namespace BLL.Security
             private List<string> putActionObjectLists(security_Roles role, int type, string username)
             {
                 var db = new DashboardAppDataEntities();
-                var list = new[] { new { id = 0, name = "", action = Permissions.RoleView } }.ToList();
-                if (type == Permissions.ObjectTypeDataSource)
+                var list = new[] { new { id = 0, name = "", action = Permissions.Actions.View } }.ToList();
+                if (type == Permissions.Types.DataSource)
                 {
-                    list = (from r in role.security_PermissionsInRoles.Where(r => r.ObjectType == type && r.Action <= Permissions.RoleDelete)
+                    list = (from r in role.security_PermissionsInRoles.Where(r => r.ObjectType == type && r.Action <= Permissions.Actions.Delete)
                             join d in db.tbl_DataSources on r.ObjectId equals d.Id
                             group r by new { id = r.ObjectId, type = r.ObjectType, roleId = r.RoleId, d.Name } into g
                             select new { id = g.Key.id, name = g.Key.Name, action = g.Max(pr => pr.Action) }).ToList();
                 }
-                if (type == Permissions.ObjectTypeChart)
+                if (type == Permissions.Types.Chart)
                 {
                     list = solmerio.BLL.Process.EfCoreHelper.RawSqlQueryDic($@"select c.id, c.name,  max(p.action) as action
                                  from security_PermissionsInRoles p inner join tbl_Charts c on c.id = p.objectid
-                                 where p.action<={Permissions.RoleDelete} and objectType=1 and roleId = {role.Id}
+                                 where p.action<={Permissions.Actions.Delete} and objectType=1 and roleId = {role.Id}
                                  group by c.id, c.name
                                  ", db).Select(m => new { id = (int)m["id"], name = (string)m["name"], action = (int)m["action"] })
                                  .ToList();

@@ -269,7 +269,7 @@ namespace BLL.Security
                 {
                     adminRole.security_PermissionsInRoles.Add(new security_PermissionsInRoles()
                     {
-                        ObjectType = PermissionObjectTypes.FunctionalPermission,
+                        ObjectType = Permissions.Types.Functional,
                         ObjectId = 0,
                         Action = action
                     });
@@ -278,7 +278,7 @@ namespace BLL.Security
                 {
                     adminRole.security_PermissionsInRoles.Add(new security_PermissionsInRoles()
                     {
-                        ObjectType = PermissionObjectTypes.Charts,
+                        ObjectType = Permissions.Types.Chart,
                         ObjectId = chart.Id,
                         Action = 4
                     });
@@ -361,7 +361,7 @@ namespace BLL.Security
                 var lockMessage = checkRules(user, lockSession, routeInfo);
                 if (lockMessage != null)
                 {
-                    bool skip = Permissions.HasFunctionalPermission(FunctionalPermissions.DashboardManagement,user.Username, routeInfo);
+                    bool skip = Permissions.HasFunctionalPermission(Permissions.Permission.Administrator,user.Username, routeInfo);
                     if (!CommonUtils.AppSettings.loginPreventRules_AdminAllow() || !skip)
                         return new UserValidation() { IsValid = false, Error = lockMessage };
                 }
@@ -655,7 +655,7 @@ namespace BLL.Security
                 }
                 using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
                 {
-                    ManagebleRoles = ctx.security_PermissionsInRoles.Where(m => m.ObjectType == PermissionObjectTypes.Users && m.ObjectId == user.Id).Select(m=>m.RoleId).ToList();
+                    ManagebleRoles = ctx.security_PermissionsInRoles.Where(m => m.ObjectType == Permissions.Types.Users && m.ObjectId == user.Id).Select(m=>m.RoleId).ToList();
                 }
 
                 FirstName = user.FirstName;
@@ -923,7 +923,7 @@ namespace BLL.Security
         {
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
             {
-                var emails = db.security_Roles.Where(m=>m.security_PermissionsInRoles.Any(p=>p.ObjectType== PermissionObjectTypes.FunctionalPermission && p.Action== FunctionalPermissions.DashboardManagement))
+                var emails = db.security_Roles.Where(m=>m.security_PermissionsInRoles.Any(p=>p.ObjectType== Permissions.Types.Functional && p.Action== Permissions.Permission.Administrator))
                     .SelectMany(m => m.security_Users).Where(m => !string.IsNullOrEmpty(m.Email)).Select(m => m.Email).Distinct().ToList();
 
                 return emails;

@@ -7,7 +7,6 @@ using BLL.Process;
 using System.Runtime.Serialization.Json;
 using Newtonsoft.Json;
 using BLL.Process.DataProvider.TableForm;
-using BLL.Process.DataProvider.OLAP;
 
 namespace BLL.Security
 {
@@ -33,6 +32,7 @@ namespace BLL.Security
         public const int TYPE_NUMERIC_FILTER = 6;
         public const int TYPE_KPI_CHANGE = 7;
         public const int TYPE_LOCAL_VARIABLE = 8;
+        public enum valuesType { noData = TYPE_STRING_LIST, searchData = TYPE_TEXT }
         public string localVariableName { get; set; }
 
         public static List<UsersProperty> SystemProperties = new List<UsersProperty>

@@ -48,7 +48,7 @@ namespace BLL.WebResource
         public DataFormat dataFormat { get; set; }
         public enum DataFormat
         {
-            XML, CSV, EXCEL, JSON, SOAP
+            XML, CSV, EXCEL, JSON, SOAP, MVWEBSERVICE
         }
         public Method method { get; set; }
         public enum Method

@@ -5,7 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using BLL.Log;
-using BLL.Log.LogManager;
+using static BLL.Log.LogManager;
 using BLL.Process.DataSource;
 using BLL.WebResource.Parser;
 

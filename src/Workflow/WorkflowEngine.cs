@@ -56,7 +56,7 @@ namespace BLL.Workflow
             // null. Later members such as NextState use pModel.settings without a check.
             pModel = ProcessModel.Parse(process?.Model);
             modelElements = getModelElements(pModel?.xml);
-            userRoles = user.security_Roles.Select(m => m.Id).ToList();
+            userRoles = user?.security_Roles.Select(m => m.Id).ToList();
         }
         public wrk_WorkflowInstances CreateInstance(long formId, string hamesh, string startId)
         {
@@ -109,7 +109,7 @@ namespace BLL.Workflow
                 .Select(k =>
                 {
                     string value = k.value;
-                    if (k.c != null && k.c.type == (int)Control.ControlType.Lookup)
+                    if (k.c != null && k.c.type == Model.CONTROL_TYPE_FORM_LOOKUP)
                     {
                         // For a lookup control, the first bound key value is stored instead of the
                         // raw control value.

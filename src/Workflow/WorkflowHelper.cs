@@ -12,10 +12,8 @@ using Newtonsoft.Json.Serialization;
 using dn = EDMs.security_Users;
 using System.IO;
 using System.Data.SqlClient;
-using BLL.Process.UIProc;
 using BLL.Process;
 using Jint;
-using BLL.Forms.missions;
 using System.Text.RegularExpressions;
 using BLL.Security;
 
@@ -113,28 +111,28 @@ namespace BLL.Workflow
                 DataSources.createTimeTableIfNeed(cn);
             }
             DataTable dt = getSchema(new List<Forms.Control> {
-                new Forms.Control(){columnName="CreateDate",type=(int)Cntrl.datepersian,label="تاریخ ایجاد"},
-                new Forms.Control(){columnName="EditDate",type=(int)Cntrl.datepersian,label="تاریخ ویرایش"},
-                new Forms.Control(){columnName="CreateDateTime",type=(int)Cntrl.datepersian,label="ساعت ایجاد"},
-                new Forms.Control(){columnName="EditDateTime",type=(int)Cntrl.datepersian,label="ساعت ویرایش"},
+                new Forms.Control(){columnName="CreateDate",type=Forms.Model.CONTROL_TYPE_DATE,label="تاریخ ایجاد"},
+                new Forms.Control(){columnName="EditDate",type=Forms.Model.CONTROL_TYPE_DATE,label="تاریخ ویرایش"},
+                new Forms.Control(){columnName="CreateDateTime",type=Forms.Model.CONTROL_TYPE_DATE,label="ساعت ایجاد"},
+                new Forms.Control(){columnName="EditDateTime",type=Forms.Model.CONTROL_TYPE_DATE,label="ساعت ویرایش"},
 
-                new Forms.Control(){columnName="Owner",type=(int)Cntrl.text,label="ایجاد کننده"},
-                new Forms.Control(){columnName="EditUser",type=(int)Cntrl.text,label="آخرین ویرایش کننده"},
+                new Forms.Control(){columnName="Owner",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="ایجاد کننده"},
+                new Forms.Control(){columnName="EditUser",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="آخرین ویرایش کننده"},
                     
-                new Forms.Control(){columnName="ProcessId",type=(int)Cntrl.numeric,label="شناسه گردش کار"},
-                new Forms.Control(){columnName="StateName",type=(int)Cntrl.text,label="وضعیت"},
-                new Forms.Control(){columnName="StateType",type=(int)Cntrl.text,label="نوع"},
-                new Forms.Control(){columnName="PrevStateName",type=(int)Cntrl.text,label="وضعیت قبلی"},
-                new Forms.Control(){columnName="PrevStateType",type=(int)Cntrl.text,label="نوع قبلی"},
-                new Forms.Control(){columnName="FormId",type=(int)Cntrl.numeric,label="شناسه فرم"},
-                new Forms.Control(){columnName="FormRowId",type=(int)Cntrl.numeric,label="شناسه رکورد داده"},
-                new Forms.Control(){columnName="ProcessName",type=(int)Cntrl.text,label="گردش کار"},
-                new Forms.Control(){columnName="formName",type=(int)Cntrl.text,label="فرم"},
-                new Forms.Control(){columnName="UserOwner",type=(int)Cntrl.text,label="شناسه کاربر ایجاد کننده"},
-                new Forms.Control(){columnName="UserOwnerName",type=(int)Cntrl.text,label="نام کاربر ایجاد کننده"},
-                new Forms.Control(){columnName="UserEdit",type=(int)Cntrl.text,label="شناسه کاربر ویرایش کننده"},
-                new Forms.Control(){columnName="UserEditName",type=(int)Cntrl.text,label="نام کاربر ویرایش کننده"},
-                new Forms.Control(){columnName="KeyValue",type=(int)Cntrl.text,label="اطلاعات اضافه"},
+                new Forms.Control(){columnName="ProcessId",type=Forms.Model.CONTROL_TYPE_NUMBER,label="شناسه گردش کار"},
+                new Forms.Control(){columnName="StateName",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="وضعیت"},
+                new Forms.Control(){columnName="StateType",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="نوع"},
+                new Forms.Control(){columnName="PrevStateName",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="وضعیت قبلی"},
+                new Forms.Control(){columnName="PrevStateType",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="نوع قبلی"},
+                new Forms.Control(){columnName="FormId",type=Forms.Model.CONTROL_TYPE_NUMBER,label="شناسه فرم"},
+                new Forms.Control(){columnName="FormRowId",type=Forms.Model.CONTROL_TYPE_NUMBER,label="شناسه رکورد داده"},
+                new Forms.Control(){columnName="ProcessName",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="گردش کار"},
+                new Forms.Control(){columnName="formName",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="فرم"},
+                new Forms.Control(){columnName="UserOwner",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="شناسه کاربر ایجاد کننده"},
+                new Forms.Control(){columnName="UserOwnerName",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="نام کاربر ایجاد کننده"},
+                new Forms.Control(){columnName="UserEdit",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="شناسه کاربر ویرایش کننده"},
+                new Forms.Control(){columnName="UserEditName",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="نام کاربر ویرایش کننده"},
+                new Forms.Control(){columnName="KeyValue",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="اطلاعات اضافه"},
             });
 
 
@@ -270,7 +268,7 @@ namespace BLL.Workflow
         {
             db.wrk_WorkflowInstances.ToList().ForEach(instance =>
             {
-                ProccessEngine engine = new ProccessEngine(db, instance.Id);
+                ProccessEngine engine = new ProccessEngine(db, instance.Id, null, true);
 
                 List<wrk_WorkflowAssignees> assignees = WorkflowHelper.getAssignees(db, engine.modelElements, engine.pModel, instance, null);
                 WorkflowHelper.saveAssignees(db, instance, assignees);
@@ -390,11 +388,11 @@ namespace BLL.Workflow
         public static long CreateAssigneesDatasource(EDMs.DashboardAppDataEntities db, string name, int userId = 0, string uniquId = null, wrk_Workflows wk = null, bool isUniversal = false)
         {
             DataTable dt = getSchema(new List<Forms.Control> {
-                new Forms.Control(){columnName="UserId",type=(int)Cntrl.numeric,label="کاربر"},
-                new Forms.Control(){columnName="InstanceId",type=(int)Cntrl.numeric,label="شناسه فرآیند"},
-                new Forms.Control(){columnName="SeenDate",type=(int)Cntrl.datepersian,label="تاریخ مشاهده"},
-                new Forms.Control(){columnName="Action",type=(int)Cntrl.numeric,label="عملیات"},
-                new Forms.Control(){columnName="State",type=(int)Cntrl.text,label="وضعیت"},
+                new Forms.Control(){columnName="UserId",type=Forms.Model.CONTROL_TYPE_NUMBER,label="کاربر"},
+                new Forms.Control(){columnName="InstanceId",type=Forms.Model.CONTROL_TYPE_NUMBER,label="شناسه فرآیند"},
+                new Forms.Control(){columnName="SeenDate",type=Forms.Model.CONTROL_TYPE_DATE,label="تاریخ مشاهده"},
+                new Forms.Control(){columnName="Action",type=Forms.Model.CONTROL_TYPE_NUMBER,label="عملیات"},
+                new Forms.Control(){columnName="State",type=Forms.Model.CONTROL_TYPE_TEXT_SINGLE_LINE,label="وضعیت"},
             });
 
 
@@ -606,7 +604,7 @@ namespace BLL.Workflow
                         var control = serverControls?.FirstOrDefault(x => x.name == field || x.columnName == field);
                         string value = control?.value;
 
-                        if (control?.type == (int)Cntrl.checkbox)
+                        if (control?.type == Forms.Model.CONTROL_TYPE_CHECKBOX)
                         {
                             return value ?? "false";
                         }

@@ -16,5 +16,16 @@ namespace BLL.Tests
             Assert.Equal(16, cipher.Length);
             Assert.Equal(plain, AesProvider.DecryptStringFromBytes_Aes(cipher, key, iv));
         }
+
+        [Fact]
+        public void EncryptWithIvPrependsARandomIvAndDecryptsBack()
+        {
+            var key = Encoding.ASCII.GetBytes("0123456789abcdef0123456789abcdef");
+            var plain = Encoding.UTF8.GetBytes("licence request");
+            var a = AesProvider.EncryptStringToBytes_Aes_WithIV(plain, key);
+            Assert.Equal(32, a.Length);
+            Assert.NotEqual(a, AesProvider.EncryptStringToBytes_Aes_WithIV(plain, key));
+            Assert.Equal(plain, AesProvider.DecryptStringFromBytes_Aes_WithIV(a, key));
+        }
     }
 }

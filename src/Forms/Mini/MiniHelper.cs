@@ -44,7 +44,7 @@ namespace BLL.Forms.Mini
         /// </summary>
         private static MiniControl MapControl(Control control)
         {   //مولتی
-            if (control.type == (int)Model.formControlType.MultiRowForm)
+            if (control.type == Model.CONTROL_TYPE_MULTI_ROW)
             {
                 // Nested rows are remapped below, because the round trip would turn them into base
                 // MiniControl items and lose their per-type fields.
@@ -56,7 +56,7 @@ namespace BLL.Forms.Mini
                 return m;
             }
             //گروه
-            if (control.type == (int)Model.formControlType.ControlGroup)
+            if (control.type == Model.CONTROL_TYPE_GROUP)
             {
                 // Child controls are remapped recursively, so groups nested inside groups or
                 // multi-row forms get their own types too.
@@ -65,42 +65,42 @@ namespace BLL.Forms.Mini
                 return g;
             }
             //کمبو
-            if (control.type == (int)Model.formControlType.ComboBox)
+            if (control.type == Model.CONTROL_TYPE_DROP_DOWN)
             {
                return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniDropdwon>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //آلرت
-            if (control.type == (int)Model.formControlType.Alert)
+            if (control.type == Model.CONTROL_TYPE_ALERT)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniAlertInfo>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //فرم لوکاپ
-            if (control.type == (int)Model.formControlType.FormLookup)
+            if (control.type == Model.CONTROL_TYPE_FORM_LOOKUP)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniFormLookup>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //محاسبات
-            if (control.type == (int)Model.formControlType.CalcBox || control.type == (int)Model.formControlType.TextareaBox)
+            if (control.type == Model.CONTROL_TYPE_CALCULATE || control.type == Model.CONTROL_TYPE_TEXT_MULTI_LINE)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniCalculate>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //شماره گذاری
-            if (control.type == (int)Model.formControlType.NumberingBox)
+            if (control.type == Model.CONTROL_TYPE_NUMBERING)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniNumbering>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //دکمه
-            if (control.type == (int)Model.formControlType.Button)
+            if (control.type == Model.CONTROL_TYPE_BUTTON)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniButton>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //فایل ضمیمه
-            if (control.type == (int)Model.formControlType.AttachmentFile)
+            if (control.type == Model.CONTROL_TYPE_FILE_ATTACHMENT)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniAttachment>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }
             //جدولی
-            if (control.type == (int)Model.formControlType.TableLookup)
+            if (control.type == Model.CONTROL_TYPE_TABLE_LOOKUP)
             {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<MiniTableLookup>(Newtonsoft.Json.JsonConvert.SerializeObject(control));
             }

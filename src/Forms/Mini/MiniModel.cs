@@ -8,7 +8,7 @@ namespace BLL.Forms.Mini
         public List<MiniPage> pages { get; set; }
         public string name { get; set; }
         public Filters filters { get; set; }
-        public Process process { get; set; }
+        public ProcessInfo process { get; set; }
         public bool showSubmitedInfo { get; set; }
 		public string modalSize { get; set; }
         public List<Trigger> triggers { get; set; }

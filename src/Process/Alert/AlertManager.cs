@@ -1,4 +1,3 @@
-using DashboardDataBLL;
 using System;
 using System.Collections.Generic;
 using System.Linq;

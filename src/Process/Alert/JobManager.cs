@@ -351,7 +351,7 @@ namespace BLL.Process.Alert
                 td.RegistrationInfo.Description = "Solmerio Dashboard Refresh Datasource Task.";
 
 
-                Trigger ts_trig = null;
+                Microsoft.Win32.TaskScheduler.Trigger ts_trig = null;
                 #region occure
                 if (schedule.occure.Equals("daily"))
                 {

@@ -1,6 +1,5 @@
 using BLL.Forms;
 using BLL.Log;
-using BLL.Log.Orms;
 using BLL.Process.DataProvider;
 using BLL.Process.DataProvider.OlapForm;
 using BLL.Process.DataProvider.TableForm;
@@ -28,7 +27,7 @@ namespace BLL.Process.DataProvider
         public static async Task<object> GetColumnMembers_impl(UserControlModel data, CancellationToken cancellationToken, string username, BLL.Log.LogManager.RouteInfo routeInfo)
         {
             if (data.chartId != -1) {
-                data.ChartInfo = Forms.ChartInfo.GetChartInfo(data.chartId);
+                data.ChartInfo = ChartInfo.GetChartInfo(data.chartId);
             }
             
             JavaScriptSerializer serializer = new JavaScriptSerializer();
@@ -36,13 +35,13 @@ namespace BLL.Process.DataProvider
             bool isIronARS = false;
             if (data.chartId != -1)
             {
-                bool access = BLL.Security.Permissions.HasPermissionForAction((byte)Enums.PermissionsForActions.Chart, data.chartId, (int)Enums.PermissionsForChartActions.view, username);
+                bool access = BLL.Security.Permissions.HasPermissionForAction(Permissions.Types.Chart, data.chartId, Permissions.Actions.View, username);
                 if (!access) return new
                 {
                     result = "false",
                     msg = "Access Denied!"
                 };
-                isIronARS = BLL.Security.Permissions.HasPermissionForAction((byte)Enums.PermissionsForActions.Chart, data.chartId, (int)Enums.PermissionsForChartActions.IsIronARS, username);
+                isIronARS = BLL.Security.Permissions.HasPermissionForAction(Permissions.Types.Chart, data.chartId, Permissions.Actions.Edit, username);
             }
 
             var returnDatasourceCheck = DataSources.CheckDisableDatasource(data.ChartInfo, data.notEditMode,isIronARS,routeInfo);
@@ -234,7 +233,7 @@ namespace BLL.Process.DataProvider
                     keepfilteringUnivesal = keepfilteringUnivesal,
                     ID = data.chartId,
                     fields = data.ChartInfo.Hierarchies.Select((m) => m.Name).ToList(),
-                    fieldsKeepUnivesal = data.ChartInfo.Hierarchies.Select((m) => JsonConvert.DeserializeObject<BLL.Forms.HierarchyInfo.Detail>(m?.detail ?? "{}")?.keepFilterUniversal).ToList(),
+                    fieldsKeepUnivesal = data.ChartInfo.Hierarchies.Select((m) => JsonConvert.DeserializeObject<HierarchyInfo.Detail>(m?.detail ?? "{}")?.keepFilterUniversal).ToList(),
                     parameters = datasources,
 
                     minMax = minMax
@@ -282,7 +281,7 @@ namespace BLL.Process.DataProvider
 
 
             model.SetGlobalFilters(gf);
-            string resultData = await model.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo);
+            string resultData = await model.getResult(new Stack<KeyValue>(), data.userVariable, routeInfo, null);
 
             List<string> jsonData = new List<string>();
             jsonData.Add(resultData);
@@ -370,7 +369,7 @@ namespace BLL.Process.DataProvider
                 command = resultDataDeserialize["command"],
                 result = true,
                 data = matrix,
-                formTitle = Language.Messages.GetTraslate(UserExtraDetails.GetLanguage(), (int)Enums.TranslateFormKeyword.chart, data.chartId) ?? data.ChartInfo.Title,
+                formTitle = Language.Messages.GetTraslate(UserExtraDetails.GetLanguage(), Language.Messages.TYPE_CHART, data.chartId) ?? data.ChartInfo.Title,
                 canEdit = isIronARS,
                 variables = variables,
                 globalFilters = GlobalVariableInChart,
@@ -379,7 +378,7 @@ namespace BLL.Process.DataProvider
                 keepfilteringUnivesal = keepfilteringUnivesal,
                 ID = data.chartId,
                 fields = data.ChartInfo.Hierarchies.Select((m) => m.Name).ToList(),
-                fieldsKeepUnivesal = data.ChartInfo.Hierarchies.Select((m) => JsonConvert.DeserializeObject<BLL.Forms.HierarchyInfo.Detail>(m?.detail ?? "{}")?.keepFilterUniversal).ToList(),
+                fieldsKeepUnivesal = data.ChartInfo.Hierarchies.Select((m) => JsonConvert.DeserializeObject<HierarchyInfo.Detail>(m?.detail ?? "{}")?.keepFilterUniversal).ToList(),
                 parameters = datasources,
 
 
@@ -576,7 +575,7 @@ namespace BLL.Process.DataProvider
             {
                 var form = db.tbl_Forms.FirstOrDefault(m => m.Id == f.form);
                 var model = Newtonsoft.Json.JsonConvert.DeserializeObject<BLL.Forms.Model>(form.Detail);
-                var control = BLL.Forms.FormModelHelper.FindControl(model.GetAllControls().ToList(), f.control);
+                var control = BLL.Forms.FormModelHelper.FindControl(BLL.Forms.Tables.GetAllControls(model).ToList(), f.control);
                 var fields = Newtonsoft.Json.JsonConvert.DeserializeAnonymousType(control.uiConfigSerialized, new { chartParams = new [] { new { chartFormula = "",chartInPageId = 0, valueType = "" } } });
                 var has = fields.chartParams.Any(m => m.chartFormula == f.formula);
                 if (has)
@@ -638,4 +637,20 @@ namespace BLL.Process.DataProvider
             });
         }
 }
+
+    /// <summary>
+    /// The "chartProp.info" settings of a user control (filter widget) that the member list reads.
+    /// </summary>
+    public class UserControlProperties
+    {
+        public string type { get; set; }
+        public int? variableId { get; set; }
+        public DateLimitInfo dateLimit { get; set; }
+
+        public class DateLimitInfo
+        {
+            public bool enable { get; set; }
+            public bool useDataMinMax { get; set; }
+        }
+    }
 }

@@ -1,5 +1,4 @@
 using EDMs;
-using Shared;
 
 using System.Collections.Generic;
 using System.Diagnostics;

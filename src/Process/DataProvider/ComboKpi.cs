@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Data.Entity.Infrastructure;
 using System.Globalization;
 using System.Linq;
-using BLL.DataAccess;
 using BLL.Process.Alert;
-using BLL.Provider;
-using BLL.Utility;
 using Newtonsoft.Json;
 
 namespace BLL.Process.DataProvider

@@ -2,7 +2,7 @@ using BLL.Log;
 using BLL.Process.DataProvider.TableForm;
 using BLL.Process.OLAP;
 using BLL.Security;
-using CommonUtils;
+using static BLL.Process.CommonUtils;
 using EDMs;
 using Microsoft.AnalysisServices.AdomdClient;
 using Microsoft.AnalysisServices.Tabular;

@@ -1,10 +1,8 @@
 using EDMs;
-using Shared;
 using System.Collections.Generic;
 using System.Data.Entity;
 using System.Diagnostics;
 using System.Web.Script.Serialization;
-using BLL.DAL;
 using Jint;
 using System.Data.SqlClient;
 

@@ -319,4 +319,16 @@ namespace BLL.Process.DataProvider
             return flag;
         }
     }
+
+    /// <summary>
+    /// Summary row types of ResultRow.Type: 1 sum, 2 average, 3 count, 4 minimum, 5 maximum.
+    /// </summary>
+    public enum IndicatorType
+    {
+        Sum = 1,
+        Average = 2,
+        Count = 3,
+        Min = 4,
+        Max = 5
+    }
 }

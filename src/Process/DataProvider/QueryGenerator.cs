@@ -7,11 +7,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using static BLL.Process.DataProvider.GetTableResult;
+using static BLL.Process.GetTableResult;
 
 namespace BLL.Process.DataProvider
 {
-    public class QueryGenerator : QueryBuilder
+    public class QueryGenerator
     {
         public QueryGenerator(List<HierarchyInfo> group,
                                List<HierarchyInfo> sum,
@@ -35,7 +35,7 @@ namespace BLL.Process.DataProvider
             if (whereList != null && whereList.Count > 0)
             {
                 whereList.First().innerDatasources = innerDatasources;
-                filters = new List<string[]> { GetTableResult.GetFilterInnerJoin(whereList, relateId, db, "filter_" + 0.ToString() + index.ToString(), expParam) }.Where(m => m != null).ToList();
+                filters = new List<string[]> { GetTableResult.GetFilterInnerJoin(whereList, relateId, db, "filter_" + 0.ToString() + index.ToString(), expParam, null) }.Where(m => m != null).ToList();
             }
 
             var joinQueries = filters.Select(m => m[2]).ToList();

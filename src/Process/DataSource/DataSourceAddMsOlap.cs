@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Web.Script.Serialization;
-using CommonUtils;
+using static BLL.Process.CommonUtils;
 using BLL.Log;
 using System.Configuration;
 using BLL.Security;
@@ -51,7 +51,7 @@ namespace BLL.Process.DataSource
             }
         }
 
-        public DataSourceAddMsOlap(EDMs.tbl_DataSources ds , LogManager.RouteInfo info)
+        public DataSourceAddMsOlap(EDMs.tbl_DataSources ds , LogManager.RouteInfo info = null)
         {
             setPrameters(ds, info);
         }
@@ -253,6 +253,15 @@ namespace BLL.Process.DataSource
         public FetchLoop fetchLoop { get; set; }
         public bool saveData { get; set; }
         public DatasourceMetainfo metainfo { get; set; }
+    }
+
+    /// <summary>
+    /// Stored values of DataSourceDetailNew.IsolationLevel (2, read uncommitted, when none is stored),
+    /// which SqlServerSchema maps onto System.Data.IsolationLevel.
+    /// </summary>
+    public enum IsolationLevel
+    {
+        ReadCommitted = 1, ReadUnCommitted = 2, Chaos = 3, Serializable = 4, RepeatableRead = 5, Snapshot = 6
     }
 
     public class FetchLoop

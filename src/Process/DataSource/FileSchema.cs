@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 
 namespace BLL.Process.DataSource
 {
-    using ExtensionMethods;
     public class FileSchema : IGetSchema, IDisposable
     {
         DataTable Schema;

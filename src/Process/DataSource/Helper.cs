@@ -1,5 +1,3 @@
-using BLL.Process.DataSource.MicrosoftOlap;
-using BLL.Process.DataSource.SqlServer;
 using EDMs;
 using Newtonsoft.Json;
 using System;

@@ -4,14 +4,11 @@ using System.Data;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using BLL.AdvanceSetting;
 using BLL.Log;
-using BLL.Model;
-using BLL.Process.Row;
 using EDMs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static BLL.Process.DataSource.DataSources;
+using static BLL.Process.DataSources;
 using static BLL.Process.DataSource.SqlServerSchema;
 
 namespace BLL.Process.DataSource
@@ -255,7 +252,7 @@ namespace BLL.Process.DataSource
                 AutoRefresh = model.partitions == null || model.partitions.Count == 0 ? "0" : "-2",
                 CollationDefault = 1,
                 Id = Datasource.Id,
-                Type = (int)DataSourceType.MSSQL
+                Type = Types.MSSQL
             };
 
             var sqlDs = new SqlServerSchema(MsOlapModel, SessionUsername, force);
@@ -282,7 +279,7 @@ namespace BLL.Process.DataSource
                 schedulePartition = new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(model.partitions),
                 AutoRefresh = model.partitions == null || model.partitions.Count == 0 ? "0" : "-2",
                 CollationDefault = 1,
-                Type = (int)DataSourceType.MSSQL,
+                Type = Types.MSSQL,
                 Id = Datasource.Id
             };
             // A forced run rebuilds the whole table once. Otherwise only groups with at least one

@@ -11,7 +11,6 @@ using EDMs;
 namespace BLL.Process.DataSource
 {
     using System.Web.Script.Serialization;
-    using ExtensionMethods;
 
     public class JoinDatasourseModel
     {

@@ -59,7 +59,7 @@ namespace BLL.Process.DataSource
 
         public async Task CreateTableAndSaveData(string TableName, BLL.Log.LogManager.RouteInfo routeInfo)
         {
-            Helper.ExecSqlNonQuery(Helper.GetCreateTableScript(Schema, TableName, false, Collation: "Arabic_CI_AS", AddSurrogate: true));
+            Helper.ExecSqlNonQuery(Helper.GetCreateTableScript(Schema, TableName, false, Collation: "Arabic_CI_AS"));
             var dataTable = new DataTable();
             // Zero MySQL dates are allowed so that such rows load instead of failing the read.
             var source = new MySqlConnection(this.ConnectionString + ";Allow Zero Datetime=true;");

@@ -1,4 +1,4 @@
-using AnalysisHelper;
+using static BLL.Process.AnalysisHelper;
 using BLL.Log;
 using EDMs;
 using Microsoft.AnalysisServices.AdomdClient;

@@ -1,4 +1,3 @@
-using BLL.Cashier;
 using BLL.Log;
 using EDMs;
 using Newtonsoft.Json;
@@ -96,23 +95,23 @@ namespace BLL.Process.DataSource
                 result.Add(new NeedUpdate() { Index = -1, Update = b });
                 return result;
             }
-            else if (ds.Type == (int)DataSources.DataSourceType.Join && ds.AutoReresh == 0)
+            else if (ds.Type == DataSources.Types.JoinDatasource && ds.AutoReresh == 0)
             {
                 JoinDatasourseModel model = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<JoinDatasourseModel>(ds.Detail);
                 // Entries of selectedDs like "12-3" become 12. Distinct keeps each source once
                 // even when several of its entries are selected.
-                var listOfDs = model.selectedDs.Select(m => int.Parse(System.Text.RegularExpressions.Regex.Replace(m, @"(\d+)-\d+", "$1"))).ToList().Distinct();
+                var listOfDs = model.selectedDs.Select(m => long.Parse(System.Text.RegularExpressions.Regex.Replace(m, @"(\d+)-\d+", "$1"))).ToList().Distinct();
                 // Non-join members are checked first. The join is due if any of their entries has
                 // Update true.
-                b = (await Task.WhenAll(db.tbl_DataSources.Where(m => listOfDs.Contains(m.Id) && m.Type != (int)DataSources.DataSourceType.Join).ToList().Select(m => NeedRefresh(m, db)).ToList())).Where(m =>  m.Count(n=> n.Update) > 0).Count() > 0;
+                b = (await Task.WhenAll(db.tbl_DataSources.Where(m => listOfDs.Contains(m.Id) && m.Type != DataSources.Types.JoinDatasource).ToList().Select(m => NeedRefresh(m, db)).ToList())).Where(m =>  m.Count(n=> n.Update) > 0).Count() > 0;
                 // Nested join members are checked only when no plain member is due. The loop stops
                 // at the first one that is due.
                 if (!b)
                 {
-                    var lstDisJoined = db.tbl_DataSources.Where(m => listOfDs.Contains(m.Id) && m.Type == (int)DataSources.DataSourceType.Join).ToList();
+                    var lstDisJoined = db.tbl_DataSources.Where(m => listOfDs.Contains(m.Id) && m.Type == DataSources.Types.JoinDatasource).ToList();
                     foreach (var item in lstDisJoined)
                     {
-                        var pro = (JoinDatasourceSchema)Helper.GetProvider(db, item, routeInfo: info);
+                        var pro = (JoinDatasourceSchema)Helper.GetProvider(db, item, null, false, null, info: info);
                         b |= await pro.NeedRefresh(info);
                         if (b)
                             break;
@@ -122,7 +121,7 @@ namespace BLL.Process.DataSource
                 return result;
             }
             b = checkAutoRefresh(ds.LastRefresh, ds.AutoReresh);
-            if (ds.AutoReresh == (int)DataSources.AutoRefreshType.Partition)
+            if (ds.AutoReresh == -2)
             {
                 var p = new DataSourceAddMsOlap(ds, info);
                 var la = new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<List<PartitionMetaData>>(p.schedulePartition);
@@ -204,9 +203,9 @@ namespace BLL.Process.DataSource
                 IGetSchema pro = null;
 
                 bool needRefresh = false;
-                if (ds.Type == (int)DataSources.DataSourceType.Join)
+                if (ds.Type == DataSources.Types.JoinDatasource)
                 {
-                    pro = Helper.GetProvider(db, ds, r.SessionUsername, forceRefresh, r.PartitionIndex, routeInfo: routeInfo);
+                    pro = Helper.GetProvider(db, ds, r.SessionUsername, forceRefresh, r.PartitionIndex, info: routeInfo);
                     needRefresh = await ((JoinDatasourceSchema)pro).NeedRefresh(routeInfo);
                 }
                 else
@@ -222,7 +221,7 @@ namespace BLL.Process.DataSource
                 }
 
                 // These system types are never reloaded here, even when forced.
-                if (ds.SystemType == (int)DataSources.DataSourceSystemType.Monitoring || ds.SystemType == (int)DataSources.DataSourceSystemType.SystemicParameters || ds.SystemType == (int)SystemTypes.MVC)
+                if (ds.SystemType == DataSources.SystemType.TYPE_WORKFLOW || ds.SystemType == DataSources.SystemType.TYPE_SYSTEM || ds.SystemType == DataSources.SystemType.TYPE_FORM)
                 {
                     return new Request { Times = new string[0] };
                 }
@@ -230,10 +229,10 @@ namespace BLL.Process.DataSource
                 // A join source already has its provider from the NeedRefresh check and reuses it.
                 if (pro == null)
                 {
-                    pro = Helper.GetProvider(db, ds, r.SessionUsername, forceRefresh, r.PartitionIndex, routeInfo: routeInfo);
+                    pro = Helper.GetProvider(db, ds, r.SessionUsername, forceRefresh, r.PartitionIndex, info: routeInfo);
                 }
                 var query = "";
-                if (ds.Type == (int)DataSources.DataSourceType.MsOlapAdomd || ds.Type == (int)DataSources.DataSourceType.Ms || ds.Type == (int)DataSources.DataSourceType.Ns)
+                if (ds.Type == DataSources.Types.MsOlap || ds.Type == DataSources.Types.MSSQL || ds.Type == DataSources.Types.MySQL)
                 {
                     var D = new DataSourceAddMsOlap(ds, routeInfo);
                     query = DataSources.ValidateQueryGloabalVariables(D.Query ?? "", r.SessionUsername);

@@ -23,7 +23,7 @@ namespace BLL.Process.DataSource
         private string ConnectionString;
         private string Query;
         private string Username;
-        private IsolationLevel IsolationLevel;
+        private System.Data.IsolationLevel IsolationLevel;
         private SqlDataReader mReader;
         private DataSourceAddMsOlap model;
         private DataTable Schema;
@@ -65,7 +65,7 @@ namespace BLL.Process.DataSource
                 model.IsolationLevel == (int)DataSource.IsolationLevel.Chaos ? System.Data.IsolationLevel.Chaos :
                 model.IsolationLevel == (int)DataSource.IsolationLevel.Serializable ? System.Data.IsolationLevel.Serializable :
                 model.IsolationLevel == (int)DataSource.IsolationLevel.RepeatableRead ? System.Data.IsolationLevel.RepeatableRead :
-                model.IsolationLevel == (int)DataSource.IsolationLevel.Snapshot ? System.Data.IsolationLevel.Snapshot : IsolationLevel.Unspecified;
+                model.IsolationLevel == (int)DataSource.IsolationLevel.Snapshot ? System.Data.IsolationLevel.Snapshot : System.Data.IsolationLevel.Unspecified;
             CollationDefault = model.CollationDefault;
             ForceRefresh = forceRefresh;
             PartitionIndex = partitionIndex;
@@ -100,7 +100,7 @@ namespace BLL.Process.DataSource
 
             TimerList.Add($"schema1={Timer.ElapsedMilliseconds}");
             var s = Stopwatch.StartNew();
-            if (model != null && model.Authentication == DataSource.DatasourceAuthenticationType.Impersonation)
+            if (model != null && model.Authentication == DataSourceAddMsOlap.Authentication_WINDOWS)
             {
                 DataSources.GetImpersonateConnection(model.Username, model.Password);
             }
@@ -215,7 +215,7 @@ namespace BLL.Process.DataSource
                     }
                     if (source.State != ConnectionState.Open)
                     {
-                        if (model != null && model.Authentication == DataSource.DatasourceAuthenticationType.Impersonation)
+                        if (model != null && model.Authentication == DataSourceAddMsOlap.Authentication_WINDOWS)
                         {
                             DataSources.GetImpersonateConnection(model.Username, model.Password);
                         }
@@ -414,7 +414,7 @@ namespace BLL.Process.DataSource
                                 var source2 = new SqlConnection(ConnectionString);
                                 if (source2.State != ConnectionState.Open)
                                 {
-                                    if (model != null && model.Authentication == DataSource.DatasourceAuthenticationType.Impersonation)
+                                    if (model != null && model.Authentication == DataSourceAddMsOlap.Authentication_WINDOWS)
                                     {
                                         DataSources.GetImpersonateConnection(model.Username, model.Password);
                                     }
@@ -638,12 +638,12 @@ namespace BLL.Process.DataSource
                 {
                     tbl_DataSources datasource = cx.tbl_DataSources.Find(datasourceId);
                     bool columnStore = false;
-                    if (datasource.Type == (int)DataSourceType.SQL)
+                    if (datasource.Type == DataSources.Types.MSSQL)
                     {
                         var dm = new DataSourceAddMsOlap(datasource, info);
                         columnStore = dm.ColumnStoreIndex;
                     }
-                    if (datasource.Type == (int)DataSourceType.WebService)
+                    if (datasource.Type == DataSources.Types.WebResource)
                     {
                         columnStore = WebResourceDetail.Decode(datasource.Detail, info).ColumnStoreIndex;
                     }

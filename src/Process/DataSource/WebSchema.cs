@@ -5,7 +5,6 @@ using BLL.WebResource;
 using System.Linq;
 using EDMs;
 using System.Data.SqlClient;
-using BLL.Static;
 using BLL.Log;
 using System.Threading;
 using System.IO;
@@ -52,12 +51,12 @@ namespace BLL.Process.DataSource
         {
             this.model = model;
             time = System.Diagnostics.Stopwatch.StartNew();
-            // Any Type other than XML, CSV, JSON or SOAP is read as plain text. Matching is exact
-            // and case-sensitive.
+            // Any Type other than XML, CSV, JSON or SOAP is MVWEBSERVICE, as in WebSchemaV2. Matching
+            // is exact and case-sensitive.
             var type = model.Type.Equals("XML") ? WebAccessibleResource.DataFormat.XML
                : (model.Type.Equals("CSV") ? WebAccessibleResource.DataFormat.CSV
                : (model.Type.Equals("JSON") ? WebAccessibleResource.DataFormat.JSON
-                : model.Type.Equals("SOAP") ? WebAccessibleResource.DataFormat.SOAP : WebAccessibleResource.DataFormat.Text));
+                : model.Type.Equals("SOAP") ? WebAccessibleResource.DataFormat.SOAP : WebAccessibleResource.DataFormat.MVWEBSERVICE));
             // Only an exact "POST" selects POST; a null or any other method gives GET.
             var Method = (model.Method?.Equals("POST") ?? false ? WebAccessibleResource.Method.POST : WebAccessibleResource.Method.GET);
             war = new WebResource.WebAccessibleResource(model.Url, type, Method, model, "root", IsTest, null);
@@ -76,7 +75,7 @@ namespace BLL.Process.DataSource
                     return m;
                 })
                .Select(m => new WebResource.WebAccessibleResource.Parameter(m[0], m[1],
-               (m[2]?.Equals("Query") ?? true ? WebResource.WebAccessibleResource.Parameter.Type.querystring : WebResource.WebAccessibleResource.Parameter.Type.header)))
+               (m[2]?.Equals("Query") ?? true ? WebResource.WebAccessibleResource.Parameter.Type.Query : WebResource.WebAccessibleResource.Parameter.Type.Header)))
                 .ToList();
             }
         }
@@ -86,7 +85,7 @@ namespace BLL.Process.DataSource
             // together fetch the resource once.
             if (DataTable == null)
             {
-                DataTable = await war.GetResource();
+                DataTable = (await war.GetResource()).dataTable;
             }
             return DataTable;
         }
@@ -94,7 +93,7 @@ namespace BLL.Process.DataSource
         {
             if (DataTable == null)
             {
-                DataTable = await war.GetResource();
+                DataTable = (await war.GetResource()).dataTable;
             }
             // An empty result gives a schema table with no columns or rows, and
             // CreateTableAndSaveData then skips the save.
@@ -158,7 +157,7 @@ namespace BLL.Process.DataSource
             bool addInterval = intervalFetchParameter != null;
             if (DataTable == null)
             {
-                DataTable = await war.GetResource();
+                DataTable = (await war.GetResource()).dataTable;
             }
 
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())

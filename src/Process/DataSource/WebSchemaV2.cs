@@ -61,8 +61,8 @@ namespace BLL.Process.DataSource
             IsTest = true;
             // Global variables in the body and in parameter values are substituted before init,
             // which then applies the interval patterns.
-            this.model.rawBody = BLL.Process.DataSource.DataSources.ValidateQueryGloabalVariables(model.rawBody, username);
-            this.model.Parameters?.ForEach(p => p[1] = BLL.Process.DataSource.DataSources.ValidateQueryGloabalVariables(p[1], username));
+            this.model.rawBody = BLL.Process.DataSources.ValidateQueryGloabalVariables(model.rawBody, username);
+            this.model.Parameters?.ForEach(p => p[1] = BLL.Process.DataSources.ValidateQueryGloabalVariables(p[1], username));
             this.RouteInfo = routeInfo;
             Timer = System.Diagnostics.Stopwatch.StartNew();
             init(this.model, parameter);
@@ -76,8 +76,8 @@ namespace BLL.Process.DataSource
             intervalFetchParameter = parameter;
             this.datasourceId = datasourceId;
             RouteInfo = routeInfo;
-            this.model.rawBody = BLL.Process.DataSource.DataSources.ValidateQueryGloabalVariables(this.model.rawBody, username);
-            this.model.Parameters?.ForEach(p => p[1] = BLL.Process.DataSource.DataSources.ValidateQueryGloabalVariables(p[1], username));
+            this.model.rawBody = BLL.Process.DataSources.ValidateQueryGloabalVariables(this.model.rawBody, username);
+            this.model.Parameters?.ForEach(p => p[1] = BLL.Process.DataSources.ValidateQueryGloabalVariables(p[1], username));
             init(this.model, parameter);
             TimerList.Add($"init2={Timer.ElapsedMilliseconds}");
         }
@@ -265,7 +265,7 @@ namespace BLL.Process.DataSource
                     DataTable.reader.Close();
                     DataTable.reader.Dispose();
                 }
-                Log.LogManager.Instance.Log(RouteInfo: RouteInfo, Event: "Datasources", Action: "GetData", Type: "OK", Message: datasourceId.ToString(), StackTrace: JsonConvert.SerializeObject(new
+                Log.LogManager.Instance.Log(RouteInfo, "Datasources", "GetData", "OK", datasourceId.ToString(), JsonConvert.SerializeObject(new
                 {
                     datasourceId = datasourceId,
                     tableRecords = DataTable.dataTable.Rows.Count,
@@ -323,7 +323,7 @@ namespace BLL.Process.DataSource
                     new WebAccessibleResource.Parameter(m[0], m[1],
                     m[2]?.Equals("Query") != false ? WebAccessibleResource.Parameter.Type.Query
                     : m[2]?.Equals("Header") != false ? WebAccessibleResource.Parameter.Type.Header
-                    : m[2]?.Equals("Body") != false ? WebAccessibleResource.Parameter.Type.Body : WebAccessibleResource.Parameter.Type.FormParameter)).ToList();
+                    : m[2]?.Equals("Body") != false ? WebAccessibleResource.Parameter.Type.Body : WebAccessibleResource.Parameter.Type.BodyRaw)).ToList();
         }
 
         public async Task<DataTable> GetDataTable(bool ignorePaging = false, bool isTest = false)
@@ -530,7 +530,7 @@ namespace BLL.Process.DataSource
                     tt.Commit();
 
                     // The index is built after the commit, outside the transaction.
-                    SqlServerSchema.CreateIndex((int)ds.Id, destination, routeInfo: routeInfo);
+                    SqlServerSchema.CreateIndex((int)ds.Id, destination, info: routeInfo);
                 }
 
             }

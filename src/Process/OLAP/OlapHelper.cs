@@ -1,4 +1,4 @@
-using CommonUtils;
+using static BLL.Process.CommonUtils;
 using Microsoft.AnalysisServices;
 using Microsoft.AnalysisServices.Tabular;
 using Newtonsoft.Json;
@@ -637,7 +637,7 @@ namespace BLL.Process.OLAP
             // The first save gives a new row its Id. The signature is computed afterwards, so that
             // the Id is part of what is signed, and then saved again.
             db.SaveChanges();
-            ds.Sign = BLL.Security.Integrity.Instance.CalcSign<tbl_DataSources>(ds);
+            ds.Sign = BLL.Security.Integrity.Instance.CalcSign(ds);
             db.SaveChanges();
             return ds.Id;
         }

@@ -11,6 +11,6 @@ namespace BLL.Process.Session
     /// <summary>
     /// Each inner list holds the drill-down key values for one level of the hierarchy.
     /// </summary>
-    public List<List<DataProvider.KeyValue>> FilterHierarchyList { get; set; }
+    public List<List<KeyValue>> FilterHierarchyList { get; set; }
   }
 }

@@ -1,6 +1,5 @@
-using AnalysisHelper;
+using static BLL.Process.AnalysisHelper;
 using BLL.Security;
-using BLL.Tools;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -11,7 +10,7 @@ using static BLL.Log.LogManager;
 using BLL.Process.DataSource;
 using System.Threading;
 using System.Threading.Tasks;
-using AnalysisHelper.DataObjects;
+using CubeInfo = BLL.Process.AnalysisHelper.DataObjects.CubeInfo;
 
 namespace BLL.Process.DataProvider.OlapForm
 {
@@ -473,7 +472,7 @@ namespace BLL.Process.DataProvider.OlapForm
                 return (JavaScriptSerializer.Serialize(new { error = "false", ExceptionMessage = "Access Denied!" }));
             }
             var barChart = Chart.GetChart(Id);
-            var olapHelper = new AnalysisHelper(barChart.DataSourceId,Username: Username , routeInfo:routeInfo);
+            var olapHelper = new AnalysisHelper(barChart.DataSourceId,username: Username , routeInfo:routeInfo);
             var JavaScriptSerializer2 = new System.Web.Script.Serialization.JavaScriptSerializer();
             var hierarchiesInLevel = (List<HierarchyInfo>)JavaScriptSerializer2.Deserialize(barChart.Hierarchies, typeof(List<HierarchyInfo>));
             var membersInSeries = (List<HierarchyInfo>)JavaScriptSerializer2.Deserialize(barChart.SeriesLevel, typeof(List<HierarchyInfo>));
@@ -564,6 +563,23 @@ namespace BLL.Process.DataProvider.OlapForm
 
 
             return member.ParentLevel.ParentHierarchy.UniqueName;
+        }
+    }
+
+    /// <summary>
+    /// A summary value of a result column: column name, value and summary type.
+    /// </summary>
+    public class dv<T1, T2, T3>
+    {
+        public T1 Item1 { get; set; }
+        public T2 Item2 { get; set; }
+        public T3 Item3 { get; set; }
+
+        public dv(T1 item1, T2 item2, T3 item3)
+        {
+            Item1 = item1;
+            Item2 = item2;
+            Item3 = item3;
         }
     }
 

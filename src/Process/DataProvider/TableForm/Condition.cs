@@ -1,5 +1,4 @@
-using BLL.Process.Export;
-using BLL.Process.Filter;
+using static BLL.Process.Filter;
 using System.Collections.Generic;
 
 namespace BLL.Process.DataProvider.TableForm

@@ -1,9 +1,6 @@
 using BLL.Forms;
-using BLL.Process.Export;
-using BLL.Process.Filter;
-using BLL.Process.KPI;
+using static BLL.Process.Filter;
 using BLL.Process.OLAP;
-using BLL.Process.Reports;
 using BLL.Security;
 using DocumentFormat.OpenXml;
 using EDMs;

@@ -7,12 +7,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
-using static BLL.Process.DataProvider.TableForm.GetTableResult;
+using static BLL.Process.GetTableResult;
 using static BLL.Security.UsersProperty;
 
 namespace BLL.Process.DataProvider.TableForm
 {
-    public class QueryGenerator : QueryBuilder
+    public class QueryGenerator
     {
         public QueryGenerator(List<HierarchyInfo> group, List<HierarchyInfo> sum, OverAll overAll,
                                List<UsersProperty> selfWhere, List<List<WhereList>> notSelfWhere,

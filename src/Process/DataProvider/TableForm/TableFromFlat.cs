@@ -12,14 +12,11 @@ using System.Web.Mvc;
 using System.Web.Script.Serialization;
 using BLL.Forms;
 using BLL.Log;
-using BLL.Process.DataProvider.PivotTable;
 using BLL.Process.DataSource;
-using BLL.Process.InformationSchema;
 using BLL.Process.OLAP;
 using BLL.Security;
 using EDMs;
 using Newtonsoft.Json;
-using PivotTable;
 
 namespace BLL.Process.DataProvider.TableForm
 {
@@ -156,10 +153,10 @@ namespace BLL.Process.DataProvider.TableForm
             var formBatchDelete = false;
             if (form != null)
             {
-                formBatchEdit = Permissions.HasPermissionForAction((int)Permissions.Values.DataEntry, form.Id,
-                    (int)Permissions.Actions.BatchEdit, Username,routeInfo);
-                formBatchDelete = Permissions.HasPermissionForAction((int)Permissions.Values.DataEntry, form.Id,
-                    (int)Permissions.Actions.BatchDelete, Username,routeInfo);
+                formBatchEdit = Permissions.HasPermissionForAction(Permissions.Types.Form, form.Id,
+                    Permissions.Actions.From_BatchEdit, Username,routeInfo);
+                formBatchDelete = Permissions.HasPermissionForAction(Permissions.Types.Form, form.Id,
+                    Permissions.Actions.From_BatchDelete, Username,routeInfo);
             }
 
             if ((isSelectable && formId > 0) || isFormDatasource)
@@ -282,7 +279,7 @@ namespace BLL.Process.DataProvider.TableForm
 
             if (allDs.Count == 0)
             {
-                allDs.Add(Datasource.Id);
+                allDs.Add((int)Datasource.Id);
             }
 
 

@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Globalization;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using BLL.Log;
+using BLL.Security;
+using EDMs;
+
+namespace BLL.Process.DataProvider.TableForm
+{
+    /// <summary>
+    /// The pivot engine of charts on tabular data sources (ModelType 1): the same chart as
+    /// TableFromPivot, queried in DAX on the app's tabular model through DaxUtils, with the same
+    /// result shape.
+    /// </summary>
+    public class TableFromPivotDax : IPrepareChartData
+    {
+        private readonly ChartInfo ChartInfo;
+        private readonly tbl_DataSources Datasource;
+        private readonly DataTable Schema;
+        private readonly CancellationToken cancellationToken;
+        public int top = 0;
+
+        public List<UsersProperty> FinalWhereList { get; set; }
+
+        public TableFromPivotDax(ChartInfo ChartInfo, CancellationToken cancellationToken)
+        {
+            this.ChartInfo = ChartInfo;
+            this.cancellationToken = cancellationToken;
+            using (var db = new DashboardAppDataEntities())
+                Datasource = db.tbl_DataSources.Find((long)ChartInfo.DataSourceId);
+            var ds = new DataSet();
+            ds.ReadXml(new System.IO.StringReader(Datasource.Schema));
+            Schema = ds.Tables["SchemaTable"];
+        }
+
+        public DataTable GetSchema()
+        {
+            return Schema;
+        }
+
+        public void setTop(int top)
+        {
+            this.top = top;
+        }
+
+        public Task<string> getData(string Username, TableInfo TableInfo, ResultRow[] resultRows, Stack<KeyValue> FilterStack, List<UsersProperty> globalFilter, List<UsersProperty> userVariable, LogManager.RouteInfo routeInfo, ChartDataModel dataModel)
+        {
+            GetTableResult.checkSqlInjection(ChartInfo);
+            ChartInfo.Hierarchies = (ChartInfo.Hierarchies ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
+            ChartInfo.SeriesLevel = (ChartInfo.SeriesLevel ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
+            ChartInfo.Where = ChartInfo.Where?.Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
+
+            var dimensions = TableFromPivot.getActiveDimensions(ChartInfo.Hierarchies, FilterStack.Count + 1, out var canDrill);
+            var seriesDimensions = ChartInfo.SeriesLevel.Where(m => "NONE".Equals(m.aggregation, StringComparison.OrdinalIgnoreCase)).ToList();
+            var measures = ChartInfo.SeriesLevel.Except(seriesDimensions).ToList();
+            if (measures.Count == 0)
+                throw new UserErrorException("زمانی که از ویژگی تجمیع استفاده می\u200Cکنید محور عمودی نمی\u200Cتواند خالی باشد");
+
+            var allDs = ChartInfo.Hierarchies.Concat(ChartInfo.SeriesLevel).SelectMany(m => TableFromPivot.GetDatasourceInFormulaInt(m.formula).Item2).Distinct().ToList();
+            var allRelated = new List<int>();
+            allDs.ForEach(m => allRelated.AddRange(DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(m)));
+            globalFilter = (globalFilter ?? new List<UsersProperty>()).Where(m => !TableFromPivot.GetDatasourceInFormulaInt(m.Key).Item2.Except(allRelated).Any()).ToList();
+            FinalWhereList = GetTableResult.GetWhereConditionsList(ChartInfo, Username, FilterStack, globalFilter, userVariable, allDs);
+
+            var columns = dimensions.Concat(seriesDimensions).Select(m => DaxUtils.replaceToDaxFormat(m.formula, Datasource)).ToList();
+            var having = measures.Select((m, i) => string.IsNullOrEmpty(m.NumericFilter) ? null : GetTableResult.getNumericFilter(m.NumericFilter, "[aggr_" + i + "]", true))
+                .Where(m => m != null)
+                .Select(r => "(" + string.Join(r.Operand, r.conditionOperand.Select(c => r.Formula + (c.operand == "!=" ? "<>" : c.operand) + double.Parse(c.parameter, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture))) + ")")
+                .ToList();
+            var query = getQuery(FinalWhereList, columns, measures.Select((m, i) => "\"aggr_" + i + "\", " + DaxUtils.replaceToDaxFormat(m.formula, Datasource)).ToList(), having, top);
+
+            var rows = DaxUtils.runDax(query, true, routeInfo, "TableFromPivotDax chart=" + ChartInfo.Id).Select(r => r.Select(v => v ?? "").ToList()).ToList();
+            var debug = bool.Parse(System.Configuration.ConfigurationManager.AppSettings["debug"] ?? "false");
+            return Task.FromResult(TableFromPivot.toChartResult(rows, dimensions, seriesDimensions, measures, canDrill, GetTableResult.IsPivot(ChartInfo), FinalWhereList, debug ? query : "Not in DEBUG mode."));
+        }
+
+        /// <summary>
+        /// DEFINE the filter VARs of DaxUtils, then EVALUATE SUMMARIZECOLUMNS over the columns with
+        /// the filters and the named expressions, kept by the having conditions, cut to top rows
+        /// and ordered by the first column.
+        /// </summary>
+        private static string getQuery(List<UsersProperty> filters, List<string> columns, List<string> expressions, List<string> having, int top)
+        {
+            var ids = filters.SelectMany(m => TableFromPivot.GetDatasourceInFormulaInt(m.Key).Item2).Select(m => (long)m).Distinct().ToList();
+            List<tbl_DataSources> datasources;
+            using (var db = new DashboardAppDataEntities())
+                datasources = db.tbl_DataSources.Where(m => ids.Contains(m.Id)).ToList();
+            var daxFilters = DaxUtils.GetFilters(filters.Where(m => m.Key != null).ToList(), datasources);
+            // A text search (ValuesType 5) comes back with its VAR lines in key and their names in
+            // value; every other filter has its name in key and its VAR line in value.
+            var defines = daxFilters.Select(m => m.key.StartsWith("VAR ") ? m.key.Replace(", VAR ", "\nVAR ") : m.value).ToList();
+            var names = daxFilters.Select(m => m.key.StartsWith("VAR ") ? m.value.Replace("\n", ", ") : m.key).ToList();
+
+            var table = "SUMMARIZECOLUMNS(" + string.Join(", ", columns.Concat(names).Concat(expressions)) + ")";
+            if (having.Count > 0)
+                table = "FILTER(" + table + ", " + string.Join(" && ", having) + ")";
+            if (top > 0)
+                table = "TOPN(" + top + ", " + table + ")";
+            return (defines.Count == 0 ? "" : "DEFINE\n" + string.Join("\n", defines) + "\n")
+                + "EVALUATE " + table
+                + (columns.Count == 0 ? "" : "\nORDER BY " + columns[0]);
+        }
+
+        /// <summary>
+        /// The smallest and largest value of prop.Key on the tabular model under the filters:
+        /// { min, max }.
+        /// </summary>
+        public static Task<string[]> getMinMax(UsersProperty prop, List<UsersProperty> filters)
+        {
+            var column = DaxUtils.replaceToDaxFormat(prop.Key);
+            var query = getQuery(filters ?? new List<UsersProperty>(), new List<string>(), new List<string> { "\"min\", MIN(" + column + ")", "\"max\", MAX(" + column + ")" }, new List<string>(), 0);
+            var row = DaxUtils.runDax(query).FirstOrDefault();
+            return Task.FromResult(new[] { row?[0] ?? "", row?[1] ?? "" });
+        }
+    }
+}
