@@ -45,7 +45,7 @@ namespace BLL.Process.Alert
             {
                 alert.body = title + "\n@{name}";
                 if (alert.showDatasourceTime)
-                    alert.body = "\n@{update-time}";
+                    alert.body += "\n@{update-time}";
                 alert.body = alert.body + "\n@{content}\n@{filters}";
                     
             }

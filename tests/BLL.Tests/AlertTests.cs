@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using BLL.Process;
+using BLL.Process.Alert;
+using BLL.Process.NotificationMnagaer;
+using EDMs;
+using Xunit;
+
+namespace BLL.Tests
+{
+    public class AlertTests
+    {
+        /// <summary>Answers one request on 127.0.0.1 (url) and hands back its method, headers and body.</summary>
+        internal static HttpListener Serve(out string url, out Task<HttpListenerRequest> request, out Task<string> body)
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            var server = new HttpListener();
+            server.Prefixes.Add($"http://127.0.0.1:{port}/");
+            server.Start();
+            var read = new TaskCompletionSource<string>();
+            body = read.Task;
+            request = Task.Run(() =>
+            {
+                var ctx = server.GetContext();
+                read.SetResult(new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd());
+                var ok = Encoding.UTF8.GetBytes("OK");
+                ctx.Response.ContentLength64 = ok.Length;
+                ctx.Response.KeepAlive = false;
+                ctx.Response.OutputStream.Write(ok, 0, ok.Length);
+                ctx.Response.Close();
+                return ctx.Request;
+            });
+            url = $"http://127.0.0.1:{port}/send";
+            return server;
+        }
+
+        static List<AlertResultRow> Rows() => new List<AlertResultRow> { new AlertResultRow
+        {
+            Name = new List<string> { "Tehran" },
+            Labels = new List<string> { "Sales", "Cost" },
+            Data = new List<string> { "1234.5", "n/a" },
+            props = new List<SeriesSettings> { new SeriesSettings { formatString = ",.2f" }, new SeriesSettings() }
+        } };
+
+        [Fact]
+        public void AlertMessageTextIsBuiltFromTheFormatAndTheChart()
+        {
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
+            try
+            {
+                Assert.Equal("Tehran :: Sales: 1,234.50, Cost: n/a", Rows()[0].ToString(""));
+                var format = "[@{k:0:3} -> ][ | ][@{m} = @{n}]";
+                Assert.Equal("Teh -> Sales = 1,234.50 | Cost = n/a", Rows()[0].ToString(format));
+                Assert.Equal("Sales بزرگتر باشد از 100", new AlertIfRow { firstField = "Sales", operand = 3, secondFieldIsText = true, secondFieldInput = "100" }.ToString());
+
+                var chart = new tbl_Charts { Name = "Daily sales" };
+                var sms = SendSms.prepareContent(new AlertInfo { title = "Alert" }, Rows(), chart, format, new List<string> { "year = 1402" }, null);
+                Assert.Equal("Alert\nDaily sales\nTeh -> Sales = 1,234.50 | Cost = n/a\nyear = 1402", sms);
+                sms = SendSms.prepareContent(new AlertInfo { title = "Alert", showDatasourceTime = true }, Rows(), chart, "", null, new List<string> { "updated 10:00" });
+                Assert.Equal("Alert\nDaily sales\nupdated 10:00\nTehran :: Sales: 1,234.50, Cost: n/a\n", sms);
+                var mail = new SendEmail().Act(new AlertInfo { title = "Alert", body = "@{name}: @{content}" }, Rows(), chart, format, null, new List<string>(), true);
+                Assert.Contains("Daily sales: Teh -> Sales = 1,234.50 | Cost = n/a", mail.content);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
+        public void EventNotificationTextNamesTheEventAndTheObject()
+        {
+            var chart = new NotificationEventManager.GetChartMessage(new tbl_Charts { Name = "Sales" });
+            chart.Init(NotificationEventManager.TYPE_CHART_INACTIVE);
+            var message = chart.GetMessage(NotificationEventManager.ALERT_TYPE_SMS);
+            Assert.Equal("غیر فعال شدن نمودار", message.title);
+            Assert.Equal("نمودار Sales غیر فعال شد", message.content);
+            Assert.Equal("نقش Admins تغییر کرده است", new NotificationEventManager.GetRoleMessage(new security_Roles { RoleName = "Admins" }).GetMessage(NotificationEventManager.ALERT_TYPE_EMAIL).content);
+        }
+
+        [Fact]
+        public void SmsIsSentToTheGatewayOnlyPastTheLicenceCheck()
+        {
+            // No licence here: asking it whether certificates are pinned fails before anything is sent.
+            Assert.Throws<NullReferenceException>(() => SmsUtils.SendSms(new List<string> { "09120000000" }, "hi", null, false));
+
+            using (Serve(out var url, out var request, out var body))
+            {
+                var response = SmsUtils.POST2(url, "{\"to\":[\"09120000000\"],\"text\":\"line1\\nline2\"}", "application/json", "json");
+                Assert.Equal("OK", response.Content);
+                Assert.Equal("POST", request.Result.HttpMethod);
+                Assert.StartsWith("application/json", request.Result.ContentType);
+                Assert.Equal("{\"to\":[\"09120000000\"],\"text\":\"line1\nline2\"}", body.Result);
+            }
+        }
+    }
+}
