@@ -64,23 +64,8 @@ namespace BLL.Process.DataProvider.TableForm
         public async Task<string> getData(string Username, TableInfo TableInfo, ResultRow[] resultRows, Stack<KeyValue> FilterStack, List<UsersProperty> globalFilter, List<UsersProperty> userVariable, LogManager.RouteInfo routeInfo, ChartDataModel dataModel)
         {
             var expParam = new List<string[]>();
-            GetTableResult.checkSqlInjection(ChartInfo);
-            ChartInfo.Hierarchies = (ChartInfo.Hierarchies ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
-            ChartInfo.SeriesLevel = (ChartInfo.SeriesLevel ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
-            ChartInfo.Where = ChartInfo.Where?.Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
-
-            var dimensions = getActiveDimensions(ChartInfo.Hierarchies, FilterStack.Count + 1, out var canDrill);
-            var seriesDimensions = ChartInfo.SeriesLevel.Where(m => "NONE".Equals(m.aggregation, StringComparison.OrdinalIgnoreCase)).ToList();
-            var measures = ChartInfo.SeriesLevel.Except(seriesDimensions).ToList();
-            if (measures.Count == 0)
-                throw new UserErrorException("زمانی که از ویژگی تجمیع استفاده می\u200Cکنید محور عمودی نمی\u200Cتواند خالی باشد");
-
-            var allDs = ChartInfo.Hierarchies.Concat(ChartInfo.SeriesLevel).SelectMany(m => GetDatasourceInFormulaInt(m.formula).Item2).Distinct().ToList();
-            var allRelated = new List<int>();
-            allDs.ForEach(m => allRelated.AddRange(DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(m)));
-            globalFilter = (globalFilter ?? new List<UsersProperty>()).Where(m => !GetDatasourceInFormulaInt(m.Key).Item2.Except(allRelated).Any()).ToList();
-
-            FinalWhereList = GetTableResult.GetWhereConditionsList(ChartInfo, Username, FilterStack, globalFilter, userVariable, allDs);
+            var (dimensions, seriesDimensions, measures, canDrill, allDs, whereList) = prepare(ChartInfo, Username, FilterStack, globalFilter, userVariable);
+            FinalWhereList = whereList;
             var user = Users.getUserByUsername(Username);
             var userProps = Users.GetUserProperties(user, true);
             var userGvs = Users.UsersDetail.GetUserGlobalVariables(user);
@@ -108,8 +93,34 @@ namespace BLL.Process.DataProvider.TableForm
                 }
             }
 
-            var debug = bool.Parse(System.Configuration.ConfigurationManager.AppSettings["debug"] ?? "false");
-            return toChartResult(rows, dimensions, seriesDimensions, measures, canDrill, GetTableResult.IsPivot(ChartInfo), FinalWhereList, debug ? sqlQuery : "Not in DEBUG mode.");
+            return toChartResult(rows, dimensions, seriesDimensions, measures, canDrill, GetTableResult.IsPivot(ChartInfo), FinalWhereList, CommonUtils.AppSettings.isReleaseMode() ? "Not in DEBUG mode." : sqlQuery);
+        }
+
+        /// <summary>
+        /// What both pivot engines do before they query: drop empty formulas, pick the dimensions of
+        /// the current drill level, split the series into series dimensions (aggregation "NONE") and
+        /// measures, and build the WHERE list from the filters whose data sources relate to the chart's.
+        /// </summary>
+        public static (List<HierarchyInfo> dimensions, List<HierarchyInfo> seriesDimensions, List<HierarchyInfo> measures, bool canDrill, List<int> allDs, List<UsersProperty> whereList) prepare(ChartInfo ChartInfo, string Username, Stack<KeyValue> FilterStack, List<UsersProperty> globalFilter, List<UsersProperty> userVariable)
+        {
+            GetTableResult.checkSqlInjection(ChartInfo);
+            ChartInfo.Hierarchies = (ChartInfo.Hierarchies ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
+            ChartInfo.SeriesLevel = (ChartInfo.SeriesLevel ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
+            ChartInfo.Where = ChartInfo.Where?.Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
+
+            var dimensions = getActiveDimensions(ChartInfo.Hierarchies, FilterStack.Count + 1, out var canDrill);
+            var seriesDimensions = ChartInfo.SeriesLevel.Where(m => "NONE".Equals(m.aggregation, StringComparison.OrdinalIgnoreCase)).ToList();
+            var measures = ChartInfo.SeriesLevel.Except(seriesDimensions).ToList();
+            if (measures.Count == 0)
+                throw new UserErrorException("زمانی که از ویژگی تجمیع استفاده می\u200Cکنید محور عمودی نمی\u200Cتواند خالی باشد");
+
+            var allDs = ChartInfo.Hierarchies.Concat(ChartInfo.SeriesLevel).SelectMany(m => GetDatasourceInFormulaInt(m.formula).Item2).Distinct().ToList();
+            var allRelated = new List<int>();
+            allDs.ForEach(m => allRelated.AddRange(DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(m)));
+            globalFilter = (globalFilter ?? new List<UsersProperty>()).Where(m => !GetDatasourceInFormulaInt(m.Key).Item2.Except(allRelated).Any()).ToList();
+
+            var whereList = GetTableResult.GetWhereConditionsList(ChartInfo, Username, FilterStack, globalFilter, userVariable, allDs);
+            return (dimensions, seriesDimensions, measures, canDrill, allDs, whereList);
         }
 
         /// <summary>

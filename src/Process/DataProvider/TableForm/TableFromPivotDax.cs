@@ -49,22 +49,8 @@ namespace BLL.Process.DataProvider.TableForm
 
         public Task<string> getData(string Username, TableInfo TableInfo, ResultRow[] resultRows, Stack<KeyValue> FilterStack, List<UsersProperty> globalFilter, List<UsersProperty> userVariable, LogManager.RouteInfo routeInfo, ChartDataModel dataModel)
         {
-            GetTableResult.checkSqlInjection(ChartInfo);
-            ChartInfo.Hierarchies = (ChartInfo.Hierarchies ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
-            ChartInfo.SeriesLevel = (ChartInfo.SeriesLevel ?? new List<HierarchyInfo>()).Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
-            ChartInfo.Where = ChartInfo.Where?.Where(m => !string.IsNullOrEmpty(m.formula)).ToList();
-
-            var dimensions = TableFromPivot.getActiveDimensions(ChartInfo.Hierarchies, FilterStack.Count + 1, out var canDrill);
-            var seriesDimensions = ChartInfo.SeriesLevel.Where(m => "NONE".Equals(m.aggregation, StringComparison.OrdinalIgnoreCase)).ToList();
-            var measures = ChartInfo.SeriesLevel.Except(seriesDimensions).ToList();
-            if (measures.Count == 0)
-                throw new UserErrorException("زمانی که از ویژگی تجمیع استفاده می\u200Cکنید محور عمودی نمی\u200Cتواند خالی باشد");
-
-            var allDs = ChartInfo.Hierarchies.Concat(ChartInfo.SeriesLevel).SelectMany(m => TableFromPivot.GetDatasourceInFormulaInt(m.formula).Item2).Distinct().ToList();
-            var allRelated = new List<int>();
-            allDs.ForEach(m => allRelated.AddRange(DatasourceColumnsInterRelation.GetInstance(null).GetRelatedDatasourceNew(m)));
-            globalFilter = (globalFilter ?? new List<UsersProperty>()).Where(m => !TableFromPivot.GetDatasourceInFormulaInt(m.Key).Item2.Except(allRelated).Any()).ToList();
-            FinalWhereList = GetTableResult.GetWhereConditionsList(ChartInfo, Username, FilterStack, globalFilter, userVariable, allDs);
+            var (dimensions, seriesDimensions, measures, canDrill, _, whereList) = TableFromPivot.prepare(ChartInfo, Username, FilterStack, globalFilter, userVariable);
+            FinalWhereList = whereList;
 
             var columns = dimensions.Concat(seriesDimensions).Select(m => DaxUtils.replaceToDaxFormat(m.formula, Datasource)).ToList();
             var having = measures.Select((m, i) => string.IsNullOrEmpty(m.NumericFilter) ? null : GetTableResult.getNumericFilter(m.NumericFilter, "[aggr_" + i + "]", true))
@@ -74,8 +60,7 @@ namespace BLL.Process.DataProvider.TableForm
             var query = getQuery(FinalWhereList, columns, measures.Select((m, i) => "\"aggr_" + i + "\", " + DaxUtils.replaceToDaxFormat(m.formula, Datasource)).ToList(), having, top);
 
             var rows = DaxUtils.runDax(query, true, routeInfo, "TableFromPivotDax chart=" + ChartInfo.Id).Select(r => r.Select(v => v ?? "").ToList()).ToList();
-            var debug = bool.Parse(System.Configuration.ConfigurationManager.AppSettings["debug"] ?? "false");
-            return Task.FromResult(TableFromPivot.toChartResult(rows, dimensions, seriesDimensions, measures, canDrill, GetTableResult.IsPivot(ChartInfo), FinalWhereList, debug ? query : "Not in DEBUG mode."));
+            return Task.FromResult(TableFromPivot.toChartResult(rows, dimensions, seriesDimensions, measures, canDrill, GetTableResult.IsPivot(ChartInfo), FinalWhereList, CommonUtils.AppSettings.isReleaseMode() ? "Not in DEBUG mode." : query));
         }
 
         /// <summary>
