@@ -69,7 +69,7 @@ namespace BLL.Forms
     }
     public class MiniAlertInfo : MiniControl
     {
-        public AlertInfo formLookup { get; set; }
+        public AlertInfo alert { get; set; }
     }
     public class MiniFormLookup : MiniControl
     {

@@ -18,9 +18,9 @@ namespace BLL.Tests
     public class AlertTests
     {
         /// <summary>Answers one request on 127.0.0.1 (url) and hands back its method, headers and body.</summary>
-        internal static HttpListener Serve(out string url, out Task<HttpListenerRequest> request, out Task<string> body)
+        internal static HttpListener Serve(out string url, out Task<HttpListenerRequest> request, out Task<string> body, int port = 0)
         {
-            var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop();
+            if (port == 0) { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); }
             var server = new HttpListener();
             server.Prefixes.Add($"http://127.0.0.1:{port}/");
             server.Start();
@@ -84,18 +84,17 @@ namespace BLL.Tests
         }
 
         [Fact]
-        public void SmsIsSentToTheGatewayOnlyPastTheLicenceCheck()
+        public void SmsGoesToTheConfiguredGatewayWithNonEmptyContactsJoinedByThePattern()
         {
-            // No licence here: asking it whether certificates are pinned fails before anything is sent.
-            Assert.Throws<NullReferenceException>(() => SmsUtils.SendSms(new List<string> { "09120000000" }, "hi", null, false));
-
-            using (Serve(out var url, out var request, out var body))
+            // App.config: SmsUrl on port 18932, SmsMethod post, SmsData {"to":"@(contacts)","text":"@(body)"}, pattern [|]|;
+            using (Serve(out _, out var request, out var body, 18932))
             {
-                var response = SmsUtils.POST2(url, "{\"to\":[\"09120000000\"],\"text\":\"line1\\nline2\"}", "application/json", "json");
-                Assert.Equal("OK", response.Content);
+                // The log entry written after sending needs the application database, which is not here.
+                Record.Exception(() => SmsUtils.SendSms(new List<string> { "09120000000", "", "09130000000" }, "hi there"));
+                Assert.True(request.Wait(10000));
                 Assert.Equal("POST", request.Result.HttpMethod);
-                Assert.StartsWith("application/json", request.Result.ContentType);
-                Assert.Equal("{\"to\":[\"09120000000\"],\"text\":\"line1\nline2\"}", body.Result);
+                Assert.Equal("/sms", request.Result.Url.AbsolutePath);
+                Assert.Equal("{\"to\":\"[09120000000];[09130000000]\",\"text\":\"hi there\"}", body.Result);
             }
         }
     }

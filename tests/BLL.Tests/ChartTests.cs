@@ -176,6 +176,16 @@ namespace BLL.Tests
             Assert.Equal("sum('Sales'[Qty]) / countrows('Sales')", DaxUtils.replaceToDaxFormat("sum([id3].[Qty\u200E]) / countrows([id3])"));
             var filter = await DaxUtils.GetUserPropertyCondition(new UsersProperty { Key = "[id3].[City\u200E]", Value = new List<string> { "Tehran", "a\"b" } }, new List<string[]>(), "filter_0", "", new List<tbl_DataSources> { ds });
             Assert.Equal("VAR filter_0 = Filter( KEEPFILTERS(VALUES('Sales'[City])), [City] = \"Tehran\"||[City] = \"a\"\"b\" )", filter.value);
+
+            // A dimension sorted by its own formula: the SQL engine orders by an aggregate of it (it is
+            // not grouped), the DAX engine by the same key, both in the dimension's sort order.
+            var month = new HierarchyInfo { formula = "[id3].[City]", sortFormula = "[id3].[Qty]", sortOrder = "desc" };
+            Assert.Equal("MIN([id3].[Qty])", TableFromPivot.getSortKey(month));
+            Assert.Equal("[id3].[City]", TableFromPivot.getSortKey(new HierarchyInfo { formula = "[id3].[City]", sortFormula = "[id3].[City]" }));
+            var measures = new List<HierarchyInfo> { new HierarchyInfo { formula = "sum([id3].[Qty])" } };
+            Assert.Equal("EVALUATE SUMMARIZECOLUMNS('Sales'[City], \"aggr_0\", sum('Sales'[Qty]), \"sortKey\", MIN('Sales'[Qty]))\nORDER BY [sortKey] DESC",
+                TableFromPivotDax.getChartQuery(new List<UsersProperty>(), new List<HierarchyInfo> { month }, new List<HierarchyInfo>(), measures, ds, 0));
+            Assert.EndsWith("ORDER BY 'Sales'[City] ASC", TableFromPivotDax.getChartQuery(new List<UsersProperty>(), new List<HierarchyInfo> { new HierarchyInfo { formula = "[id3].[City]" } }, new List<HierarchyInfo>(), measures, ds, 0));
         }
 
         [Fact]

@@ -209,13 +209,16 @@ namespace BLL.Tests
         {
             var dd = new Control { name = "dd", type = Model.CONTROL_TYPE_DROP_DOWN, dropdown = new DropDown { items = new List<LabelValue> { new LabelValue { label = "x", value = "1" } } } };
             var model = TreeModel();
+            var alert = new Control { name = "al", type = Model.CONTROL_TYPE_ALERT, alert = new BLL.Forms.AlertInfo { expression = "{a} > 1", message = "too big", color = "red" } };
             model.pages[0].controls.Add(dd);
+            model.pages[0].controls.Add(alert);
             model.pages[0].controls[2].multiRowForm.emptyRow = new List<Control>();
 
             var mini = MiniHelper.MapModel(model);
 
             var controls = mini.pages[0].controls;
             Assert.Equal("1", ((MiniDropdwon)controls[3]).dropdown.items[0].value);
+            Assert.Equal("too big", ((MiniAlertInfo)controls[4]).alert.message);
             var row = ((MiniMultiRowFormControl)controls[2]).multiRowForm.rows[0];
             Assert.Equal("c", ((MiniGroupControl)row[0]).controlGroup.controls[0].name);
         }

@@ -68,8 +68,8 @@ namespace BLL.Tests
         public void SmsGatewaySettingsComeFromAppConfigWithDefaults()
         {
             var info = GeneralSetting.SmsInfo.GetFormWebConfig();
-            Assert.Equal("http://127.0.0.1:9/sms", info.url);
-            Assert.Equal(1, info.method);
+            Assert.Equal("http://127.0.0.1:18932/sms", info.url);
+            Assert.Equal(0, info.method);
             Assert.Equal(new[] { "[", "]", ";" }, new[] { info.contactJoinBefore, info.contactJoinAfter, info.contactJoinSeparator });
             Assert.Equal("json", info.dataType);
             Assert.Contains(info.headers, h => h.key == "Content-Type" && h.value == "application/x-www-form-urlencoded");

@@ -39,6 +39,20 @@ namespace BLL.Tests
             Assert.Equal(DBNull.Value, dt.Rows[1]["amount"]);
         }
 
+        [Fact]
+        public void CsvSampleLeavesEveryLaterRecordInTheReader()
+        {
+            using (var stream = new StreamReader("data/sales.csv"))
+            {
+                var info = csvParser.ParseReader(stream, 1);
+                Assert.Equal("North", info.dataTable.Rows[0][0]);
+                Assert.Equal(1, info.dataTable.Rows.Count);
+                Assert.True(info.reader.Read());
+                Assert.Equal("South", info.reader.GetString(0));
+                Assert.False(info.reader.Read());
+            }
+        }
+
         [Theory]
         [InlineData("d=@miladiDate(yyyy-MM-dd,1440)", "d=2024-03-06")]
         [InlineData("d=@shamsiDate(yyyy/MM/dd HH:mm)&x=1", "d=1402/12/15 08:30&x=1")]

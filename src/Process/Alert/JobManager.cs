@@ -126,7 +126,7 @@ namespace BLL.Process.Alert
                     using (TaskService ts = new TaskService())
                     {
                         ts.AllTasks
-                            .Where(m => System.Text.RegularExpressions.Regex.IsMatch(m.Name, "SolmerioDatasourceRefresh_" + datasourceId + "_.*"))
+                            .Where(m => System.Text.RegularExpressions.Regex.IsMatch(m.Name, "^SolmerioDatasourceRefresh_" + datasourceId + "(_Partition_.*)?$"))
                             .ToList()
                             .ForEach((Task m) =>
                             {
@@ -142,7 +142,7 @@ namespace BLL.Process.Alert
                 {
                     JobManager.GetServer().JobServer.Jobs.Cast<Job>()
                         .ToList()
-                        .Where(m => System.Text.RegularExpressions.Regex.IsMatch(m.Name, "SolmerioDatasourceRefresh_" + datasourceId + "_.*"))
+                        .Where(m => System.Text.RegularExpressions.Regex.IsMatch(m.Name, "^SolmerioDatasourceRefresh_" + datasourceId + "(_Partition_.*)?$"))
                         .ToList()
                         .ForEach((Job ms) => { ms.Drop(); });
                 }
@@ -321,7 +321,8 @@ namespace BLL.Process.Alert
                 sched.ActiveEndTimeOfDay = TimeSpan.FromHours(e_hour) + TimeSpan.FromMinutes(e_min);
             }
 
-            sched.ActiveStartDate = new DateTime(2004, 1, 1);
+            if (!schedule.occure.Equals("once"))
+                sched.ActiveStartDate = new DateTime(2004, 1, 1);
             sched.Create();
 
 

@@ -153,7 +153,7 @@ namespace BLL.Process.DataProvider
                             var tmp = await BLL.Process.DataProvider.TableForm.TableFromPivot.getMinMax(new BLL.Security.UsersProperty()
                             {
                                 Key = data.ChartInfo.Hierarchies.FirstOrDefault().formula
-                            }, gf, data.ChartInfo);
+                            }, gf, data.ChartInfo, username);
                             minMax = new { key = tmp[0], value = tmp[1] };
                         }
 

@@ -55,9 +55,7 @@ namespace BLL.WebResource.Parser
             }
 
             int dtC = 0;
-            // The record is read before the count is checked, so one record past the sample is
-            // read and dropped.
-            while (csvReader.ReadNextRecord() && dtC < sampleDataTableCount)
+            while (dtC < sampleDataTableCount && csvReader.ReadNextRecord())
             {
                 dtC++;
                 DataRow dr = dt.NewRow();

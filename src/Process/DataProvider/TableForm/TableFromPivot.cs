@@ -75,7 +75,7 @@ namespace BLL.Process.DataProvider.TableForm
             var overAll = new OverAll(ChartInfo, Datasource.TableName, FinalWhereList, db, Datasource, expParam, ChartInfo);
             var groupBy = dimensions.Concat(seriesDimensions).ToList();
             var first = dimensions.FirstOrDefault();
-            var sortKey = string.IsNullOrEmpty(first?.sortFormula) ? first?.formula : first.sortFormula;
+            var sortKey = getSortKey(first);
             var sqlQuery = QueryGenerator.CreateQuery(groupBy, measures, overAll, FinalWhereList, Datasource, db, expParam, sortKey, false, first?.sortOrder ?? "ASC", top, null, dataModel?.rowCount ?? 0, 0, ChartInfo);
 
             var rows = new List<List<string>>();
@@ -94,6 +94,17 @@ namespace BLL.Process.DataProvider.TableForm
             }
 
             return toChartResult(rows, dimensions, seriesDimensions, measures, canDrill, GetTableResult.IsPivot(ChartInfo), FinalWhereList, CommonUtils.AppSettings.isReleaseMode() ? "Not in DEBUG mode." : sqlQuery);
+        }
+
+        /// <summary>
+        /// The key the chart's rows are ordered by: the first dimension's formula, or the smallest
+        /// value of its own sort formula in each group, since that formula is not grouped.
+        /// </summary>
+        public static string getSortKey(HierarchyInfo first)
+        {
+            if (string.IsNullOrEmpty(first?.sortFormula) || first.sortFormula == first.formula)
+                return first?.formula;
+            return "MIN(" + first.sortFormula + ")";
         }
 
         /// <summary>
@@ -196,14 +207,16 @@ namespace BLL.Process.DataProvider.TableForm
         }
 
         /// <summary>
-        /// The smallest and largest value of prop.Key over its data sources (or the chart's), under
-        /// the filters that use only those data sources: { min, max }.
+        /// The smallest and largest value of prop.Key, with the variables of username filled in, over
+        /// its data sources (or the chart's), under the filters that use only those data sources:
+        /// { min, max }.
         /// </summary>
-        public static async Task<string[]> getMinMax(UsersProperty prop, List<UsersProperty> filters, ChartInfo chartInfo)
+        public static async Task<string[]> getMinMax(UsersProperty prop, List<UsersProperty> filters, ChartInfo chartInfo, string username = null)
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var formula = CalculateColumnHelper.replaceSqlFormula(prop.Key, db, null);
+                var formula = CalculateColumnHelper.replaceSqlFormula(new List<HierarchyInfo> { new HierarchyInfo { formula = prop.Key } }, db, null, username)[0].formula;
+                formula = Regex.Replace(formula, @"\{selection\}", "", RegexOptions.IgnoreCase);
                 var datasources = GetDatasourceInFormulaInt(formula).Item2;
                 if (datasources.Count == 0 && chartInfo?.DataSourceId != null)
                     datasources.Add(chartInfo.DataSourceId.Value);
