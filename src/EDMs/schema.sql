@@ -1,9 +1,11 @@
 -- The application database (EDMs.DashboardAppDataEntities) at schema version 159.
--- Run once on an empty database (SQL Server 2016 or later), e.g.
---   sqlcmd -S <server> -d <database> -i schema.sql
+-- Run once on an empty database (SQL Server 2016 or later); the file is UTF-8, e.g.
+--   sqlcmd -S <server> -d <database> -f 65001 -i schema.sql
 -- Tables altered by the upgrade steps (BLL.Process.UpdateDatabase) are created here in their
--- altered form; the tbl_Version row at the end tells UpdateDatabase.Update() that the database is
--- current. The settings row and the admin user are created by the code on first use.
+-- altered form, followed by the rows the steps insert (menus, menu categories, captions, the logs
+-- data source). The tbl_Version row at the end tells UpdateDatabase.Update() that the database is
+-- current, and its AppVersion 0 lets UpdateDatabase.UpdateAppVersion() add the sample form. The
+-- settings row and the admin user are created by the code on first use.
 
 -- Users, roles and permissions
 
@@ -897,6 +899,373 @@ GO
 DROP TABLE [dbo].[dsc_Time_Datasource];
 GO
 
--- Schema version 159, application version 1 (UpdateDatabase.version / UpdateDatabase.appVersion).
-INSERT INTO [dbo].[tbl_Version] ([version], [AppVersion]) VALUES (159, 1);
+-- Rows the upgrade steps insert (system menus, menu categories, their captions in tbl_Messages, menu
+-- links, the logs data source), in the order the steps run and in the steps' own T-SQL, with the
+-- UPDATE/DELETE statements of later steps that change them. Left out: inserts that only copy,
+-- convert or re-sign existing rows (none exist here) and the IP locations of step 101 (read from
+-- the host's assets/locations.txt, see README).
+
+-- Rows the steps point at but no step creates: main menu 3 (steps 65 and 154 put their categories
+-- in it) and the menu categories of type 1, 2 and 5 (found by type from step 61 on), placed in
+-- main menu 3 beside the categories the steps add.
+SET IDENTITY_INSERT [dbo].[tbl_MainMenus] ON;
+INSERT INTO [dbo].[tbl_MainMenus] ([Id], [Type]) VALUES (3, 1);
+SET IDENTITY_INSERT [dbo].[tbl_MainMenus] OFF;
+INSERT INTO [dbo].[tbl_MenuCategories] ([MainMenuId], [Type]) VALUES (3, 1);
+INSERT INTO [dbo].[tbl_MenuCategories] ([MainMenuId], [Type]) VALUES (3, 2);
+INSERT INTO [dbo].[tbl_MenuCategories] ([MainMenuId], [Type]) VALUES (3, 5);
+
+-- step 61 (UpdateDatabase.2.cs, onUpgrade)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
+    (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 2), N'همگام‌سازی متغیرهای کاربری', 'syncUserVariablesList', 11, null,0,null);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=11 and link='syncUserVariablesList'), 0, N'همگام‌سازی متغیرهای کاربری');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=11 and link='syncUserVariablesList'), 1, N'Sync User''s Variables');
+
+-- step 65 (UpdateDatabase.2.cs, onUpgrade)
+INSERT INTO [dbo].[tbl_MenuCategories] ( [MainMenuId], [Name], [Type]) VALUES (3, N'فرم‌ها', 6);
+INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 6) , 0, N'فرم‌ها');
+INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 6) , 1, N'Forms');
+INSERT INTO[dbo].[tbl_Menus] ( [MenuCategoryId], [Name], [Link], [Type], [Detail]) VALUES( (select top 1 Id from tbl_MenuCategories where [Type] = 6), N'فرم‌ها', N'forms/list', 12, NULL);
+INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (0, (select top 1 Id from tbl_Menus where [Type] = 12) , 0, N'فرم‌ها');
+INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (0, (select top 1 Id from tbl_Menus where [Type] = 12) , 1, N'Forms');
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 1000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 1);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 2000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 2);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 3000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 6);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 4000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 4);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 5000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 5);
+
+-- step 79 (UpdateDatabase.6.cs)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
+    (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 5), N'ممیزی', 'logs', 7, null,0,null);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=7 and link='logs'), 0, N'ممیزی');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=7 and link='logs'), 1, N'Logs');
+
+-- step 82 (UpdateDatabase.9.cs)
+Delete from dbo.tbl_messages where  [ObjectType] = 0 and [ObjectId] = 2169 and [Lang] = 1;
+Insert into dbo.tbl_messages ([ObjectType], [ObjectId], [Lang], [Message]) Values (0, 2169, 1, N'Datasource Relations');
+
+-- step 86 (UpdateDatabase.13.cs)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
+    (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 1), N'آپلود نمودار جدید', 'upload_chart', 13, null,0,null);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=13 and link='upload_chart'), 0, N'آپلود نمودار جدید');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=13 and link='upload_chart'), 1, N'Upload Chart');
+UPDATE [dbo].[tbl_Menus] set [type] = 14 where Link = 'logs';
+
+-- step 89 (UpdateDatabase.16.cs)
+-- @schema written out as the step computes it on a fresh database: DataTable.WriteXml of GetSchemaTable() for tbl_logs (no Url column before step 137).
+INSERT INTO [dbo].[tbl_datasources] ([Name],[Type],[AutoReresh],[LastRefresh],[Detail],[TableName]
+,[Schema],[UniqueId],[PackageId],[Trash],[Owner],[Schedule],[SystemType],[Version])
+VALUES (N'Logs', 2, 2147483647, getDate(), null, 'tbl_logs', N'<DocumentElement>
+  <SchemaTable>
+    <ColumnName>Id</ColumnName>
+    <ColumnOrdinal>0</ColumnOrdinal>
+    <ColumnSize>4</ColumnSize>
+    <NumericPrecision>10</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Id</BaseColumnName>
+    <DataType>System.Int32, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>false</AllowDBNull>
+    <ProviderType>8</ProviderType>
+    <IsIdentity>true</IsIdentity>
+    <IsAutoIncrement>true</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>true</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlInt32, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>int</DataTypeName>
+    <NonVersionedProviderType>8</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Username</ColumnName>
+    <ColumnOrdinal>1</ColumnOrdinal>
+    <ColumnSize>200</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Username</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>ClientIp</ColumnName>
+    <ColumnOrdinal>2</ColumnOrdinal>
+    <ColumnSize>100</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>ClientIp</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>ClientAgent</ColumnName>
+    <ColumnOrdinal>3</ColumnOrdinal>
+    <ColumnSize>4000</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>ClientAgent</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>EntityType</ColumnName>
+    <ColumnOrdinal>4</ColumnOrdinal>
+    <ColumnSize>100</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>EntityType</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Operation</ColumnName>
+    <ColumnOrdinal>5</ColumnOrdinal>
+    <ColumnSize>100</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Operation</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>ResultCode</ColumnName>
+    <ColumnOrdinal>6</ColumnOrdinal>
+    <ColumnSize>100</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>ResultCode</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Detail</ColumnName>
+    <ColumnOrdinal>7</ColumnOrdinal>
+    <ColumnSize>2147483647</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Detail</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>true</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Sign</ColumnName>
+    <ColumnOrdinal>8</ColumnOrdinal>
+    <ColumnSize>64</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Sign</BaseColumnName>
+    <DataType>System.Byte[], mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>21</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlBinary, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>varbinary</DataTypeName>
+    <NonVersionedProviderType>21</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Date</ColumnName>
+    <ColumnOrdinal>9</ColumnOrdinal>
+    <ColumnSize>3</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Date</BaseColumnName>
+    <DataType>System.DateTime, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>31</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.DateTime, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>date</DataTypeName>
+    <NonVersionedProviderType>31</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Time</ColumnName>
+    <ColumnOrdinal>10</ColumnOrdinal>
+    <ColumnSize>4</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>3</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Time</BaseColumnName>
+    <DataType>System.TimeSpan, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>32</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.TimeSpan, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>time</DataTypeName>
+    <NonVersionedProviderType>32</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+  <SchemaTable>
+    <ColumnName>Subject</ColumnName>
+    <ColumnOrdinal>11</ColumnOrdinal>
+    <ColumnSize>400</ColumnSize>
+    <NumericPrecision>255</NumericPrecision>
+    <NumericScale>255</NumericScale>
+    <IsUnique>false</IsUnique>
+    <BaseColumnName>Subject</BaseColumnName>
+    <DataType>System.String, mscorlib, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</DataType>
+    <AllowDBNull>true</AllowDBNull>
+    <ProviderType>12</ProviderType>
+    <IsIdentity>false</IsIdentity>
+    <IsAutoIncrement>false</IsAutoIncrement>
+    <IsRowVersion>false</IsRowVersion>
+    <IsLong>false</IsLong>
+    <IsReadOnly>false</IsReadOnly>
+    <ProviderSpecificDataType>System.Data.SqlTypes.SqlString, System.Data, Version=4.0.0.0, Culture=neutral, PublicKeyToken=b77a5c561934e089</ProviderSpecificDataType>
+    <DataTypeName>nvarchar</DataTypeName>
+    <NonVersionedProviderType>12</NonVersionedProviderType>
+    <IsColumnSet>false</IsColumnSet>
+  </SchemaTable>
+</DocumentElement>',
+cast(NEWID() as nvarchar(200)), null,0, null, null, 1, 1);
+
+-- step 90 (UpdateDatabase.17.cs)
+update [dbo].[tbl_datasources] SET [SystemType]= 4 where [TableName] = 'tbl_logs';
+
+-- step 110 (UpdateDatabase.34.cs)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
+    (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 1), N'صفحه‌های داشبورد', 'dashboards', 15, null,0,null);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=15 and link='dashboards'), 0, N'صفحه‌های داشبورد');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=15 and link='dashboards'), 1, N'Dashboards');
+
+-- step 113 (UpdateDatabase.34.cs)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
+    (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 5), N'مدیریت پوسته‌ها', 'themes', 16, null,0,null);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=16 and link='themes'), 0, N'مدیریت پوسته‌ها');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=16 and link='themes'), 1, N'Themese');
+
+-- step 122 (UpdateDatabase.4.cs)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
+    (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 5), N'مدیریت اعلان‌ها', 'eventNotifications', 17, null,0,null);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=17 and link='eventNotifications'), 0, N'مدیریت اعلان‌ها');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=17 and link='eventNotifications'), 1, N'Event Notifications');
+
+-- step 127 (UpdateDatabase.4.cs)
+INSERT INTO [tbl_Menu_MenuCategory] (MenuId, MenuCategoryId, [order])
+select Id, menuCategoryId, [order] from tbl_Menus;
+
+-- step 129 (UpdateDatabase.4.cs)
+update dbo.tbl_datasources set systemType = 6 where systemType=4 and name <>'logs';
+
+-- step 132 (UpdateDatabase.4.cs)
+Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(0, N'مدیریت متغیرهای کاربری', 'userVariables', 18, null,0,null);
+Insert Into [dbo].[tbl_Menu_MenuCategory] (MenuId, [MenuCategoryId], [Order]) values(((select top 1 Id from [dbo].[tbl_Menus] where [type]=18 and link='userVariables')), (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 2), 0);
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=18 and link='userVariables'), 0, N'مدیریت متغیرهای کاربری');
+Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=18 and link='userVariables'), 1, N'User Variables');
+
+-- step 154 (UpdateDatabase.35.cs)
+INSERT INTO [dbo].[tbl_MenuCategories] ( [MainMenuId], [Type], [Name]) VALUES (3, 7, N'ارزیابی عملکرد');
+INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 7) , 0, N'ارزیابی عملکرد');
+INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 7) , 1, N'Kpi Management');
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 1000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 1);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 2000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 2);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 3000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 7);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 4000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 6);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 5000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 4);
+UPDATE [dbo].[tbl_MenuCategories] set [Order] = 6000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 5);
+Insert Into[dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(0, N'مدیریت گردش کار', 'bpms', 19, null, 0, null);
+Insert Into[dbo].[tbl_Menu_MenuCategory] (MenuId, [MenuCategoryId], [Order]) values(((select top 1 Id from[dbo].[tbl_Menus] where[type] = 19 and link = 'bpms')), (select top 1 Id from[dbo].[tbl_MenuCategories] where [type] = 6), 0);
+Insert Into[dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values(0, (select top 1 Id from[dbo].[tbl_Menus] where[type] = 19 and link = 'bpms'), 0, N'مدیریت گردش کار');
+Insert Into[dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values(0, (select top 1 Id from[dbo].[tbl_Menus] where[type] = 19 and link = 'bpms'), 1, N'Workflow Management');
+Insert Into[dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(0, N'مدیریت شاخص‌ها', 'bsc/projects', 20, null, 0, null);
+Insert Into[dbo].[tbl_Menu_MenuCategory] (MenuId, [MenuCategoryId], [Order]) values(((select top 1 Id from[dbo].[tbl_Menus] where[type] = 20 and link = 'bsc/projects')), (select top 1 Id from[dbo].[tbl_MenuCategories] where [type] = 7), 0);
+Insert Into[dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values(0, (select top 1 Id from[dbo].[tbl_Menus] where[type] = 20 and link = 'bsc/projects'), 0, N'مدیریت شاخص‌ها');
+Insert Into[dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values(0, (select top 1 Id from[dbo].[tbl_Menus] where[type] = 20 and link = 'bsc/projects'), 1, N'Kpi Management');
+GO
+
+-- Schema version 159 (UpdateDatabase.version). AppVersion 0, the value step 134 gives the column, so
+-- that UpdateDatabase.UpdateAppVersion() runs AppVersion_1 (the sample form) on this database.
+INSERT INTO [dbo].[tbl_Version] ([version], [AppVersion]) VALUES (159, 0);
 GO
