@@ -335,7 +335,7 @@ namespace BLL.Process.DataProvider.TableForm
                             + (string.IsNullOrEmpty(sortKey) ? "" : ("sortKey " + NormalizeSortOrder(sortOrder)));
             return SqlQuery;
         }
-        private static string NormalizeSortOrder(string sortOrder)
+        internal static string NormalizeSortOrder(string sortOrder)
         {
             return string.Equals(sortOrder?.Trim(), "DESC", StringComparison.OrdinalIgnoreCase) ? "DESC" : "ASC";
         }

@@ -73,9 +73,10 @@ namespace BLL.Process.DataProvider.TableForm
             var expressions = measures.Select((m, i) => "\"aggr_" + i + "\", " + DaxUtils.replaceToDaxFormat(m.formula, datasource)).ToList();
             var first = dimensions.FirstOrDefault();
             var sortKey = TableFromPivot.getSortKey(first);
-            if (sortKey != null && sortKey != first.formula)
+            var ownSortFormula = sortKey != null && sortKey != first.formula;
+            if (ownSortFormula)
                 expressions.Add("\"sortKey\", " + DaxUtils.replaceToDaxFormat(sortKey, datasource));
-            var order = sortKey == null ? null : (sortKey == first.formula ? columns[0] : "[sortKey]") + (string.Equals(first.sortOrder?.Trim(), "DESC", StringComparison.OrdinalIgnoreCase) ? " DESC" : " ASC");
+            var order = sortKey == null ? null : (ownSortFormula ? "[sortKey]" : columns[0]) + " " + QueryGenerator.NormalizeSortOrder(first.sortOrder);
             return getQuery(filters, columns, expressions, having, top, order);
         }
 
