@@ -11,8 +11,8 @@ namespace BLL.Forms.Mini
     public class MiniHelper
     {
         /// <summary>
-        /// Mutates the input: the model's pages are cleared and not restored, so the caller's model
-        /// is left without pages afterwards.
+        /// The model's pages are detached only for the round trip and put back afterwards, so the
+        /// caller's model keeps its pages.
         /// </summary>
         public static MiniModel MapModel(Model model)
         {
@@ -21,19 +21,21 @@ namespace BLL.Forms.Mini
             // page is mapped on its own to pick the right control models.
             model.pages = null;
             var miniModel = Newtonsoft.Json.JsonConvert.DeserializeObject<MiniModel>(Newtonsoft.Json.JsonConvert.SerializeObject(model));
+            model.pages = pages;
             miniModel.pages = pages != null ? pages.Select(m => mapPage(m)).ToList() : null;
             return miniModel;
         }
 
         /// <summary>
-        /// Like MapModel, this clears the page's controls on the passed object. A null controls
-        /// list throws here, since only pages are null-checked.
+        /// Like MapModel, this detaches the page's controls for the round trip and then restores
+        /// them. A null controls list throws here, since only pages are null-checked.
         /// </summary>
         private static MiniPage mapPage(Page page)
         {
             List<Control> controls = page.controls;
             page.controls = null;
             var miniPage = Newtonsoft.Json.JsonConvert.DeserializeObject<MiniPage>(Newtonsoft.Json.JsonConvert.SerializeObject(page));
+            page.controls = controls;
             miniPage.controls = controls.Select(x => MapControl(x)).ToList();
             return miniPage;
         }
