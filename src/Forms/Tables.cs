@@ -177,12 +177,12 @@ namespace BLL.Forms
             newDs.SystemType = aa.SystemType;
             newDs.Schema = aa.Schema;
             db.tbl_DataSources.Add(newDs);
-            newDs.Sign = Integrity.Instance.CalcSign(newDs);
 
             newDs.TableName = getTablenameBaseOnMultiRowForm(tableName, m);
             newDs.Name = nPrefix + "-" + m.label;
             newDs.UniqueId = un;
             newDs.FormDetail = root.Decode();
+            newDs.Sign = Integrity.Instance.CalcSign(newDs);
             db.SaveChanges();
             return newDs;
         }
@@ -456,7 +456,7 @@ namespace BLL.Forms
 
         public static int SaveForm(int id, Model model, LogManager.RouteInfo routeInfo, int systemtype = 0)
         {
-            DashboardAppDataEntities db = new DashboardAppDataEntities();
+            using DashboardAppDataEntities db = new DashboardAppDataEntities();
             if (id > 0)
             {
                 Permissions.HasPermissionForActionWithException(Permissions.Types.Form, id, Permissions.Actions.Edit, routeInfo.username, routeInfo);
@@ -470,7 +470,7 @@ namespace BLL.Forms
             var rec = new tbl_Forms();
             bool edit = id != 0;
             Model? previuseModel = null;
-            var trans = db.Database.BeginTransaction();
+            using var trans = db.Database.BeginTransaction();
             // اصلاح علامت هائی که نمی توانند داخل نام ستواها بکار بروند
             GetAllControls(model).ToList().ForEach(c =>
             {
@@ -1287,11 +1287,11 @@ namespace BLL.Forms
 
                     var command = new System.Data.SqlClient.SqlCommand(sql, dbClient);
                     if (param != null) command.Parameters.AddRange(param.ToArray());
-                    return command.ExecuteScalar().ToString();
+                    return command.ExecuteScalar()?.ToString();
                 }
             }
             else
-                return db.Database.SqlQuery<int>(sql).FirstOrDefault().ToString();
+                return db.Database.SqlQuery<int>(sql, param?.ToArray() ?? new SqlParameter[0]).FirstOrDefault().ToString();
         }
 
         public static List<string> ExecList(string? sql, List<System.Data.SqlClient.SqlParameter>? param, DashboardAppDataEntities db, Model? model, LogManager.RouteInfo routeInfo)
@@ -1315,7 +1315,7 @@ namespace BLL.Forms
                 }
             }
             else
-                return db.Database.SqlQuery<int>(sql).ToList().Select(m => m.ToString() ?? "").ToList();
+                return db.Database.SqlQuery<int>(sql, param?.ToArray() ?? new SqlParameter[0]).ToList().Select(m => m.ToString() ?? "").ToList();
         }
     }
 }
