@@ -56,7 +56,9 @@ namespace BLL.KPI
 					if (!SqlAggregates.Contains(aggregation.ToUpperInvariant()))
 						throw new Exception("Invalid aggregation");
 
-					var sqlSelectSum = String.Format("Select {0}(value) from [dbo].[kpi_Values] where KpiId={1}", aggregation, kpi.id);
+					var sqlSelectSum = String.Format(aggregation.ToUpperInvariant() == "COUNT"
+						? "Select CAST({0}(value) AS decimal(10,0)) from [dbo].[kpi_Values] where KpiId={1}"
+						: "Select {0}(value) from [dbo].[kpi_Values] where KpiId={1}", aggregation, kpi.id);
 
 					// SQL aggregates over zero rows yield NULL (COUNT yields 0), so an indicator
 					// without values returns null.
@@ -87,6 +89,18 @@ namespace BLL.KPI
 						case "count":
 							// Counts child indicators, not stored values, and ignores weights.
 							return cModels.Count();
+						case "stdev":
+						case "stdevp":
+						case "var":
+						case "varp":
+							// As in SQL: the sample forms divide by n - 1 and give null for a single child.
+							var weighted = cModels.Select(m => (double)((m.value ?? 0) * (decimal)m.weight)).ToList();
+							var n = weighted.Count - (aggregation.ToLower().EndsWith("p") ? 0 : 1);
+							if (n <= 0)
+								return null;
+							var mean = weighted.Average();
+							var variance = weighted.Sum(v => (v - mean) * (v - mean)) / n;
+							return (decimal)(aggregation.ToLower().StartsWith("var") ? variance : Math.Sqrt(variance));
 						default:
 							return 0;
 					}
