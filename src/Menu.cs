@@ -95,7 +95,7 @@ namespace BLL
 
                 using (DashboardAppDataEntities db = new DashboardAppDataEntities())
                 {
-                    var auth = Security.Permissions.HasPermissionForAction(2, ids, 4, routeInfo.username, null);
+                    var auth = Security.Permissions.HasPermissionForAction(2, ids, 4, routeInfo?.username, null);
 
                     ids = ids.Where(m => auth.Contains(m)).ToList();
                     var menus = db.tbl_Menus.Where(m => ids.Contains(m.Id)).ToList();
