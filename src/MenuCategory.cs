@@ -67,6 +67,7 @@ namespace BLL
                 catch (System.Data.Entity.Validation.DbEntityValidationException dbEx)
                 {
                     var validationErrors = dbEx.EntityValidationErrors;
+                    throw;
                 }
                 return new MenuCategory(m);
             }
