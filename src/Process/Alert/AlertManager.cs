@@ -174,7 +174,7 @@ namespace BLL.Process.Alert
                     bool hasPercent= System.Text.RegularExpressions.Regex.IsMatch(_format, ".*%.*");
                     // The digits after the dot get a leading "0" so that an empty digit run parses
                     // as 0. For example, ".2f" becomes "02", which parses as 2.
-                    var numberOfHasG= int.Parse(System.Text.RegularExpressions.Regex.Replace(_format, ".*\\.(\\d*).*","0$1"));
+                    var numberOfHasG= int.Parse("0" + System.Text.RegularExpressions.Regex.Match(_format, ".*\\.(\\d*)").Groups[1].Value);
 
                     var nf = "";
                     if (hasComma)
@@ -216,7 +216,7 @@ namespace BLL.Process.Alert
             {
                 // The leading ".*" is greedy, so when the tag appears more than once, the range
                 // comes from the last one.
-                var rep = System.Text.RegularExpressions.Regex.Replace(format, ".*@{"+ p + ":(\\d+:\\d+)}.*", "$1").Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
+                var rep = System.Text.RegularExpressions.Regex.Replace(format, ".*@{"+ p + ":(\\d+:\\d+)}.*", "$1", System.Text.RegularExpressions.RegexOptions.Singleline).Split(new string[] { ":" }, StringSplitOptions.RemoveEmptyEntries);
                 return rep.Select(m => int.Parse(m)).ToArray();
             }
             else
