@@ -356,7 +356,7 @@ namespace BLL.Process.Alert
                 #region occure
                 if (schedule.occure.Equals("daily"))
                 {
-                    ts_trig = new DailyTrigger((short)schedule.dailyRecurs.Value);
+                    ts_trig = new DailyTrigger((short)(schedule.dailyRecurs ?? 1));
                 }
 
                 if (schedule.occure.Equals("weekly"))
@@ -364,7 +364,8 @@ namespace BLL.Process.Alert
                     ts_trig = new WeeklyTrigger(DaysOfTheWeek.Sunday, 1);
 
                     var _ts_trig = (WeeklyTrigger)ts_trig;
-                    _ts_trig.WeeksInterval = (short)schedule.weeklyRecurs.Value;
+                    _ts_trig.DaysOfWeek = 0;
+                    _ts_trig.WeeksInterval = (short)(schedule.weeklyRecurs ?? 1);
                     if (schedule.weeklySat) _ts_trig.DaysOfWeek |= DaysOfTheWeek.Saturday;
                     if (schedule.weeklySun) _ts_trig.DaysOfWeek |= DaysOfTheWeek.Sunday;
                     if (schedule.weeklyMon) _ts_trig.DaysOfWeek |= DaysOfTheWeek.Monday;
