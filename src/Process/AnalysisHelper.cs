@@ -306,14 +306,16 @@ namespace BLL.Process
                 hierarchyInfos[0].formula = DataSources.ValidateQueryGloabalVariablesImp(hierarchyInfos[0].formula, props, globals);
             }
             string query = $"SELECT DISTINCT {Regex.Replace(hierarchyInfos[0].formula, @"\{selection\}", "", RegexOptions.IgnoreCase)} FROM {from}";
-            var connection = new SqlConnection(db.Database.Connection.ConnectionString);
-            connection.Open();
-            SqlCommand command = new SqlCommand(query, connection);
+            using (var connection = new SqlConnection(db.Database.Connection.ConnectionString))
+            {
+                connection.Open();
+                SqlCommand command = new SqlCommand(query, connection);
 
-            SqlDataReader dr = command.ExecuteReader(CommandBehavior.SchemaOnly);
-            var isNumber = BLL.Process.DataSource.Helper.InNumber(dr.GetSchemaTable().Rows[0]["DataTypeName"].ToString());
-            dr.Close();
-            return isNumber;
+                SqlDataReader dr = command.ExecuteReader(CommandBehavior.SchemaOnly);
+                var isNumber = BLL.Process.DataSource.Helper.InNumber(dr.GetSchemaTable().Rows[0]["DataTypeName"].ToString());
+                dr.Close();
+                return isNumber;
+            }
 
         }
         #region GetMember
@@ -614,7 +616,6 @@ namespace BLL.Process
                 }
                 rlt.Add(level);
             }
-            rlt.Sort();
             return rlt;
         }
 
