@@ -294,7 +294,11 @@ namespace BLL.Process
                     ExportApi = c.ExportApi,
                 };
 
-                cc.tbl_DataSources.Add(c.tbl_DataSources.FirstOrDefault());
+                var lastDataSource = c.tbl_DataSources.FirstOrDefault();
+                if (lastDataSource != null)
+                {
+                    cc.tbl_DataSources.Add(lastDataSource);
+                }
 
                 dbApp.tbl_Charts.Add(cc);
                 
