@@ -37,7 +37,7 @@ namespace BLL.Process
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked { return (id * 397) ^ isCustom.GetHashCode(); }
         }
     }
 
