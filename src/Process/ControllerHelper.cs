@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Web.Mvc;
 
 
@@ -19,7 +20,7 @@ namespace BLL.Process
             // With no errors the result is just "<ul></ul>". Each item is followed by a newline.
             String exceptionMessage = "<ul>";
             foreach (var error in allErrors)
-                exceptionMessage += "<li>" + error.ErrorMessage + "</li>" + Environment.NewLine;
+                exceptionMessage += "<li>" + WebUtility.HtmlEncode(error.ErrorMessage) + "</li>" + Environment.NewLine;
             exceptionMessage += "</ul>";
             return exceptionMessage;
         }
