@@ -237,7 +237,7 @@ namespace BLL.Process
             pirs.Add(new security_PermissionsInRoles()
             {
                 RoleId = Role.Id ,
-                ObjectId = db.tbl_Menus.FirstOrDefault(m=>m.Id==userId)?.MenuCategoryId??0 ,
+                ObjectId = db.tbl_Menus.FirstOrDefault(m=>m.Id==menuId)?.MenuCategoryId??0 ,
                 Action = 1 ,
                 ObjectType = 3
             });
