@@ -93,8 +93,8 @@ namespace BLL.Process.DataCompare
             var sTime = System.Diagnostics.Stopwatch.StartNew();
             // Both sides are read in full into memory. The destination's schema table supplies the
             // parameter types for the inserts.
-            var source = getChecksum(sConn, table, sTrans, out var srcSchema);
-            var destination = getChecksum(dConn, table, dTrans, out var dstSchema);
+            var source = getChecksum(sConn, schema, table, sTrans, out var srcSchema);
+            var destination = getChecksum(dConn, schema, table, dTrans, out var dstSchema);
 
             var names = source.AsEnumerable();
 
@@ -133,8 +133,8 @@ namespace BLL.Process.DataCompare
                 return;
             var cmd = dConn.CreateCommand();
             cmd.Transaction = dTrans;
-            var query = foreignKeys.Select(m => $@"ALTER TABLE {quoteName(schema)}.{quoteName(table)} 
-                                ADD FOREIGN KEY({quoteName(m.Column)}) REFERENCES{quoteName(m.RefTableSchema)}.{quoteName(m.RefTable)} ({quoteName(m.RefColumn)})");
+            var query = foreignKeys.GroupBy(m => m.ConstraintName).Select(g => $@"ALTER TABLE {quoteName(schema)}.{quoteName(table)} 
+                                ADD {(string.IsNullOrEmpty(g.Key) ? "" : "CONSTRAINT " + quoteName(g.Key) + " ")}FOREIGN KEY({string.Join(", ", g.Select(m => quoteName(m.Column)))}) REFERENCES{quoteName(g.First().RefTableSchema)}.{quoteName(g.First().RefTable)} ({string.Join(", ", g.Select(m => quoteName(m.RefColumn)))}){(string.IsNullOrEmpty(g.First().DeleteCascade) ? "" : " ON DELETE " + g.First().DeleteCascade)}{(string.IsNullOrEmpty(g.First().UpdateCascade) ? "" : " ON UPDATE " + g.First().UpdateCascade)}");
             cmd.CommandText = string.Join("; ", query);
            
             cmd.ExecuteNonQuery();
@@ -217,15 +217,15 @@ namespace BLL.Process.DataCompare
         }
 
         /// <summary>
-        /// Deletes the rows by primary key columns only, in batches of several DELETE statements
-        /// per command.
+        /// Deletes the rows by primary key columns, or by every column when the table has no
+        /// primary key, in batches of several DELETE statements per command.
         /// </summary>
         public static void delete(List<System.Data.DataRow> forUpdateOrAdd, string table, string schama, List<string> ids, DataColumnCollection columnNames, SqlConnection dConn, SqlTransaction dTrans)
         {
             var cmd = dConn.CreateCommand();
             cmd.Transaction = dTrans;
             cmd.CommandText = $"select top 1 version from dbo.tbl_version";
-            var idsIndex = ids.Select(m => columnNames.IndexOf(m)).ToList();
+            var idsIndex = (ids.Count > 0 ? ids.Select(m => columnNames.IndexOf(m)) : columnNames.Cast<DataColumn>().Select(c => c.Ordinal)).ToList();
             var rowCount = forUpdateOrAdd.Count;
             // Keeps each command under about 2000 parameters, below SQL Server's limit of 2100.
             // One key column gives step 1000. Three key columns give 2000 / 3 = 666.
@@ -243,6 +243,9 @@ namespace BLL.Process.DataCompare
                 {
                     var whousis = idsIndex.Select(index =>
                     {
+                        // A null column is matched with "is null", because "= null" never matches.
+                        if (m[index] == null || m[index] is DBNull)
+                            return $"{ quoteName(columnNames[index].ColumnName) } is null";
                         var pName = "@d" + pIndex++;
                         // A null from the indexer becomes DBNull.Value so the parameter is still
                         // sent.
@@ -413,6 +416,19 @@ namespace BLL.Process.DataCompare
             rd.Close();
             return dataTable;
         }
+
+        private static DataTable getChecksum(SqlConnection sConn, string schema, string table, SqlTransaction sTrans, out DataTable columnsSchema)
+        {
+            SqlCommand sCmd = sConn.CreateCommand();
+            sCmd.CommandText = "select  * from " + quoteName(schema) + "." + quoteName(table);
+            sCmd.Transaction = sTrans;
+            var rd = sCmd.ExecuteReader();
+            columnsSchema = rd.GetSchemaTable();
+            var dataTable = new DataTable();
+            dataTable.Load(rd);
+            rd.Close();
+            return dataTable;
+        }
     }
 
     /// <summary>
@@ -452,7 +468,8 @@ namespace BLL.Process.DataCompare
     }
 
     /// <summary>
-    /// Compares rows by the text of all their columns, each value prefixed with ";". Equals
+    /// Compares rows by the text of all their columns, each value prefixed with ";" and a null
+    /// written as ":", with binary and time values written in full. Equals
     /// compares MD5 digests of that text. GetHashCode hashes the same text, so equal rows always
     /// share a hash code, as Except requires.
     /// </summary>
@@ -477,10 +494,23 @@ namespace BLL.Process.DataCompare
             var item = "";
             for (int i = 0; i < row.Table.Columns.Count; i++)
             {
-                item += ";" + row[i].ToString();
+                item += valueText(row[i]);
             };
             // The constant only shifts the value. Equal strings still give equal hash codes.
             return unchecked(17 * 23) + comparer.GetHashCode(item);
+        }
+
+        private static string valueText(object value)
+        {
+            if (value == null || value is DBNull)
+                return ":";
+            if (value is byte[] bytes)
+                return ";" + Convert.ToBase64String(bytes);
+            if (value is DateTime date)
+                return ";" + date.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+            if (value is DateTimeOffset offset)
+                return ";" + offset.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
+            return ";" + value.ToString();
         }
 
         private string getHash(DataRow row)
@@ -488,7 +518,7 @@ namespace BLL.Process.DataCompare
             var item = "";
             for (int i = 0; i < row.Table.Columns.Count; i++)
             {
-                item += ";" + row[i].ToString();
+                item += valueText(row[i]);
             };
             using (var md5 = System.Security.Cryptography.MD5.Create())
             {
@@ -521,7 +551,7 @@ namespace BLL.Process.DataCompare
             typeMap[typeof(bool)] = SqlDbType.Bit;
             typeMap[typeof(DateTime)] = SqlDbType.DateTime2;
             typeMap[typeof(DateTimeOffset)] = SqlDbType.DateTimeOffset;
-            typeMap[typeof(decimal)] = SqlDbType.Money;
+            typeMap[typeof(decimal)] = SqlDbType.Decimal;
             typeMap[typeof(float)] = SqlDbType.Real;
             typeMap[typeof(double)] = SqlDbType.Float;
             typeMap[typeof(TimeSpan)] = SqlDbType.Time;
