@@ -292,7 +292,8 @@ namespace BLL.Process.DataProvider
 
                 for (var i = 1; i < data.ChartInfo.Hierarchies.Count; i++)
                 {
-                    var datasourceId = BLL.Process.DataProvider.TableForm.TableFromPivot.GetDatasourceInFormulaInt(data.ChartInfo.Hierarchies[i].formula)?.Item2?.First();
+                    var datasourceId = BLL.Process.DataProvider.TableForm.TableFromPivot.GetDatasourceInFormulaInt(data.ChartInfo.Hierarchies[i].formula)?.Item2?.FirstOrDefault();
+                    if (datasourceId == null || datasourceId == 0) datasourceId = data.ChartInfo.DataSourceId;
                     var tmp = await GetColumnMembers_impl(new UserControlModel()
                     {
                         chartId = -1,
@@ -312,9 +313,9 @@ namespace BLL.Process.DataProvider
 
                     var matrixOtherHierarchies = JsonConvert.DeserializeAnonymousType(tmp2, new
                     {
-                        fields = new List<KeyValueUpper>()
+                        data = new List<KeyValueUpper>()
                     });
-                    matrixOther.Add(matrixOtherHierarchies.fields);
+                    matrixOther.Add(matrixOtherHierarchies.data);
                 }
 
             }
