@@ -199,14 +199,13 @@ namespace BLL.Process.DataProvider
 
             if (Combo.removeZeroValues)
             {
-                var temp = 0;
-                // A row survives only if some cell parses as an integer other than "0". A row
-                // whose only non-zero cells are fractional, such as "2.5", is dropped too.
+                double temp = 0;
+                // A row survives only if some cell parses as a number other than zero.
                 var index = matrix2.Select((m, i) => new
                     {
                         index = i,
                         value = m,
-                        notZero = m.Any(p => int.TryParse(p, out temp) && p != null && p != "0")
+                        notZero = m.Any(p => p != null && double.TryParse(p, NumberStyles.Float, cultureInfo, out temp) && temp != 0)
                     })
                     .Where(m => m.notZero)
                     .Select(m => m.index)
