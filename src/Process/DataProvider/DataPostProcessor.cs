@@ -133,6 +133,8 @@ namespace BLL.Process.DataProvider
             {
                 foreach (var field in fields)
                 {
+                    var labelCount = labels?.Count ?? 0;
+                    var rowCounts = series?.Select(row => row.Count).ToList();
                     try
                     {
                         calculateField(field, labels, series);
@@ -140,6 +142,8 @@ namespace BLL.Process.DataProvider
                     catch (Exception ex)
                     {
                         Debugger.LogException(ex);
+                        if (labels != null && labels.Count > labelCount) labels.RemoveRange(labelCount, labels.Count - labelCount);
+                        for (var k = 0; rowCounts != null && k < series.Count; k++) if (series[k].Count > rowCounts[k]) series[k].RemoveRange(rowCounts[k], series[k].Count - rowCounts[k]);
                     }
                 }
                 logs.Add("4=" + sw.ElapsedMilliseconds.ToString());
@@ -210,7 +214,9 @@ namespace BLL.Process.DataProvider
 
                 }
 
-                indexes.Add(new Tuple<int, int>(int.Parse(m.Groups[1].Value), colFn));
+                int rowOffset;
+                int.TryParse(m.Groups[1].Value, out rowOffset);
+                indexes.Add(new Tuple<int, int>(rowOffset, colFn));
                 return $"${(indexes.Count - 1).ToString()}";
 
             });
@@ -235,7 +241,7 @@ namespace BLL.Process.DataProvider
                         var r = series[i].Select(x => String.IsNullOrEmpty(x) ? (object)0 : x);
                         try
                         {
-                            r = series[i].Select(x => String.IsNullOrEmpty(x) ? (object)(decimal)0 : (object)Decimal.Parse(x));
+                            r = series[i].Select(x => String.IsNullOrEmpty(x) ? (object)(decimal)0 : (object)Decimal.Parse(x)).ToList();
                         }
                         catch (Exception exc)
                         {
@@ -243,11 +249,11 @@ namespace BLL.Process.DataProvider
                         }
                         switch (m.Groups[4].Value?.ToLower())
                         {
-                            case "min_row": rValue = r.Min().ToString(); break;
+                            case "min_row": rValue = Convert.ToString(r.Min(), ci); break;
                             case "count_row": rValue = r.Count().ToString(); break;
-                            case "max_row": rValue = r.Max().ToString(); break;
-                            case "avg_row": rValue = ((r.Sum(x => (decimal)x)) / r.Count()).ToString(); break;
-                            case "sum_row": rValue = (r.Sum(x => (decimal)x)).ToString(); break;
+                            case "max_row": rValue = Convert.ToString(r.Max(), ci); break;
+                            case "avg_row": rValue = ((r.Sum(x => (decimal)x)) / r.Count()).ToString(ci); break;
+                            case "sum_row": rValue = (r.Sum(x => (decimal)x)).ToString(ci); break;
                             default: break;
                         }
                         return rValue;
@@ -272,7 +278,7 @@ namespace BLL.Process.DataProvider
                         var r = series.Select(x => string.IsNullOrEmpty(x[gCol]?.ToString()) ? (object)"0" : (object)x[gCol]);
                         try
                         {
-                            r = series.Select(x => (object)Decimal.Parse(string.IsNullOrEmpty(x[gCol]?.ToString()) ? "0" : x[gCol]));
+                            r = series.Select(x => (object)Decimal.Parse(string.IsNullOrEmpty(x[gCol]?.ToString()) ? "0" : x[gCol])).ToList();
                         }
                         catch (Exception exc)
                         {
@@ -281,11 +287,11 @@ namespace BLL.Process.DataProvider
                         var retVal = "";
                         switch (m.Groups[1].Value?.ToLower())
                         {
-                            case "min": retVal = r.Min().ToString(); break;
-                            case "max": retVal = r.Max().ToString(); break;
+                            case "min": retVal = Convert.ToString(r.Min(), ci); break;
+                            case "max": retVal = Convert.ToString(r.Max(), ci); break;
                             case "count": retVal = r.Count().ToString(); break;
-                            case "avg": return ((r.Sum(mx => (decimal)mx)) / r.Count()).ToString(); 
-                            case "sum": return (r.Sum(mx => (decimal)mx)).ToString(); 
+                            case "avg": return ((r.Sum(mx => (decimal)mx)) / r.Count()).ToString(ci); 
+                            case "sum": return (r.Sum(mx => (decimal)mx)).ToString(ci); 
                             default: break;
                         }
                         cache.Add(m.Groups[0].Value, retVal);
