@@ -37,35 +37,44 @@ namespace BLL.Process.DataProvider.OlapForm
 
         public List<AnalysisHelper.MeasureGroup> getCubeList(AdomdConnection conn, long datasourceId, string username, LogManager.RouteInfo routeInfo)
         {
-            if (!this.mapCubeList.ContainsKey(datasourceId))
+            lock (this.mapCubeList)
             {
-                AnalysisHelper h = new AnalysisHelper((int)datasourceId, username, routeInfo);
-                mapCubeList.Add(datasourceId, h.getCubeList(conn));
-            }
+                if (!this.mapCubeList.ContainsKey(datasourceId))
+                {
+                    AnalysisHelper h = new AnalysisHelper((int)datasourceId, username, routeInfo);
+                    mapCubeList.Add(datasourceId, h.getCubeList(conn));
+                }
 
-            return this.mapCubeList[datasourceId];
+                return this.mapCubeList[datasourceId];
+            }
         }
 
         public object GetSchemaObject(SchemaObjectType t, string uniquname, AdomdConnection conn, long datasourceId, string cubeName)
         {
             var key = datasourceId.ToString() + "-" + cubeName + "-" + uniquname;
-            if (!this.SchemaObjectMap.ContainsKey(key))
+            lock (this.SchemaObjectMap)
             {
-                if (conn.State == System.Data.ConnectionState.Closed)
-                    conn.Open();
-                SchemaObjectMap[key] = conn.Cubes[cubeName].GetSchemaObject(t, uniquname);
-                if (t == SchemaObjectType.ObjectTypeHierarchy)
+                if (!this.SchemaObjectMap.ContainsKey(key))
                 {
-                    var hs = ((Hierarchy)SchemaObjectMap[key]).HierarchyOrigin;
+                    if (conn.State == System.Data.ConnectionState.Closed)
+                        conn.Open();
+                    SchemaObjectMap[key] = conn.Cubes[cubeName].GetSchemaObject(t, uniquname);
+                    if (t == SchemaObjectType.ObjectTypeHierarchy)
+                    {
+                        var hs = ((Hierarchy)SchemaObjectMap[key]).HierarchyOrigin;
+                    }
                 }
-            }
 
-            return SchemaObjectMap[key];
+                return SchemaObjectMap[key];
+            }
         }
 
         public void ClearCache(int datasourceId, string cubeName)
         {
-            mapCubeList.Clear();
+            lock (this.mapCubeList)
+            {
+                mapCubeList.Clear();
+            }
             var key = datasourceId.ToString() + "-" + cubeName;
             if (this.map.ContainsKey(key))
                 this.map.Remove(key);
