@@ -123,6 +123,7 @@ namespace BLL.Process.DataProvider.OlapForm
             // can read the same keys either way.
             if (rows.Count == 0)
             {
+                conn.Close(false);
                 return JavaScriptSerializer.Serialize(new
                 {
                     columnsDimensionCount = 1,
@@ -562,7 +563,9 @@ namespace BLL.Process.DataProvider.OlapForm
                 ChartInfo.CubeName);
 
 
-            return member.ParentLevel.ParentHierarchy.UniqueName;
+            var hierarchyUniqueName = member.ParentLevel.ParentHierarchy.UniqueName;
+            conn.Close(false);
+            return hierarchyUniqueName;
         }
     }
 
