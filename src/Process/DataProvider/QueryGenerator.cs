@@ -173,7 +173,7 @@ namespace BLL.Process.DataProvider
                 var item = TableFromPivot.GetDatasourceInFormulaInt(datasourceName);
                 item.Item2.AddRange(groupByDatasources);
                 return new { hirerarchy = m, d = item };
-            }).GroupBy(m => string.Join(", ", groupByDatasources)).ToList();
+            }).GroupBy(m => string.Join(", ", m.d.Item2.Distinct().OrderBy(x => x))).ToList();
             List<QueryGenerator> lastQueries = aggClusters.Select((item, i) =>
             {
 
@@ -285,8 +285,7 @@ namespace BLL.Process.DataProvider
 
         public static string regexEscap(string input)
         {
-            return input.Replace(".", "\\.").Replace("[", "\\[")
-            .Replace("]", "\\]");
+            return Regex.Escape(input);
         }
 
         public List<string> TempTables { get; set; }

@@ -341,7 +341,7 @@ namespace BLL.Process.DataProvider.TableForm
         }
         public static string regexEscap(string input)
         {
-            return input.Replace(".", @"\.").Replace("[", @"\[").Replace("]", @"\]");
+            return Regex.Escape(input);
         }
         public List<string> TempTables { get; set; }
         public class TableSelectInfo
