@@ -214,7 +214,7 @@ namespace BLL.Process.DataProvider.TableForm
                 var result = TableFromPivot.GetDatasourceInFormulaInt(formula);
                 result.Item2.AddRange(groupByDatasources);
                 return new { hirerarchy = m, d = result };
-            }).GroupBy(m => string.Join(", ", groupByDatasources)).ToList();
+            }).GroupBy(m => string.Join(", ", m.d.Item2.Distinct().OrderBy(x => x))).ToList();
 
             var QueryGenerators = clusters.Select((item, i) =>
             {
