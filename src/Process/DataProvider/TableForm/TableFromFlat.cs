@@ -813,8 +813,8 @@ namespace BLL.Process.DataProvider.TableForm
                 whereList = FinalWhereListCoverted,
                 Uniquenames,
                 exQuery = !GetQuery ? null : new { FinalSelect, filter, innerJoin, tempTables },
-                editable = formBatchDelete,
-                deletable = formBatchEdit,
+                editable = formBatchEdit,
+                deletable = formBatchDelete,
                 typesss = columnTypes
             });
         }
