@@ -175,18 +175,18 @@ namespace BLL.Process.DataSource
             }
             if (Type == 1)
             {
-                con += !string.IsNullOrEmpty(Host) ? "data source=" + Host + ";" : "";
-                con += !string.IsNullOrEmpty(Database) ? "initial catalog=" + Database + ";" : "";
+                con += !string.IsNullOrEmpty(Host) ? "data source=" + QuoteConnectionValue(Host) + ";" : "";
+                con += !string.IsNullOrEmpty(Database) ? "initial catalog=" + QuoteConnectionValue(Database) + ";" : "";
                 // When lang is 0, localeidentifier=1065 is appended; any other lang leaves the
                 // server's default locale in place.
                 con += "Integrated Security=SSPI;" + (lang == 0 ? "localeidentifier=1065;" : "");
             }
             else if (Type == 2)
             {
-                con += !string.IsNullOrEmpty(Host) ? "Data Source=" + Host + ";" : "";
-                con += !string.IsNullOrEmpty(Database) ? "Database=" + Database + ";" : "";
-                con += !string.IsNullOrEmpty(Username) ? "User ID=" + Username + ";" : "";
-                con += !string.IsNullOrEmpty(Password) ? "Password=" + Password + ";" : "";
+                con += !string.IsNullOrEmpty(Host) ? "Data Source=" + QuoteConnectionValue(Host) + ";" : "";
+                con += !string.IsNullOrEmpty(Database) ? "Database=" + QuoteConnectionValue(Database) + ";" : "";
+                con += !string.IsNullOrEmpty(Username) ? "User ID=" + QuoteConnectionValue(Username) + ";" : "";
+                con += !string.IsNullOrEmpty(Password) ? "Password=" + QuoteConnectionValue(Password) + ";" : "";
                 // Windows authentication adds SSPI after any User ID and Password that were
                 // written, so both kinds of credentials can appear in one string.
                 if (Authentication == Authentication_WINDOWS)
@@ -204,12 +204,12 @@ namespace BLL.Process.DataSource
             }
             else if (Type == 3)
             {
-                con += !string.IsNullOrEmpty(Host) ? "server=" + Host + ";" : "";
+                con += !string.IsNullOrEmpty(Host) ? "server=" + QuoteConnectionValue(Host) + ";" : "";
                 // A Port of 0 omits the key, so the MySQL provider's default port is used.
                 con += Port != 0 ? "port=" + Port + ";" : "";
-                con += !string.IsNullOrEmpty(Database) ? "database=" + Database + ";" : "";
-                con += !string.IsNullOrEmpty(Username) ? "user =" + Username + ";" : "";
-                con += !string.IsNullOrEmpty(Password) ? "password=" + Password + ";" : "";
+                con += !string.IsNullOrEmpty(Database) ? "database=" + QuoteConnectionValue(Database) + ";" : "";
+                con += !string.IsNullOrEmpty(Username) ? "user =" + QuoteConnectionValue(Username) + ";" : "";
+                con += !string.IsNullOrEmpty(Password) ? "password=" + QuoteConnectionValue(Password) + ";" : "";
             }
 
             return con;
@@ -225,28 +225,37 @@ namespace BLL.Process.DataSource
             string con = "";
             if (Type == 1)
             {
-                con += !string.IsNullOrEmpty(Host) ? "data source=" + Host + ";" : "";
-                con += !string.IsNullOrEmpty(Database) ? "initial catalog=" + Database + ";" : "";
+                con += !string.IsNullOrEmpty(Host) ? "data source=" + QuoteConnectionValue(Host) + ";" : "";
+                con += !string.IsNullOrEmpty(Database) ? "initial catalog=" + QuoteConnectionValue(Database) + ";" : "";
                 con += "Integrated Security=SSPI;localeidentifier=1065;";
             }
             else if (Type == 2)
             {
-                con += !string.IsNullOrEmpty(Host) ? "Server=" + Host + ";" : "";
-                con += !string.IsNullOrEmpty(Database) ? "Database=" + Database + ";" : "";
-                con += !string.IsNullOrEmpty(Username) ? "UID=" + Username + ";" : "";
-                con += !string.IsNullOrEmpty(Password) ? "PWD=" + Password + ";" : "";
+                con += !string.IsNullOrEmpty(Host) ? "Server=" + QuoteConnectionValue(Host) + ";" : "";
+                con += !string.IsNullOrEmpty(Database) ? "Database=" + QuoteConnectionValue(Database) + ";" : "";
+                con += !string.IsNullOrEmpty(Username) ? "UID=" + QuoteConnectionValue(Username) + ";" : "";
+                con += !string.IsNullOrEmpty(Password) ? "PWD=" + QuoteConnectionValue(Password) + ";" : "";
                 con = con ?? "";
             }
             else if (Type == 3)
             {
-                con += !string.IsNullOrEmpty(Host) ? "server=" + Host + ";" : "";
+                con += !string.IsNullOrEmpty(Host) ? "server=" + QuoteConnectionValue(Host) + ";" : "";
                 con += Port != 0 ? "port=" + Port + ";" : "";
-                con += !string.IsNullOrEmpty(Database) ? "database=" + Database + ";" : "";
-                con += !string.IsNullOrEmpty(Username) ? "UID=" + Username + ";" : "";
-                con += !string.IsNullOrEmpty(Password) ? "password=" + Password + ";" : "";
+                con += !string.IsNullOrEmpty(Database) ? "database=" + QuoteConnectionValue(Database) + ";" : "";
+                con += !string.IsNullOrEmpty(Username) ? "UID=" + QuoteConnectionValue(Username) + ";" : "";
+                con += !string.IsNullOrEmpty(Password) ? "password=" + QuoteConnectionValue(Password) + ";" : "";
             }
 
             return con;
+        }
+
+        private static string QuoteConnectionValue(string value)
+        {
+            if (value.IndexOfAny(new[] { ';', '=', '\'', '"' }) < 0)
+            {
+                return value;
+            }
+            return "\"" + value.Replace("\"", "\"\"") + "\"";
         }
 
         public IntervalFetchModel intervalFetch { get; set; }
