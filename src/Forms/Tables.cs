@@ -309,7 +309,7 @@ namespace BLL.Forms
                 {
                     try
                     {
-                        var ds = db.tbl_DataSources.Find(int.Parse(m.dropdown.remoteDatasource.value));
+                        var ds = db.tbl_DataSources.Find((long)int.Parse(m.dropdown.remoteDatasource.value));
                         var remoteColumnKey = m.dropdown.remoteColumnKey;
                         if (ds.SystemType != 0)
                         {
@@ -426,7 +426,7 @@ namespace BLL.Forms
                 if (model.mapTable?.externalTable != true)
                 {
                     using (var db = new DashboardAppDataEntities())
-                        tableName = db.tbl_DataSources.Find(int.Parse(model.mapTable.datasource.value)).TableName;
+                        tableName = db.tbl_DataSources.Find((long)int.Parse(model.mapTable.datasource.value)).TableName;
                 }
                 else if (!string.IsNullOrEmpty(model?.mapTable?.tableName))
                 {

@@ -38,7 +38,7 @@ namespace BLL.Process
             datasourceId = DataSourceId.GetValueOrDefault();
             EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
             db.Configuration.LazyLoadingEnabled = true;
-            EDMs.tbl_DataSources datasource = db.tbl_DataSources.Find(DataSourceId);
+            EDMs.tbl_DataSources datasource = db.tbl_DataSources.Find((long?)DataSourceId);
             model = new BLL.Process.DataSource.DataSourceAddMsOlap(datasource, routeInfo);
 
             user = Security.Users.getUserByUsername(username);
@@ -233,7 +233,7 @@ namespace BLL.Process
         public static DataObjects.Dimension GetDatasourceDimention(int id)
         {
             EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
-            EDMs.tbl_DataSources datasource = db.tbl_DataSources.Find(id);
+            EDMs.tbl_DataSources datasource = db.tbl_DataSources.Find((long)id);
             DataSet ds = new DataSet();
             ds.ReadXml(new StringReader(datasource.Schema));
 
@@ -284,7 +284,7 @@ namespace BLL.Process
             }
             EDMs.DashboardAppDataEntities db = new EDMs.DashboardAppDataEntities();
             var p = DataProvider.TableForm.TableFromPivot.GetDatasourceInFormulaInt(Uniquename).Item2;
-            var ds = db.tbl_DataSources.Find(p.First());
+            var ds = db.tbl_DataSources.Find((long)p.First());
             if (ds.ModelType == 1)
             {
                 return OLAP.OlapHelper.IsNumber(Process.DataProvider.TableForm.DatasourceColumns.Instance.datasources.First(m => m.datasource.Id == ds.Id).columns.FirstOrDefault(m => m.name == DataProvider.DaxUtils.getColumnName(Uniquename).value).type);

@@ -181,7 +181,7 @@ namespace BLL.Process
             // A DataSourceId of 0 or less leaves the chart without a data source.
             if (DataSourceId >0)
             {
-                c.tbl_DataSources.Add(dbApp.tbl_DataSources.Find(DataSourceId));
+                c.tbl_DataSources.Add(dbApp.tbl_DataSources.Find((long)DataSourceId));
             }
             dbApp.SaveChanges();
 
@@ -367,7 +367,7 @@ namespace BLL.Process
             c.tbl_DataSources.Clear();
             if (datasourceId > 0)
             {
-                c.tbl_DataSources.Add(dbApp.tbl_DataSources.Find(datasourceId));
+                c.tbl_DataSources.Add(dbApp.tbl_DataSources.Find((long?)datasourceId));
             }
 
 

@@ -295,7 +295,7 @@ namespace BLL.Process
             relatedDs = relatedDs.Distinct().ToList();
             foreach (var dsId in relatedDs)
             {
-                var Datasource = new DashboardAppDataEntities().tbl_DataSources.Find(dsId);
+                var Datasource = new DashboardAppDataEntities().tbl_DataSources.Find((long)dsId);
                 if (Datasource == null) return null;
 
                 bool disable = false;
@@ -372,7 +372,7 @@ namespace BLL.Process
         }
         public static tbl_DataSources GetDataSourceById(int Id)
         {
-            return new _Manager().DashboardManager.tbl_DataSources.Find(Id);
+            return new _Manager().DashboardManager.tbl_DataSources.Find((long)Id);
         }
         public static tbl_DataSources DeleteDataSource(int Id , string username , bool byUser = false , BLL.Log.LogManager.RouteInfo routeInfo = null)
         {

@@ -59,7 +59,7 @@ namespace BLL.Process
             {
                 if (id > 0)
                 {
-                    ds = db.tbl_DataSources.Find(id);
+                    ds = db.tbl_DataSources.Find((long)id);
                 }
                 // Only types 6 and 8 are date sources; another id throws instead of overwriting an
                 // unrelated source.

@@ -50,7 +50,7 @@ namespace BLL.Process
 
             using (var db = new DashboardAppDataEntities())
             {
-                var modelType = db.tbl_DataSources.Find(ChartInfo.DataSourceId);
+                var modelType = db.tbl_DataSources.Find((long?)ChartInfo.DataSourceId);
                 if (mode != -1)
                 {
                     PrepareChartData = new TableFromPivot(ChartInfo, cancellationToken);
@@ -788,7 +788,7 @@ new { condition="les", parameter= "5"}
             formula = formula.Replace("''", "");
             formula = Regex.Replace(formula, @"'[^']+'", "");
             var db = new DashboardAppDataEntities();
-            var ds = db.tbl_DataSources.Find(datasourceId);
+            var ds = db.tbl_DataSources.Find((long?)datasourceId);
             if (string.IsNullOrEmpty(ds.Schema))
             {
                 return columns;
@@ -894,7 +894,7 @@ new { condition="les", parameter= "5"}
             List<HierarchyInfo> Series = (List<HierarchyInfo>)js.Deserialize(barChart.SeriesLevel, typeof(List<HierarchyInfo>));
             List<HierarchyInfo> Where = (List<HierarchyInfo>)js.Deserialize(barChart.Provisions, typeof(List<HierarchyInfo>));
             DataSet set = new DataSet();
-            set.ReadXml(new System.IO.StringReader(new DashboardAppDataEntities().tbl_DataSources.Find(barChart.DataSourceId).Schema));
+            set.ReadXml(new System.IO.StringReader(new DashboardAppDataEntities().tbl_DataSources.Find((long)barChart.DataSourceId).Schema));
             var Schema = set.Tables["SchemaTable"];
             Func<List<FilterHierarchyInfo>, List<object>> someProp = h => h.Select(m => new { m.Caption, m.Uniquename, m.ShowFilter }).ToList<object>();
 
@@ -1017,7 +1017,7 @@ new { condition="les", parameter= "5"}
         }
         public static String getTableNameWithComment(String schema,DashboardAppDataEntities db, int? left)
         {
-            var ds = db.tbl_DataSources.Find(left);
+            var ds = db.tbl_DataSources.Find((long?)left);
             if (!string.IsNullOrEmpty(schema))
             {
                 schema = schema + ".";

@@ -131,7 +131,7 @@ namespace BLL.Security
                     case Types.Chart:
                         return db.tbl_Charts.Find(objectId)?.Name;
                     case Types.DataSource:
-                        return db.tbl_DataSources.Find(objectId)?.Name;
+                        return db.tbl_DataSources.Find((long)objectId)?.Name;
                     case Types.Form:
                         return db.tbl_Forms.Find(objectId)?.Name;
                     case Types.MainMenu:

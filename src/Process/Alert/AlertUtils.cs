@@ -50,7 +50,7 @@ namespace BLL.Process.Alert
         {
             using (var db = new DashboardAppDataEntities())
             {
-                var ds = db.tbl_DataSources.Find(alert.selectedDatasourceId);
+                var ds = db.tbl_DataSources.Find((long)alert.selectedDatasourceId);
 
                 var result = BLL.Process.DataSource.RefreshManager.GetInstance().Refresh(
                     new RefreshManager.Request()

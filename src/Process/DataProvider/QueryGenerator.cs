@@ -95,7 +95,7 @@ namespace BLL.Process.DataProvider
             {
                 Func<RuleItem<int?>, bool, string, TableSelectInfo> GetTable = (rule, isRight, joinType) =>
                 {
-                    var select = Helper.schema + ".[" + db.tbl_DataSources.Find(isRight ? rule.Right : rule.Left).TableName + "]";
+                    var select = Helper.schema + ".[" + db.tbl_DataSources.Find((long?)(isRight ? rule.Right : rule.Left)).TableName + "]";
                     var hasWhere = false;
 
                     return new TableSelectInfo
@@ -113,7 +113,7 @@ namespace BLL.Process.DataProvider
             var rules2 = "";
 
             if (relateId.Count == 1)
-                rules2 = Helper.schema + ".[" + db.tbl_DataSources.Find(datasourceId).TableName + "] AS [id" + datasourceId + "]";
+                rules2 = Helper.schema + ".[" + db.tbl_DataSources.Find((long)datasourceId).TableName + "] AS [id" + datasourceId + "]";
             else
                 rules2 = string.Join(" ", rules);
 

@@ -23,7 +23,7 @@ namespace BLL.Process.DataSource
                 // Lazy loading must stay on while the context is open, because related data may be
                 // read before it is disposed.
                 dc.Configuration.LazyLoadingEnabled = true;
-                var ds = dc.tbl_DataSources.Find(DataSourceId);
+                var ds = dc.tbl_DataSources.Find((long?)DataSourceId);
                 if (ds == null)
                 {
                     throw new UserErrorException("منبع داده\u200Cای که انتخاب کرده\u200Cاید پاک شده است");

@@ -33,7 +33,7 @@ namespace BLL.Process.DataSource
             if (!string.IsNullOrEmpty(password) && password.Equals("********") && id > 0)
                 using (var db = new DashboardAppDataEntities())
                 {
-                    var ds = db.tbl_DataSources.Find(id);
+                    var ds = db.tbl_DataSources.Find((long)id);
                     var detail = WebResourceDetail.Decode(ds.Detail, routeInfo);
                     var p = detail.Password;
                     return p;
@@ -177,7 +177,7 @@ namespace BLL.Process.DataSource
             }
 
             sb.AppendFormat("\t[{0}] {1}{2} {5} {3} {4},\r\n",
-                name,
+                name.Replace("]", "]]"),
                 ConvertDatatimeToText && typeName.Equals("datetime", StringComparison.OrdinalIgnoreCase)
                     ? "nvarchar(30)"
                     : typeName,
@@ -206,7 +206,7 @@ namespace BLL.Process.DataSource
             var name = dr["ColumnName"].ToString();
 
             sb.AppendFormat("[{0}] {1}{2} {5} {3} {4}",
-                name,
+                name.Replace("]", "]]"),
                 ConvertDatatimeToText && typeName.Equals("datetime", StringComparison.OrdinalIgnoreCase)
                     ? "nvarchar(30)"
                     : typeName,
@@ -237,7 +237,7 @@ namespace BLL.Process.DataSource
                 case 4: return "float";
                 case 5: return "float";
                 case 6: return "null";
-                case 7: return "timestamp";
+                case 7: return "DATETIME";
                 case 8: return "bigint";
                 case 9: return "bigint";
                 case 10: return "date";
@@ -512,7 +512,7 @@ namespace BLL.Process.DataSource
 
         public static async Task ClearDatasource(DashboardAppDataEntities db, int id)
         {
-            var ds = db.tbl_DataSources.Find(id);
+            var ds = db.tbl_DataSources.Find((long)id);
             if (!string.IsNullOrEmpty(ds.TableName))
                 await db.Database.ExecuteSqlCommandAsync(string.Format(
                     "IF OBJECT_ID('{0}', 'U') IS not NULL \r\n" +
@@ -751,7 +751,7 @@ namespace BLL.Process.DataSource
             hasSize.Add("money", false);
             hasSize.Add("nchar", false);
             hasSize.Add("ntext", false);
-            hasSize.Add("numeric", false);
+            hasSize.Add("numeric", true);
             hasSize.Add("nvarchar", false);
             hasSize.Add("real", false);
             hasSize.Add("smalldatetime", false);
@@ -791,7 +791,7 @@ namespace BLL.Process.DataSource
             hasSize.Add("money", false);
             hasSize.Add("nchar", false);
             hasSize.Add("ntext", false);
-            hasSize.Add("numeric", false);
+            hasSize.Add("numeric", true);
             hasSize.Add("nvarchar", false);
             hasSize.Add("real", false);
             hasSize.Add("smalldatetime", false);
@@ -830,7 +830,7 @@ namespace BLL.Process.DataSource
             var con = new SqlConnection(new DashboardAppDataEntities().Database.Connection.ConnectionString);
             con.Open();
             var command = new SqlCommand(Script, con);
-            return command.ExecuteReader();
+            return command.ExecuteReader(CommandBehavior.CloseConnection);
         }
 
         public static string GetRandomTableName()

@@ -127,9 +127,9 @@ namespace BLL.Process.DataSource
                                 {
                                     DateTime? d = null;
                                     if (needUpdate.Index == -1)
-                                        d = db.tbl_DataSources.Find(datasourceId)?.LastRefresh;
+                                        d = db.tbl_DataSources.Find((long)datasourceId)?.LastRefresh;
                                     else
-                                        d = db.tbl_DataSources.Find(datasourceId)?.tbl_Partitions.FirstOrDefault(m => m.PartitionIndex == needUpdate.Index)?.LastRefresh;
+                                        d = db.tbl_DataSources.Find((long)datasourceId)?.tbl_Partitions.FirstOrDefault(m => m.PartitionIndex == needUpdate.Index)?.LastRefresh;
 
                                     // A source or partition refreshed at or after this join's own
                                     // LastRefresh is newer than the joined data. The part is

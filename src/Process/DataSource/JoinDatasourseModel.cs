@@ -113,7 +113,7 @@ namespace BLL.Process.DataSource
                 var DsId = Regex.Replace(DsID, @"(\d+)-\d+", "$1");
                 var partition = Regex.Replace(DsID, @"\d+(-(\d+))?", "$1");
 
-                var entity = db.tbl_DataSources.Find(int.Parse(DsId));
+                var entity = db.tbl_DataSources.Find((long)int.Parse(DsId));
                 var res = new DataSet();
                 res.ReadXml(new StringReader(entity.Schema));
 
@@ -182,7 +182,7 @@ namespace BLL.Process.DataSource
                 var DsId1 = Regex.Replace(f, @"(\d+)-\d+", "$1");
                 var partition = Regex.Replace(f, @"\d+(-(\d+))?", "$1");
 
-                var entity = db.tbl_DataSources.Find(int.Parse(DsId1));
+                var entity = db.tbl_DataSources.Find((long)int.Parse(DsId1));
                 var dataSet = new DataSet();
                 dataSet.ReadXml(new StringReader(entity.Schema));
                 var dt = dataSet.Tables["SchemaTable"];
@@ -228,7 +228,7 @@ namespace BLL.Process.DataSource
         {
             var DsId1 = Regex.Replace(index, @"(\d+)-\d+", "$1");
             var partition = Regex.Replace(index, @"\d+(-(\d+))?", "$1");
-            var entity = new DashboardAppDataEntities().tbl_DataSources.Find(int.Parse(DsId1));
+            var entity = new DashboardAppDataEntities().tbl_DataSources.Find((long)int.Parse(DsId1));
             return new string[] { entity.TableName, $"[{entity.Name + partition}]" };
         }
 

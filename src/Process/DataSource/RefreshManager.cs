@@ -77,7 +77,7 @@ namespace BLL.Process.DataSource
 
         public static async Task<List<NeedUpdate>> NeedRefresh(int id, DashboardAppDataEntities db, List<int> partitionsList = null)
         {
-            return await NeedRefresh(db.tbl_DataSources.Find(id), db, partitionsList);
+            return await NeedRefresh(db.tbl_DataSources.Find((long)id), db, partitionsList);
         }
 
         /// <summary>

@@ -636,7 +636,7 @@ namespace BLL.Process.DataSource
 
                 using (DashboardAppDataEntities cx = new DashboardAppDataEntities())
                 {
-                    tbl_DataSources datasource = cx.tbl_DataSources.Find(datasourceId);
+                    tbl_DataSources datasource = cx.tbl_DataSources.Find((long)datasourceId);
                     bool columnStore = false;
                     if (datasource.Type == DataSources.Types.MSSQL)
                     {

@@ -1250,8 +1250,8 @@ namespace BLL.Process.OLAP
             // A relationship is only removed when both data sources exist and are in DAX mode. It
             // returns true only when a relationship was actually removed, and callers send an
             // update only then.
-            var el = db.tbl_DataSources.Find(info.LeftDatasourceId) ?.ModelType == 1;
-            var er = db.tbl_DataSources.Find(info.RightDatasourceId) ?.ModelType == 1;
+            var el = db.tbl_DataSources.Find((long)info.LeftDatasourceId) ?.ModelType == 1;
+            var er = db.tbl_DataSources.Find((long)info.RightDatasourceId) ?.ModelType == 1;
             if (!el || !er)
             {
                 return false;

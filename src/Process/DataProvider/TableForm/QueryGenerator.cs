@@ -115,7 +115,7 @@ namespace BLL.Process.DataProvider.TableForm
             {
                 Func<RuleItem<int?>, bool, string, TableSelectInfo> getTable = (rule, isRight, joinType) =>
                 {
-                    var @select = Helper.schema + ".[" + db.tbl_DataSources.Find(isRight ? rule.Right : rule.Left).TableName + "]";
+                    var @select = Helper.schema + ".[" + db.tbl_DataSources.Find((long?)(isRight ? rule.Right : rule.Left)).TableName + "]";
                     var hasWhere = false;
 
                     return new TableSelectInfo { @select = @select, hasWhere = hasWhere };
@@ -158,7 +158,7 @@ namespace BLL.Process.DataProvider.TableForm
             var from = "";
 
             if (relateId.Count == 1)
-                from = Helper.schema + ".[" + db.tbl_DataSources.Find(mainTable).TableName + "] AS [id" + mainTable + "]";
+                from = Helper.schema + ".[" + db.tbl_DataSources.Find((long)mainTable).TableName + "] AS [id" + mainTable + "]";
             else
                 from = string.Join(" ", tableJoin);
 

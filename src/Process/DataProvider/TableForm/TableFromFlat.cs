@@ -51,7 +51,7 @@ namespace BLL.Process.DataProvider.TableForm
             GetQuery = getQuery;
             this.ChartInfo = ChartInfo;
             db = new DashboardAppDataEntities();
-            Datasource = db.tbl_DataSources.Find(ChartInfo.DataSourceId);
+            Datasource = db.tbl_DataSources.Find((long?)ChartInfo.DataSourceId);
             var ds = new DataSet();
             ds.ReadXml(new System.IO.StringReader(Datasource.Schema));
             Schema = ds.Tables["SchemaTable"];
@@ -338,7 +338,7 @@ namespace BLL.Process.DataProvider.TableForm
             if (allDs.Count == 1)
             {
                 mmk2 =
-                    $"{BLL.Process.DataSource.Helper.schema}.[{db.tbl_DataSources.Find(allDs.First()).TableName}] AS [id{allDs.First()}]";
+                    $"{BLL.Process.DataSource.Helper.schema}.[{db.tbl_DataSources.Find((long)allDs.First()).TableName}] AS [id{allDs.First()}]";
             }
             else
             {
