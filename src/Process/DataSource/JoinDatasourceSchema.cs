@@ -292,7 +292,7 @@ namespace BLL.Process.DataSource
             }
             else
             {
-                for (int i = 0; i < RefreshNeededDatasources.Count; i++)
+                for (int i = 0; i < (RefreshNeededDatasources?.Count ?? 0); i++)
                 {
                         var item1 = RefreshNeededDatasources[i];
                         if (item1.DatasourcePartition.Count(m => m.Item2.Count(n => n.Update) > 0) > 0)
