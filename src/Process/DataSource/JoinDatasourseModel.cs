@@ -80,7 +80,7 @@ namespace BLL.Process.DataSource
 
                     insertedList.Add(firstItem.right);
                     insertedList.Add(firstItem.left);
-                    break;
+                    continue;
                 }
                 var rightIsNew = false;
                 if (insertedList.Contains(firstItem.left))
