@@ -73,16 +73,27 @@ namespace BLL.Process.DataSource
             DashboardAppDataEntities db = new DashboardAppDataEntities();
             var destination = new SqlConnection(db.Database.Connection.ConnectionString);
             destination.Open();
-            // The table is emptied and then refilled on a separate bulk-copy connection. If the
-            // copy fails, the table stays empty. Doubling "]" keeps the name inside the brackets.
-            var myCommand = new SqlCommand("DELETE FROM [" + TableName.Replace("]", "]]") + "]", destination);
-            myCommand.ExecuteNonQuery();
-            // SqlBulkCopy opens its own connection from the string, not the open destination, so
-            // the delete and the insert are not in one transaction.
-            var bulkData = new SqlBulkCopy(destination.ConnectionString);
-            bulkData.DestinationTableName = TableName;
-            await bulkData.WriteToServerAsync(dataTable);
-            bulkData.Close();
+            // The table is emptied and then refilled in one transaction, so if the copy fails
+            // the previous rows remain. Doubling "]" keeps the name inside the brackets.
+            var transaction = destination.BeginTransaction();
+            try
+            {
+                var myCommand = new SqlCommand("DELETE FROM [" + TableName.Replace("]", "]]") + "]", destination, transaction);
+                myCommand.ExecuteNonQuery();
+                // SqlBulkCopy uses the open destination and its transaction, so the delete and
+                // the insert commit together.
+                var bulkData = new SqlBulkCopy(destination, SqlBulkCopyOptions.Default, transaction);
+                bulkData.DestinationTableName = TableName;
+                await bulkData.WriteToServerAsync(dataTable);
+                bulkData.Close();
+                transaction.Commit();
+            }
+            catch
+            {
+                transaction.Rollback();
+                destination.Close();
+                throw;
+            }
             destination.Close();
             source.Close();
         }
