@@ -222,6 +222,8 @@ namespace BLL.Process.DataSource
         public string getMdxResult(DataSourceAddMsOlap model, string username)
         {
             AdomdConnection con = GetImpersonateConnection(ConnectionString, ModelUsername, ModelPassword);
+            try
+            {
             
             con.Open();
             AdomdCommand cmd = con.CreateCommand();
@@ -245,10 +247,10 @@ namespace BLL.Process.DataSource
             {
                 foreach (Microsoft.AnalysisServices.AdomdClient.Member member in tuplesRow[i].Members)
                 {
-                    sb.Append(member.Caption + ",");
+                    sb.Append(member.Caption + "-");
                 }
-                // This drops the trailing comma of the members just appended and re-adds a single
-                // separator. The net effect keeps one comma between fields.
+                // The members of one column tuple form one field, joined by "-". The trailing
+                // dash is replaced by the comma between fields.
                 sb.Remove(sb.Length - 1, 1);
                 sb.Append(",");
             }
@@ -276,6 +278,11 @@ namespace BLL.Process.DataSource
 
             var cubes = con.Cubes; //schema
             return sb.ToString();
+            }
+            finally
+            {
+                con.Dispose();
+            }
         }
 
 
