@@ -163,6 +163,8 @@ namespace BLL.Process.DataSource
         /// </summary>
         private static bool checkAutoRefresh(DateTime? lastRefresh, int autoRefresh)
         {
+            if (autoRefresh < 0)
+                return false;
             var nextDateTime = (lastRefresh ?? DateTime.MinValue).AddMinutes(autoRefresh);
             if (autoRefresh == 0)
                 nextDateTime = (lastRefresh ?? DateTime.MinValue).AddSeconds(1);
