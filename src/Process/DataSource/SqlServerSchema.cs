@@ -200,7 +200,7 @@ namespace BLL.Process.DataSource
         public async Task CreateTableAndSaveData(string TableName, RouteInfo routeInfo)
         {
             TimerList.Add($"CreateTableAndSaveData1={Timer.ElapsedMilliseconds}");
-            Debugger.LogString($"###[SqlSchema] Ds={datasource.Id} call CreateTableAndSaveData");
+            Debugger.LogString($"###[SqlSchema] Ds={model.Id} call CreateTableAndSaveData");
             bool addInterval = intervalFetchParameter != null;
             var stopwatch = Stopwatch.StartNew();
             using (var mw = new DashboardAppDataEntities())
@@ -208,7 +208,7 @@ namespace BLL.Process.DataSource
                 using (var destination = new SqlConnection(mw.Database.Connection.ConnectionString))
                 {
                     await destination.OpenAsync(cancellationToken);
-                    datasource = mw.tbl_DataSources.Find(datasource.Id);
+                    datasource = mw.tbl_DataSources.Find(model.Id);
                     if (source == null)
                     {
                         source = new SqlConnection(ConnectionString);
@@ -299,10 +299,13 @@ namespace BLL.Process.DataSource
                             {
                                 return;
                             }
-                            var mq = mw.tbl_DataSources.Find(model.Id);
-                            DataSet ScemaSet = new DataSet();
-                            ScemaSet.ReadXml(new System.IO.StringReader(mq.Schema));
-                            Schema = ScemaSet.Tables["SchemaTable"];
+                            if (Schema == null)
+                            {
+                                var mq = mw.tbl_DataSources.Find(model.Id);
+                                DataSet ScemaSet = new DataSet();
+                                ScemaSet.ReadXml(new System.IO.StringReader(mq.Schema));
+                                Schema = ScemaSet.Tables["SchemaTable"];
+                            }
                         }
 
                         if (Schema.Rows.Count == 0)
