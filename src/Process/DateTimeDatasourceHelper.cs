@@ -70,12 +70,11 @@ namespace BLL.Process
                 ds.Name = name;
                 ds.ModelType = modelType;
                 ds.FormDetail = detail?.serilize();
-                // The sign is taken before SystemType changes, so it is computed on the previous
-                // type.
-                ds.Sign = BLL.Security.Integrity.Instance.CalcSign(ds);
                 ds.SystemType = isConvertColumn
                     ? 8
                     : 6;
+                // The sign is taken after SystemType changes, so it is computed on the new type.
+                ds.Sign = BLL.Security.Integrity.Instance.CalcSign(ds);
                 db.SaveChanges();
 
                 // add and process column and table
@@ -202,7 +201,7 @@ namespace BLL.Process
 
             // create relation in olap if need
             if (ds.ModelType == 1 &&
-               ds.ModelType == 1)
+               timeDs.ModelType == 1)
             {
                 OlapHelper.AddRelationWithProcess(relation);
             }
