@@ -721,7 +721,7 @@ new { condition="les", parameter= "5"}
                 {
 
                     var normal = useNormal ? "REPLACE(REPLACE(REPLACE(REPLACE(REPLACE({0},N'ي',N'ی'),N'إ',N'ا'),N'ؤ',N'و'),N'أ',N'ا'),N'ک',N'ك')" : "{0}";
-                    var opr = useLike ? " LIKE '%' + @MemberParam{1} + '%' " : " = @MemberParam{1} ";
+                    var opr = useLike ? " LIKE '%' + @" + prefix + "MemberParam{1} + '%' " : " = @" + prefix + "MemberParam{1} ";
                     return "(" + string.Join(" AND ", words.Select((n, i) => " " + string.Format(normal + opr, m, expParam.Count + i)).ToList()) + ")";
                 }).ToList());
                 OrClause.Add("(" + searchFilter + ")");
@@ -800,7 +800,7 @@ new { condition="les", parameter= "5"}
             for (int i = 0; i < Schema.Rows.Count; i++)
             {
                 var col = Schema.Rows[i]["ColumnName"].ToString();
-                if (Regex.IsMatch(formula, col))
+                if (Regex.IsMatch(formula, Regex.Escape(col)))
                 {
                     columns.Add(col);
                 }
@@ -1001,10 +1001,10 @@ new { condition="les", parameter= "5"}
 
             var conditions = String.Join(" AND ", rules.Select((n, nIndex) => n.Conditions.Select((m, i) => String.Format( "([{0}].exp_{1}{3} = {2} or ([{0}].exp_{1}{3} is null and {2} is null))", alias, i, baseDatasource.Contains(n.Left ?? 0) ? m.LeftFormula : m.RightFormula, nIndex)).ToList()).SelectMany(m => m));
 
-            var whereResult = item.Select(async m =>
+            var whereResult = item.Select(m =>
             {
-                return await GetUserPropertyCondition(m.WhereExpression, expParam, m.WhereExpression.Key, chartInfo: chartInfo);
-            }).ToList().Select(m => m.Result).ToList();
+                return Task.Run(() => GetUserPropertyCondition(m.WhereExpression, expParam, m.WhereExpression.Key, chartInfo: chartInfo)).Result;
+            }).ToList();
 
             var whereCondition = String.Join(" ) AND ( ", whereResult.Where(m => m.list.Count > 0).Select(m => String.Join(" " + m.op + " ", m.list)).ToList());
             whereCondition = string.IsNullOrEmpty(whereCondition) ? "" : "( " + whereCondition + " )";
