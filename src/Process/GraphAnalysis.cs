@@ -61,13 +61,14 @@ namespace BLL.Process
                             if (item.Contains(vertices[i]) && item.Contains(vertices[j]))
                             {
                                 // A pair listed together in one ExceptRelation set counts as
-                                // having no edge, but next[i,j] is still set below.
+                                // having no edge, and next[i,j] stays unset.
                                 val = int.MaxValue;
                                 break;
                             }
                         }
                         matrix[i, j] = val;
-                        next[i, j] = j;
+                        if (val != int.MaxValue)
+                            next[i, j] = j;
                     }
                     else
                     {
@@ -167,13 +168,16 @@ namespace BLL.Process
                     }
                 }
 
-                // The best pair found in this round is always added, even when the loop above
+                // The best pair found in this round is added, even when the loop above
                 // added pairs already.
-                int addvisitx = minpath.Item1;
-                if (visited.Contains(minpath.Item1))
-                    addvisitx = minpath.Item2;
-                result.Add(minpath);
-                visited.Add(addvisitx);
+                if (minpath.Item1 != minpath.Item2)
+                {
+                    int addvisitx = minpath.Item1;
+                    if (visited.Contains(minpath.Item1))
+                        addvisitx = minpath.Item2;
+                    result.Add(minpath);
+                    visited.Add(addvisitx);
+                }
             }
 
             List<Tuple<int, int>> fullpath = new List<Tuple<int, int>>();
