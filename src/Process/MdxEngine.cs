@@ -71,6 +71,7 @@ namespace BLL.Process
                 hierarchy.Members = item.Members;
                 hierarchy.UserProperties = item.UserProperties;
                 hierarchy.applyLevel = item.applyLevel;
+                hierarchy.GlobalViariable = item.GlobalViariable;
 
                 if (item.IsNamedSet)
                 {
@@ -213,7 +214,7 @@ namespace BLL.Process
                             if (x.Key.Equals(item))
                             {
                                 // When a session variable has the same key, the stored values are
-                                // added and the loop moves on without setting the flag. The key
+                                // added, the flag is set and the loop moves on. The key
                                 // match here is case-sensitive, but the recheck against the user
                                 // properties ignores case.
                                 if (userVariable != null)
@@ -221,6 +222,7 @@ namespace BLL.Process
                                     UsersProperty sessionProp = userVariable.FirstOrDefault(m => m.Key.Equals(item));
                                     if (sessionProp != null && lUserProp.Any(m => m.Key.Equals(sessionProp?.Key, StringComparison.InvariantCultureIgnoreCase)))
                                     {
+                                        flag = true;
                                         if (x.Value == null)
                                             continue;
                                         foreach (var y in x.Value)
@@ -412,7 +414,7 @@ namespace BLL.Process
             // Empty sets, for example those left by an empty intersection, are dropped from the
             // slicer text.
             var Whereselect = Where.Where(m => !IsNullOrEmpty(m)).Select(m => "{" + string.Join(",", m) + "}").ToList();
-            var Where_query = IsNullOrEmpty(Where) ? "" : "  WHERE (" + String.Join(",", Whereselect) + ")";
+            var Where_query = IsNullOrEmpty(Whereselect) ? "" : "  WHERE (" + String.Join(",", Whereselect) + ")";
 
             var result = "SELECT " +
                      " " +
@@ -437,15 +439,20 @@ namespace BLL.Process
 
         /// <summary>
         /// Keeps at most one slicer set per dimension and hierarchy pair. A second set for the same
-        /// pair is intersected with the first, so both constraints apply. The list must not be
-        /// empty, because First throws.
+        /// pair is intersected with the first, so both constraints apply. An empty list is stored
+        /// as is and matches no pair.
         /// </summary>
         private void WhereAdd(List<List<string>> where, List<string> list)
         {
+            if (list.Count == 0)
+            {
+                where.Add(list);
+                return;
+            }
             var top = list.First();
 
             var dim = getDimention(top);
-            var foundWhere = where.FirstOrDefault(m => getDimention(m.First()).Equals(dim));
+            var foundWhere = where.FirstOrDefault(m => m.Count > 0 && getDimention(m.First()).Equals(dim));
             if (foundWhere != null)
             {
                 where.Remove(foundWhere);
@@ -589,7 +596,7 @@ namespace BLL.Process
                 // one goes to the slicer.
                 if (String.IsNullOrEmpty(return_query))
                 {
-                    var objMemberCollection = getMemberCollection(ChartInfo.Hierarchies[i], userVariable);
+                    var objMemberCollection = getMemberCollection(mHierarchy[i], userVariable);
 
                     return_query = objMemberCollection ?? (mHierarchy[i].UniqueName + (mHierarchy[i].Type == HierarchyInfo.Types.Level ? ".children" : ".children"));
                     if (gfFounded != null)
@@ -598,7 +605,7 @@ namespace BLL.Process
 
                         if (objMemberCollection != null)
                         {
-                            var list2 = getMemberCollectionArray(ChartInfo.Hierarchies[i], userVariable);
+                            var list2 = getMemberCollectionArray(mHierarchy[i], userVariable);
 
                             // When both a global filter and an explicit member set apply, only
                             // members present in both are kept.
@@ -614,7 +621,7 @@ namespace BLL.Process
                 }
                 else
                 {
-                    var temp = getMemberCollectionArray(ChartInfo.Hierarchies[i], userVariable);
+                    var temp = getMemberCollectionArray(mHierarchy[i], userVariable);
 
                     if (gfFounded != null)
                     {
@@ -622,7 +629,7 @@ namespace BLL.Process
 
                         if (temp != null)
                         {
-                            var temp2 = getMemberCollectionArray(ChartInfo.Hierarchies[i], userVariable);
+                            var temp2 = getMemberCollectionArray(mHierarchy[i], userVariable);
 
                             list = list.Intersect(temp2).ToList();
                         }

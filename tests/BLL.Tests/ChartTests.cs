@@ -151,7 +151,7 @@ namespace BLL.Tests
                 Where = new List<HierarchyInfo> { new HierarchyInfo { UniqueName = "[Product].[Cat].[Cat]", Members = new List<string> { "[Product].[Cat].&[4]" } } }
             };
             var mdx = new MdxEngine(null, chart, "u", null);
-            mdx.mHierarchy = chart.Hierarchies.Select((h, i) => new HierarchyInfo { Name = h.Name, UniqueName = h.UniqueName, Type = HierarchyInfo.Types.Level, applyLevel = i + 1 }).ToList();
+            mdx.mHierarchy = chart.Hierarchies.Select((h, i) => new HierarchyInfo { Name = h.Name, UniqueName = h.UniqueName, Members = h.Members, Type = HierarchyInfo.Types.Level, applyLevel = i + 1 }).ToList();
             mdx.mMeasures.Add(new AnalysisHelper.DataObjects.Measure("Amount", "[Measures].[Amount]", "g"));
             bool isLast = false, notLast = false;
             Assert.Equal("SELECT   ({ [Measures].[Amount] } ) ON 0,  non empty(  {[Date].[Year].&[2019],[Date].[Year].&[2020]} ) ON 1  FROM [Sales]   WHERE ({[Geo].[City].[City]},{[Product].[Cat].&[4]})",
