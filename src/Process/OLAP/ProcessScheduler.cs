@@ -38,17 +38,21 @@ namespace BLL.Process.OLAP
             // pending refresh. The caller's list is sorted in place.
             list.Sort();
             var key = string.Join("-", list);
-            if (!dic.ContainsKey(key))
+            System.Threading.CancellationToken ct;
+            lock (dic)
             {
-                dic[key] = new System.Threading.CancellationTokenSource();
+                if (!dic.ContainsKey(key))
+                {
+                    dic[key] = new System.Threading.CancellationTokenSource();
+                }
+                // Cancelling the token stored under this key stops any earlier request for the same
+                // sources that is still waiting; requests for other key sets are unaffected.
+                cts = dic[key];
+                cts.Cancel();
+                cts = new System.Threading.CancellationTokenSource();
+                dic[key] = cts;
+                ct = cts.Token;
             }
-            // Cancelling the token stored under this key stops any earlier request for the same
-            // sources that is still waiting; requests for other key sets are unaffected.
-            cts = dic[key];
-            cts.Cancel();
-            cts = new System.Threading.CancellationTokenSource();
-            dic[key] = cts;
-            var ct = cts.Token;
             Debugger.LogString("### schedute " + DateTime.Now.ToString());
 
             Task.Factory.StartNew(() =>
