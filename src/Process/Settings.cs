@@ -26,6 +26,7 @@ namespace BLL.Process
     {
         public const int Language_Persian = 0;
         public const int Language_English = 1;
+        private static readonly object mailTestLock = new object();
 
         /// <summary>
         /// This method reads settings from db, creating defaults when missing
@@ -94,8 +95,11 @@ namespace BLL.Process
             X509Certificate2 xcert = null;
             bool validate = false;
             string msg = "";
-            // This replaces the process-wide certificate callback, so it affects every later TLS
-            // connection made through ServicePointManager, not just this mail.
+            lock (mailTestLock)
+            {
+            var previousCallback = ServicePointManager.ServerCertificateValidationCallback;
+            // This replaces the process-wide certificate callback for the duration of this test
+            // only; the previous callback is restored once the send completes.
             ServicePointManager.ServerCertificateValidationCallback =
                    new System.Net.Security.RemoteCertificateValidationCallback(
                         (s, certificate, chain, sslPolicyErrors) =>
@@ -131,6 +135,11 @@ namespace BLL.Process
                     throw new SolmerioException() { type = 2, title = msg };
                 }
                 throw new UserErrorException(ex);
+            }
+            finally
+            {
+                ServicePointManager.ServerCertificateValidationCallback = previousCallback;
+            }
             }
         }
     }
