@@ -27,7 +27,7 @@ namespace BLL.Process {
                     string hash = CertificateTools.computeHash(clientCertificate);
                     var generalSetting = GeneralSetting.GetInstance();
                     if(hash.Equals(generalSetting.smsApprovedHash)) return true;
-                    return clientCertificate.Verify();
+                    return sslPolicyErrors == SslPolicyErrors.None && clientCertificate.Verify();
                 };
             }
             var smsurl = ConfigurationManager.AppSettings["SmsUrl"];
@@ -38,9 +38,10 @@ namespace BLL.Process {
             var smsData = ConfigurationManager.AppSettings["SmsData"];
             mobiles = mobiles.Where(m => !string.IsNullOrEmpty(m)).Select(m => (SmsContactJoinPattern[0] + m + SmsContactJoinPattern[1]))
                 .ToList();
-            smsData = smsData.Replace("@(body)", body);
+            var jsonBody = JsonConvert.ToString(body ?? "");
+            smsData = smsData.Replace("@(body)", "json".Equals(smsDataType, StringComparison.InvariantCultureIgnoreCase) ? jsonBody.Substring(1, jsonBody.Length - 2) : body);
             smsData = smsData.Replace("@(contacts)", string.Join(SmsContactJoinPattern[2], mobiles));
-            smsurl = smsurl.Replace("@(body)", body);
+            smsurl = smsurl.Replace("@(body)", Uri.EscapeDataString(body ?? ""));
             smsurl = smsurl.Replace("@(contacts)", string.Join(SmsContactJoinPattern[2], mobiles));
             if("json".Equals(smsDataType, StringComparison.InvariantCultureIgnoreCase)) {
                 smsData = JsonConvert.SerializeObject(JsonConvert.DeserializeObject(smsData));
