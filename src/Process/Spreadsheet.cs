@@ -23,7 +23,6 @@ namespace BLL.Process {
                     new Font( // Index 1 - header
                         new FontSize() { Val = 13 },
                         new Color() { Rgb = "000000" },
-                        new BackgroundColor(){ Rgb = "FF00FF" },
                         new FontCharSet() { Val = 178 },
                         new FontName() { Val = "B Mitra"},
                         new Bold()
