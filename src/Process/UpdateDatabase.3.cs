@@ -99,12 +99,12 @@ namespace BLL.Process
                             IF @mType = 2
                                 OR @mType = 1
                             BEGIN
-                                SELECT @mDetailNew = '{""Host"":""' + REPLACE(REPLACE(@mHost,'\','\\'),'""','""""') 
-                                                    + '"",""Database"":""' +  REPLACE(REPLACE(@mDb,'\','\\'),'""','""""')
-                                                    + '"",""Port"":' + convert(NVARCHAR(20), @mPort) 
-                                                    + ',""Username"":""' +  REPLACE(REPLACE(@mUser,'\','\\'),'""','""""') 
-                                                    + '"",""Password"":""' +   REPLACE(REPLACE(@mPass,'\','\\'),'""','""""')
-                                                    + '"",' + SUBSTRING(@mDetail, 2, LEN(@mDetail) - 2) + '}'
+                                SELECT @mDetailNew = '{""Host"":""' + REPLACE(REPLACE(ISNULL(@mHost,''),'\','\\'),'""','\""') 
+                                                    + '"",""Database"":""' +  REPLACE(REPLACE(ISNULL(@mDb,''),'\','\\'),'""','\""')
+                                                    + '"",""Port"":' + ISNULL(convert(NVARCHAR(20), @mPort), 'null') 
+                                                    + ',""Username"":""' +  REPLACE(REPLACE(ISNULL(@mUser,''),'\','\\'),'""','\""') 
+                                                    + '"",""Password"":""' +   REPLACE(REPLACE(ISNULL(@mPass,''),'\','\\'),'""','\""')
+                                                    + '""' + ISNULL(',' + NULLIF(SUBSTRING(@mDetail, 2, LEN(@mDetail) - 2), ''), '') + '}'
                             END
                             ELSE
                             BEGIN
@@ -207,7 +207,7 @@ namespace BLL.Process
             var chartsResult = ctx.tbl_Charts.ToList();
 
             //All Global Variable list
-            var AllGlobalVariable = ctx.tbl_GlobalVariables.Select(m => new ep<long, string>(m.Id, m.Name)).ToList();
+            var AllGlobalVariable = ctx.tbl_GlobalVariables.AsEnumerable().Select(m => new ep<long, string>(m.Id, m.Name)).ToList();
             // Loaded once and reused for every chart, since the UserProperties and GlobalViariable
             // lists in Detail list every known key with its selection flag.
             var AllUsersProperty = Users.GetAllUserPropertiesKey();
