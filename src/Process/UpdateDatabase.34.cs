@@ -225,11 +225,12 @@ namespace BLL.Process
                         detail.pic = null;
                         detail.picId = picId;
 
-                        // This update also runs through the helper outside the transaction, so it
-                        // is not rolled back if a later step fails. Single quotes are doubled
-                        // because the encoded Detail is inserted as a string literal.
-                        BLL.Process.DataSource.Helper.ExecSqlNonQuery(string.Format(@"Update dbo.tbl_mainMenus Set Detail = N'{0}' Where Id = {1}",
-                            (detail.Encode() ?? "").Replace("'", "''"), id), null);
+                        // This update runs inside the upgrade transaction, so it is rolled back
+                        // together with the file row if a later step fails.
+                        var updateMenu = new System.Data.SqlClient.SqlCommand(@"Update dbo.tbl_mainMenus Set Detail = @detail Where Id = @id", conn, t);
+                        updateMenu.Parameters.AddWithValue("detail", detail.Encode() ?? "");
+                        updateMenu.Parameters.AddWithValue("id", id);
+                        updateMenu.ExecuteNonQuery();
                     }
                 }
 
