@@ -407,14 +407,19 @@ namespace BLL.Process
 
                 // This batch runs only the pieces that are missing, so it can complete a partly
                 // applied workflow schema from an earlier step. If wrk_Workflows exists without
-                // wrk_WorkflowInstances, it is dropped and recreated with the full column list.
+                // wrk_WorkflowInstances, it is dropped together with the tables that reference it
+                // and recreated with the full column list.
                 // Tables are created parent first because the foreign keys on instances,
                 // initiators and state names need wrk_Workflows, and assignees need
                 // wrk_WorkflowInstances.
                 new SqlCommand(@"
 
-						IF OBJECT_ID('wrk_WorkflowInstances', 'U') IS NULL
+						IF OBJECT_ID('wrk_WorkflowInstances', 'U') IS NULL AND OBJECT_ID('wrk_Workflows', 'U') IS NOT NULL
+                        BEGIN
+                        IF OBJECT_ID('wrk_WorkflowInitiators', 'U') IS NOT NULL Drop table dbo.wrk_WorkflowInitiators
+                        IF OBJECT_ID('wrk_WorkflowStateNames', 'U') IS NOT NULL Drop table dbo.wrk_WorkflowStateNames
                         Drop table dbo.wrk_Workflows
+                        END
 
                         IF OBJECT_ID('wrk_Workflows', 'U') IS NULL Create TABLE [dbo].[wrk_Workflows] (
                                  Id bigint not null identity(1,1) primary key,
