@@ -44,8 +44,9 @@ namespace BLL.Process
                         if (control.type == Model.CONTROL_TYPE_MULTI_ROW)
                         {
                             // Only the first row of a multi-row form is updated. If there are no
-                            // rows, FirstOrDefault gives null and the loop below throws.
+                            // rows, FirstOrDefault gives null and there is nothing to update.
                             var firstRow = control.multiRowForm.rows.FirstOrDefault();
+                            if (firstRow == null) continue;
                             foreach (var ctrl in firstRow)
                             {
                                 ctrl.columnName = ctrl.name;
