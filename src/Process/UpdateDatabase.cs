@@ -51,6 +51,8 @@ namespace BLL.Process
             // Serializes concurrent Update calls so two callers cannot apply the same step twice.
             using (await AsyncLock.LockAsync())
             {
+                mDbVersion = (int) new System.Data.SqlClient.SqlCommand(str, conn).ExecuteScalar();
+                versionBefor = mDbVersion;
                 var t = conn.BeginTransaction();
                 try
                 {
@@ -71,7 +73,7 @@ namespace BLL.Process
 
                 t.Commit();
                 
-var startVer=mDbVersion;
+var startVer=Math.Max(mDbVersion, 67);
                 var cl = new List<UpgradeUnit>();
 
                 cl.Add(new version_68());
