@@ -49,7 +49,7 @@ namespace BLL.Security
                 .AddParameter("code_verifier", verifier_code);
 
             var response = await client.ExecuteAsync(request);
-            Debugger.LogString($"[Authin Check] response={response?.Content} Exception={response?.ErrorException}");
+            Debugger.LogString($"[Authin Check] status={response?.StatusCode} Exception={response?.ErrorException}");
 
             // failAuthin always throws, so later lines can assume a non-empty body and a Bearer
             // token.
