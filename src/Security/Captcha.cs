@@ -81,6 +81,11 @@ HatchStyle.BackwardDiagonal
             using (var ms = new MemoryStream())
             {
                 bmp.Save(ms, ImageFormat.Jpeg);
+                font.Dispose();
+                fonts.Dispose();
+                brush.Dispose();
+                g.Dispose();
+                bmp.Dispose();
                  
                 // The JPEG bytes are copied out before the stream is disposed, so pic stays valid
                 // after return.
