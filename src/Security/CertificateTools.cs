@@ -42,11 +42,11 @@ namespace BLL.Security
         public System.Net.Security.RemoteCertificateValidationCallback getCertCallback(string approvedHash)
         {
 
-            System.Security.Cryptography.X509Certificates.X509Certificate2 xcert = null;
             return (s, certificate, chain, sslPolicyErrors) =>
             {
-                xcert = new X509Certificate2(certificate);
-                var result = xcert.Verify();
+                System.Security.Cryptography.X509Certificates.X509Certificate2 xcert = new X509Certificate2(certificate);
+                var result = xcert.Verify()
+                    && (sslPolicyErrors & System.Net.Security.SslPolicyErrors.RemoteCertificateNameMismatch) == 0;
                 var HashInFly = computeHash(xcert);
                 if (!result)
                     if (HashInFly.Equals(approvedHash ?? ""))
