@@ -40,7 +40,7 @@ namespace BLL.Security
             if (!result && routeInfo != null)
             {
                 if ((GeneralSetting.GetInstance()).integrityFailActions?.Contains(GeneralSetting.INTEGRITY_FAIL_ACTION_LOG) ?? true)
-                    Log.LogManager.Instance.Log(routeInfo, "DataIntegrity", "Check", "Failed", type, row);
+                    Log.LogManager.Instance.Log(routeInfo, "DataIntegrity", "Check", "Failed", type, routeInfo.path);
                 if ((GeneralSetting.GetInstance()).integrityFailActions?.Contains(GeneralSetting.INTEGRITY_FAIL_ACTION_ALERT) ?? false)
                 {
                     var users = Users.GetAdminUserEmails();
@@ -49,7 +49,7 @@ namespace BLL.Security
                         var body = string.Format(@"<b>خطای صحت</b><p>یک خطای صحت رخ داده است. جزییات را در ادامه می‌توانید مشاهده کنید</p>
                                                 <code>[name] {2}</code><br/>
                                                 <code>[Info] {0}</code><br/>
-                                                <code>{1}</code>", routeInfo?.ToString(), row, type);
+                                                <code>{1}</code>", routeInfo?.ToString(), routeInfo?.path, type);
                         try
                         {
                             EmailUtils.Send(users, "خطای صحت " + type, body, routeInfo);
