@@ -111,7 +111,7 @@ namespace BLL.Security
                 found = true;
                 model.Action = setting.maxFailedLoginAction;
             }
-            if (count >= maxupper)
+            if (maxupper > 0 && count >= maxupper)
             {
                 found = true;
                 model.ActionUpper = setting.maxFailedLoginUpperAction;
