@@ -186,11 +186,12 @@ namespace BLL.Security
             using (DashboardAppDataEntities ctx = new DashboardAppDataEntities())
             {
 
-                // Only the first matching row is taken here, not one row per listed user.
-                var online = ctx.tbl_OnlineUsers.FirstOrDefault(m => userMustLogout.Contains(m.UserId));
-                if (online != null)
+                // Every matching row is taken here, for all listed users and all their sessions.
+                var online = ctx.tbl_OnlineUsers.Where(m => userMustLogout.Contains(m.UserId)).ToList();
+                if (online.Count > 0)
                 {
-                    ctx.tbl_OnlineUsers.Remove(online);
+                    foreach (var row in online)
+                        ctx.tbl_OnlineUsers.Remove(row);
                     ctx.SaveChanges();
                 }
 
