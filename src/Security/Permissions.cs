@@ -454,7 +454,7 @@ namespace BLL.Security
                 }
                 // The role ids and object ids are joined into IN lists. The block only runs when
                 // both lists are non-empty, so neither list is ever empty here.
-                var childQuery = $@"select d.Id 
+                var childQuery = $@"select distinct d.Id 
                                from {codition} d 
                                inner join security_UsersInRoles ur on d.{userOwner} = ur.userId
                                where ur.RoleId in ({String.Join(",",roles)}) and Id in ({String.Join(",",ObjectIds)})";
@@ -562,13 +562,13 @@ namespace BLL.Security
                 new ObjectPemission() { Id = o, ViewPermission = true, EditPermission = true, DeletePermission = true });
             });
             // Objects owned through child roles replace earlier entries the same way. They are
-            // also added for read-only users.
+            // also added for read-only users, without edit or delete.
             returns.RemoveAll(m => childs.Contains(m.Id));
             childs.ForEach((o) =>
             {
-                returns.Add(type == Types.Form ? new FormObjectPemission() { Id = o, AddRecordPermission = true, EditRecordPermission = true, DeleteRecordPermission = true, ViewPermission = true, EditPermission = true, DeletePermission = true } :
-                type == Types.Chart ? new ChartObjectPemission() { Id = o, ViewPermission = true, EditPermission = true, DeletePermission = true, Comment = true, Description = true, ExportExcel = true, Filter = true } :
-                new ObjectPemission() { Id = o, ViewPermission = true, EditPermission = true, DeletePermission = true });
+                returns.Add(type == Types.Form ? new FormObjectPemission() { Id = o, AddRecordPermission = true, EditRecordPermission = true, DeleteRecordPermission = true, ViewPermission = true, EditPermission = !isReadOnly, DeletePermission = !isReadOnly } :
+                type == Types.Chart ? new ChartObjectPemission() { Id = o, ViewPermission = true, EditPermission = !isReadOnly, DeletePermission = !isReadOnly, Comment = true, Description = true, ExportExcel = true, Filter = true } :
+                new ObjectPemission() { Id = o, ViewPermission = true, EditPermission = !isReadOnly, DeletePermission = !isReadOnly });
             });
             return returns;
         }
@@ -941,8 +941,14 @@ namespace BLL.Security
             }
             public bool HasFunctionalPermission(int[] actions)
             {
-                // Administrator passes every check here, with no read-only rule.
-                if (allFunctional.Contains(Permissions.Permission.Administrator)) return true;
+                // A read-only user keeps only the view rights, as in the static check.
+                bool isReadonly = user.AccessType == 1;
+                if (isReadonly)
+                {
+                    actions = actions.Intersect(new int[] { Permissions.Permission.ChartView, Permissions.Permission.DataSourceView, Permissions.Permission.FormView, Permissions.Permission.MenuView, Permissions.Permission.ThemeView }).ToArray();
+                }
+                // Administrator passes every check here, except for read-only users.
+                if (allFunctional.Contains(Permissions.Permission.Administrator) && !isReadonly) return true;
                 if (actions.Intersect(allFunctional).Any())
                 {
                     return true;
