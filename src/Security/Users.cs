@@ -568,12 +568,8 @@ namespace BLL.Security
                 user.Password = hashPass;
             }
 
-            UsersDetail ud = new UsersDetail()
-            {
-                PageSwiching = Model.PageSwiching,
-                IsFullScreen = false,
-                GlobalVariables = new List<UsersProperty>()
-            };
+            UsersDetail ud = UsersDetail.Decode(user.Detail);
+            ud.PageSwiching = Model.PageSwiching;
             user.Detail = ud.Encode();
 
             user.Sign = Integrity.Instance.CalcSign(user);
