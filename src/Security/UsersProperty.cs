@@ -85,8 +85,10 @@ namespace BLL.Security
                         // value.
                         List<String> array2 = task.Result.Parameters.Select(m => m[1]).ToList();
 
-                        // One value reads as "equal to"; otherwise the first two values form a
-                        // range, which throws if fewer than two come back.
+                        // No values give an empty string; one value reads as "equal to"; otherwise
+                        // the first two values form a range.
+                        if (array2.Count == 0)
+                            break;
                         if (array2.Count == 1)
                             return this.Caption + " " + String.Format("برابر {0}", array2[0]);
 
