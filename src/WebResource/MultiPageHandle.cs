@@ -210,11 +210,31 @@ namespace BLL.WebResource
 
             int maxLoop = loops.Count;
             // The loop stops once the error count reaches the threshold, even if pages are still
-            // queued. A retried page only returns to the queue after its task fails, so it is
-            // taken up only if the loop is still running at that point.
-            while ((loops.Count > 0) && ErrorCount < ErrorThreshhold)
+            // queued. While tasks are running it waits for them, so a page queued again after a
+            // failure is taken up.
+            while (ErrorCount < ErrorThreshhold)
             {
-                var index = loops.Dequeue();
+                List<string> index = null;
+                lock (loops)
+                {
+                    if (loops.Count > 0)
+                    {
+                        index = loops.Dequeue();
+                    }
+                }
+                if (index == null)
+                {
+                    var running = Tasks.Where(m => !m.IsCompleted).ToArray();
+                    if (running.Length > 0)
+                    {
+                        await Task.WhenAny(running);
+                    }
+                    else if (loops.Count == 0)
+                    {
+                        break;
+                    }
+                    continue;
+                }
                 if (!cancellationToken.IsCancellationRequested)
                 {
                     await semaphore.WaitAsync();
@@ -248,13 +268,26 @@ namespace BLL.WebResource
                             Process.Debugger.LogException(e);
                             // A failed page is queued again after a pause. The pause grows by 20%
                             // after each failure: 3000, then 3600, then 4320 ms.
-                            if (ErrorCount < ErrorThreshhold)
+                            bool retry = false;
+                            int sleep = 0;
+                            lock (loops)
                             {
-                                ErrorCount++;
-                                Thread.Sleep(ErrorSleep);
-                                ErrorSleep = (int)(ErrorSleep * 1.2);
-                                loops.Enqueue(idx);
-                                Process.Debugger.LogString($"### Datasource={model.name} Error {e.Message} ErrorCount={ErrorCount} ErrorThreshhold={ErrorThreshhold} ErrorSleep={ErrorSleep} idx={string.Join("-", idx)} loops={string.Join(", ", loops.Select(m => string.Join("-", m)).ToList())}");
+                                if (ErrorCount < ErrorThreshhold)
+                                {
+                                    ErrorCount++;
+                                    sleep = ErrorSleep;
+                                    ErrorSleep = (int)(ErrorSleep * 1.2);
+                                    retry = true;
+                                }
+                            }
+                            if (retry)
+                            {
+                                Thread.Sleep(sleep);
+                                lock (loops)
+                                {
+                                    loops.Enqueue(idx);
+                                    Process.Debugger.LogString($"### Datasource={model.name} Error {e.Message} ErrorCount={ErrorCount} ErrorThreshhold={ErrorThreshhold} ErrorSleep={ErrorSleep} idx={string.Join("-", idx)} loops={string.Join(", ", loops.Select(m => string.Join("-", m)).ToList())}");
+                                }
                             }
                             else
                             {
@@ -286,6 +319,10 @@ namespace BLL.WebResource
             }
 
             await Task.WhenAll(Tasks);
+            if (loops.Count > 0)
+            {
+                throw new Exception($"Datasource={model.name} {loops.Count} queued pages were not fetched");
+            }
             Process.Debugger.LogString($"### [Finish Fetch] Datasource={model.name} time={timer2.ElapsedMilliseconds / 1000} sec");
 
             var dicList = dic.ToList();
@@ -299,7 +336,10 @@ namespace BLL.WebResource
             var output = dicList[0].Value.Copy();
             var loopColumnName = "_loop";
             output.Columns.Add(loopColumnName, typeof(string));
-            Process.Debugger.LogString(string.Join(", ", dicList[0].Value.Columns.Cast<DataColumn>().ToList().Select((m, k) => string.Format("{0}={1}", m.ColumnName, dicList[0].Value.Rows[0].ItemArray[k])).ToList()));
+            if (dicList[0].Value.Rows?.Count > 0)
+            {
+                Process.Debugger.LogString(string.Join(", ", dicList[0].Value.Columns.Cast<DataColumn>().ToList().Select((m, k) => string.Format("{0}={1}", m.ColumnName, dicList[0].Value.Rows[0].ItemArray[k])).ToList()));
+            }
 
             foreach (DataRow row in output.Rows)
             {
