@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 using Newtonsoft.Json;
@@ -21,7 +23,7 @@ namespace BLL.WebResource.Parser
                 return null;
             JObject jo = JObject.Parse(jsonString);
 
-            XDocument xml1 = XDocument.Parse(JsonConvert.DeserializeXmlNode(jsonString).OuterXml);
+            XDocument xml1 = XDocument.Parse(JsonConvert.DeserializeXmlNode(jsonString, jo.Count == 1 ? null : "root").OuterXml);
 
 
             return xmlParser.Parse(xml1.ToString());
@@ -44,7 +46,7 @@ namespace BLL.WebResource.Parser
             var object1 = JsonConvert.DeserializeObject(jsonString);
             var jsonObject = JObject.Parse(jsonString);
             
-            var xml1 = JsonConvert.DeserializeXNode(jsonObject.ToString(Newtonsoft.Json.Formatting.None).Replace("\\u", "\\\\u"), objectName, false);
+            var xml1 = JsonConvert.DeserializeXNode(Regex.Replace(jsonObject.ToString(Newtonsoft.Json.Formatting.None), @"(?<!\\)((?:\\\\)*)\\u", @"$1\\u"), objectName, false);
 
 
             DataTable dataTable = xmlParser.Parse(xml1.ToString());
@@ -87,7 +89,7 @@ namespace BLL.WebResource.Parser
                     else if (tp == typeof(double))
                     {
                         double result = 0;
-                        double.TryParse(value, out result);
+                        double.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out result);
                         row[ii] = result;
                     }
                     else if (tp == typeof(bool))
