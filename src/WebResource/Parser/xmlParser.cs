@@ -89,8 +89,8 @@ namespace BLL.WebResource.Parser
                     if (Result.Columns[dc.ColumnName] != null)
                     {
                         nColumnName = name;
-                        // With a null nameMap, a duplicate column name throws here.
-                        if (nameMap.ContainsKey(name))
+                        // The lookup is only made when a nameMap is given.
+                        if (nameMap != null && nameMap.ContainsKey(name))
                         {
                             continue;
                         }
@@ -246,9 +246,9 @@ namespace BLL.WebResource.Parser
                     {
                         try
                         {
-                            // This adds the parent row, not newRow; if it was already added, the
+                            // This adds the child's own row; if it was already added, the
                             // add throws and this relation is skipped.
-                            Result.Rows.Add(drRsult);
+                            Result.Rows.Add(newRow);
                         }
                         catch (System.Exception e)
                         {
