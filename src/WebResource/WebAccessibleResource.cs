@@ -136,7 +136,7 @@ namespace BLL.WebResource
                     }
                 }
             }
-            string RestSharpURL = URL + QueryString();
+            string RestSharpURL = URL + QueryString(parameter);
             RestClient client = new RestClient(RestSharpURL);
             client.Encoding = Encoding.UTF8;
             var request1 = new RestRequest(method.ToString() == "POST" ? RestSharp.Method.POST : RestSharp.Method.GET);
@@ -157,7 +157,7 @@ namespace BLL.WebResource
             BLL.Log.LogManager.Instance.Log(RouteInfo, "WebResource", "GetRawResource", "Begin", null, new
             {
                 URL,
-                query = QueryString(),
+                query = QueryString(parameter),
                 rawBody = rawBody,
                 user = model.User,
                 parameters = parameter != null ? string.Join(", ", parameter.Select(m => m.name + " = " + m.value).ToList()) : ""
@@ -166,7 +166,7 @@ namespace BLL.WebResource
 
             if (dataFormat == DataFormat.CSV)
             {
-                WebRequest rq = WebRequest.Create(this.URL + QueryString());
+                WebRequest rq = WebRequest.Create(URL + QueryString(parameter));
                 if (certificateValidation != null && rq is HttpWebRequest httpRq)
                 {
                     httpRq.ServerCertificateValidationCallback = certificateValidation;
@@ -257,7 +257,12 @@ namespace BLL.WebResource
                 string result = "";
                 try
                 {
-                    result = (await client.ExecuteAsync(request1)).Content;
+                    var response = await client.ExecuteAsync(request1);
+                    if (response.ResponseStatus != ResponseStatus.Completed)
+                    {
+                        throw new Exception(response.ErrorMessage);
+                    }
+                    result = response.Content;
                 }
                 catch (WebException ex)
                 {
@@ -386,7 +391,7 @@ namespace BLL.WebResource
         }
         public Dictionary<string, Type> types { get; set; }
 
-        private string QueryString()
+        private string QueryString(List<Parameter> parameter)
         {
             string result = "";
             if (parameter == null) return result;
