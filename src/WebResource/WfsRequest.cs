@@ -29,8 +29,8 @@ namespace BLL.WebResource
         }
 
         /// <summary>
-        /// Fetches every record id first, then the records in batches of 100 ids, at most five
-        /// requests at a time, and merges the batches into one table.
+        /// Fetches every record id first, then the records in batches of 100 ids, one
+        /// request at a time, and merges the batches into one table.
         /// </summary>
         public async Task<DataTable> GetTable()
         {
@@ -56,7 +56,7 @@ namespace BLL.WebResource
             var dtList = new List<DataTable>();
             var cts = new CancellationTokenSource();
             CancellationToken token = cts.Token;
-            var semaphore = new SemaphoreSlim(5);
+            var semaphore = new SemaphoreSlim(1);
 
             // A batch that starts after another has failed returns early, but batches already
             // running still finish.
@@ -85,6 +85,7 @@ namespace BLL.WebResource
                 }
             })).ToList());
             // Batches finish in any order, so the merged rows are not in id order.
+            if (dtList.Count == 0) return new DataTable();
             var first = dtList.First();
             dtList.RemoveAt(0);
 
@@ -118,8 +119,7 @@ namespace BLL.WebResource
 
         private async Task<DataTable> getData(WebResourceModel model, List<string> ids)
         {
-            // Writes to the shared model, so batches running in parallel overwrite each other's
-            // url before it is read.
+            // Writes to the shared model, so batches are fetched one at a time.
             model.url = baseUrl +
                         @"/query?f=json&objectIds=" + string.Join(",", ids) +
                         @"&returnGeometry=false&outFields=*&returnM=false&returnZ=false";
