@@ -609,7 +609,7 @@ namespace BLL.Workflow
                             return value ?? "false";
                         }
 
-                        value = value?.Replace("\\", "\\\\").Replace("'", "\\'");
+                        value = value?.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "\\r").Replace("\n", "\\n");
                         return $@"'{value}'";
                     });
 
