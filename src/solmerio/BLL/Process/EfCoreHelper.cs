@@ -14,9 +14,26 @@ namespace solmerio.BLL.Process
     {
         public static List<T> RawSqlQuery<T>(string query, Func<DbDataReader, T> map, params SqlParameter[] param)
         {
-            // The map delegate is never called, so the result is the same as the JSON-mapped
-            // overload.
-            return RawSqlQuery<T>(query, param);
+            // Each row is passed to the map delegate while the reader is open.
+            using (DashboardAppDataEntities context = new DashboardAppDataEntities())
+            using (var command = context.Database.Connection.CreateCommand())
+            {
+                if (command.Connection.State != ConnectionState.Open)
+                {
+                    command.Connection.Open();
+                }
+                command.CommandText = query;
+                command.Parameters.AddRange(param.ToArray());
+                using (var reader = command.ExecuteReader())
+                {
+                    List<T> objects = new List<T>();
+                    while (reader.Read())
+                    {
+                        objects.Add(map(reader));
+                    }
+                    return objects;
+                }
+            }
         }
         /// <summary>
         /// Opens a short-lived context and disposes it after the rows are read, so the returned
