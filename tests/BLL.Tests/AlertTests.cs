@@ -57,6 +57,8 @@ namespace BLL.Tests
             try
             {
                 Assert.Equal("Tehran :: Sales: 1,234.50, Cost: n/a", Rows()[0].ToString(""));
+                var thousandsOnly = new AlertResultRow { Name = new List<string> { "Tehran" }, Labels = new List<string> { "Sales" }, Data = new List<string> { "1234.5" }, props = new List<SeriesSettings> { new SeriesSettings { formatString = "," } } };
+                Assert.Equal("Tehran :: Sales: 1,235", thousandsOnly.ToString(""));
                 var format = "[@{k:0:3} -> ][ | ][@{m} = @{n}]";
                 Assert.Equal("Teh -> Sales = 1,234.50 | Cost = n/a", Rows()[0].ToString(format));
                 Assert.Equal("Sales بزرگتر باشد از 100", new AlertIfRow { firstField = "Sales", operand = 3, secondFieldIsText = true, secondFieldInput = "100" }.ToString());
@@ -95,6 +97,12 @@ namespace BLL.Tests
                 Assert.Equal("POST", request.Result.HttpMethod);
                 Assert.Equal("/sms", request.Result.Url.AbsolutePath);
                 Assert.Equal("{\"to\":\"[09120000000];[09130000000]\",\"text\":\"hi there\"}", body.Result);
+            }
+            using (Serve(out _, out var request, out var body, 18932))
+            {
+                Record.Exception(() => SmsUtils.SendSms(new List<string> { "09120000000" }, "say \"hi\""));
+                Assert.True(request.Wait(10000));
+                Assert.Equal("{\"to\":\"[09120000000]\",\"text\":\"say \\\"hi\\\"\"}", body.Result);
             }
         }
     }

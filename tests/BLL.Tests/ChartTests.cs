@@ -114,6 +114,9 @@ namespace BLL.Tests
             var r = Parse(DataPostProcessor.CalculatedFields(input, details));
             Assert.Equal("{\"data\":[[\"10\",\"4\",\"2.5\",\"0\",\"16\"],[\"6\",\"3\",\"2\",\"10\",\"16\"]],\"labels\":[\"Sales\",\"Count\",\"ratio\",\"prev\",\"total\"]}", S(r["series"]));
             Assert.Equal("[\"Sales\",\"Count\",\"ratio\",\"prev\",\"total\"]", S(r["seriesLablesCaptions"]));
+            // A cell of the same row, named without a row offset.
+            r = Parse(DataPostProcessor.CalculatedFields(input, "{\"calculatedFields\":{\"fields\":[{\"name\":\"double\",\"formula\":\"{c0}*2\"}]}}"));
+            Assert.Equal("{\"data\":[[\"10\",\"4\",\"20\"],[\"6\",\"3\",\"12\"]],\"labels\":[\"Sales\",\"Count\",\"double\"]}", S(r["series"]));
         }
 
         private static Dictionary<string, object> Result(string title, string[] captions, string[] values)
@@ -137,6 +140,10 @@ namespace BLL.Tests
             Assert.Equal("[\"Sales\",\"Sales-B\"]", S(combo["labels"]));
             Assert.Equal("[[\"10\",\"7\"],[\"5\",\"3\"]]", S(combo["data"]));
             Assert.Equal(new[] { "Tehran", "علي" }, ((DimensionInfo[])combo["matrix"]).Select(m => m.captions.Single()));
+            // Rows whose only non-zero value is a fraction are kept.
+            combo = (Dictionary<string, object>)combine.Invoke(new ComboKpi(), new object[] { new List<Dictionary<string, object>> { Result("A", new[] { "Tehran", "Shiraz" }, new[] { "0", "0.5" }), Result("B", new[] { "Tehran", "Shiraz" }, new[] { "0", "0" }) },
+                new Combo { combineType = 0, aggregation = 1, unionType = 1, removeZeroValues = true } });
+            Assert.Equal("[[\"0.5\",\"0\"]]", S(combo["data"]));
         }
 
         [Fact]
@@ -162,6 +169,12 @@ namespace BLL.Tests
             Assert.Equal("SELECT   ({ [Measures].[Amount] } ) ON 0,  non empty( [Geo].[City].[City].children ) ON 1  FROM [Sales]   WHERE ({[Date].[Year].[Year].&[2019]},{[Product].[Cat].&[4]})",
                 mdx.GetMdx(stack, ref isLast, ref notLast, null));
             Assert.Throws<ArgumentException>(() => mdx.GetMdx(new Stack<KeyValue>(new[] { new KeyValue("[\"Year\"]", "[\"[Date].[Year].[Year]} on 0 from x --\"]") }), ref isLast, ref notLast, null));
+
+            // Ordered by applyLevel, City comes first; each hierarchy keeps its own members.
+            mdx.mHierarchy = new List<HierarchyInfo> { new HierarchyInfo { Name = "City", UniqueName = "[Geo].[City].[City]", Type = HierarchyInfo.Types.Level, applyLevel = 1 },
+                new HierarchyInfo { Name = "Year", UniqueName = "[Date].[Year].[Year]", Members = chart.Hierarchies[0].Members, Type = HierarchyInfo.Types.Level, applyLevel = 2 } };
+            Assert.Equal("SELECT   ({ [Measures].[Amount] } ) ON 0,  non empty( [Geo].[City].[City].children ) ON 1  FROM [Sales]   WHERE ({[Date].[Year].&[2019],[Date].[Year].&[2020]},{[Product].[Cat].&[4]})",
+                mdx.GetMdx(new Stack<KeyValue>(), ref isLast, ref notLast, null));
         }
 
         [Fact]

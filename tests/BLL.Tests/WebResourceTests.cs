@@ -19,6 +19,9 @@ namespace BLL.Tests
                 new[] { dt.Columns["id"].DataType, dt.Columns["customer"].DataType, dt.Columns["total"].DataType, dt.Columns["paid"].DataType, dt.Columns["sku"].DataType, dt.Columns["qty"].DataType });
             Assert.Equal(3, dt.Rows.Count);
             Assert.Equal(new object[] { 1L, "Sara", 12.5, true, "B-7", 1L }, dt.Rows[1].ItemArray);
+            // An object with more than one property.
+            var single = jsonParser.Parse("{\"id\":7,\"customer\":\"Sara\"}");
+            Assert.Equal("Sara", single.Rows[0]["customer"]);
         }
 
         [Fact]
