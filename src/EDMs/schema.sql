@@ -915,13 +915,13 @@ INSERT INTO [dbo].[tbl_MenuCategories] ([MainMenuId], [Type]) VALUES (3, 1);
 INSERT INTO [dbo].[tbl_MenuCategories] ([MainMenuId], [Type]) VALUES (3, 2);
 INSERT INTO [dbo].[tbl_MenuCategories] ([MainMenuId], [Type]) VALUES (3, 5);
 
--- step 61 (UpdateDatabase.2.cs, onUpgrade)
+-- step 61 (UpdateDatabase.OnUpgrade.cs, onUpgrade)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
     (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 2), N'همگام‌سازی متغیرهای کاربری', 'syncUserVariablesList', 11, null,0,null);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=11 and link='syncUserVariablesList'), 0, N'همگام‌سازی متغیرهای کاربری');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=11 and link='syncUserVariablesList'), 1, N'Sync User''s Variables');
 
--- step 65 (UpdateDatabase.2.cs, onUpgrade)
+-- step 65 (UpdateDatabase.OnUpgrade.cs, onUpgrade)
 INSERT INTO [dbo].[tbl_MenuCategories] ( [MainMenuId], [Name], [Type]) VALUES (3, N'فرم‌ها', 6);
 INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 6) , 0, N'فرم‌ها');
 INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 6) , 1, N'Forms');
@@ -934,24 +934,24 @@ UPDATE [dbo].[tbl_MenuCategories] set [Order] = 3000 Where [Id] = (select top 1 
 UPDATE [dbo].[tbl_MenuCategories] set [Order] = 4000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 4);
 UPDATE [dbo].[tbl_MenuCategories] set [Order] = 5000 Where [Id] = (select top 1 Id from tbl_MenuCategories where [Type] = 5);
 
--- step 79 (UpdateDatabase.6.cs)
+-- step 79 (UpdateDatabase.Version79.cs)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
     (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 5), N'ممیزی', 'logs', 7, null,0,null);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=7 and link='logs'), 0, N'ممیزی');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=7 and link='logs'), 1, N'Logs');
 
--- step 82 (UpdateDatabase.9.cs)
+-- step 82 (UpdateDatabase.Version82.cs)
 Delete from dbo.tbl_messages where  [ObjectType] = 0 and [ObjectId] = 2169 and [Lang] = 1;
 Insert into dbo.tbl_messages ([ObjectType], [ObjectId], [Lang], [Message]) Values (0, 2169, 1, N'Datasource Relations');
 
--- step 86 (UpdateDatabase.13.cs)
+-- step 86 (UpdateDatabase.Version86.cs)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
     (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 1), N'آپلود نمودار جدید', 'upload_chart', 13, null,0,null);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=13 and link='upload_chart'), 0, N'آپلود نمودار جدید');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=13 and link='upload_chart'), 1, N'Upload Chart');
 UPDATE [dbo].[tbl_Menus] set [type] = 14 where Link = 'logs';
 
--- step 89 (UpdateDatabase.16.cs)
+-- step 89 (UpdateDatabase.Version89.cs)
 -- @schema written out as the step computes it on a fresh database: DataTable.WriteXml of GetSchemaTable() for tbl_logs (no Url column before step 137).
 INSERT INTO [dbo].[tbl_datasources] ([Name],[Type],[AutoReresh],[LastRefresh],[Detail],[TableName]
 ,[Schema],[UniqueId],[PackageId],[Trash],[Owner],[Schedule],[SystemType],[Version])
@@ -1211,41 +1211,41 @@ VALUES (N'Logs', 2, 2147483647, getDate(), null, 'tbl_logs', N'<DocumentElement>
 </DocumentElement>',
 cast(NEWID() as nvarchar(200)), null,0, null, null, 1, 1);
 
--- step 90 (UpdateDatabase.17.cs)
+-- step 90 (UpdateDatabase.Version90.cs)
 update [dbo].[tbl_datasources] SET [SystemType]= 4 where [TableName] = 'tbl_logs';
 
--- step 110 (UpdateDatabase.34.cs)
+-- step 110 (UpdateDatabase.Versions105To121And139To147.cs)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
     (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 1), N'صفحه‌های داشبورد', 'dashboards', 15, null,0,null);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=15 and link='dashboards'), 0, N'صفحه‌های داشبورد');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=15 and link='dashboards'), 1, N'Dashboards');
 
--- step 113 (UpdateDatabase.34.cs)
+-- step 113 (UpdateDatabase.Versions105To121And139To147.cs)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
     (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 5), N'مدیریت پوسته‌ها', 'themes', 16, null,0,null);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=16 and link='themes'), 0, N'مدیریت پوسته‌ها');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=16 and link='themes'), 1, N'Themese');
 
--- step 122 (UpdateDatabase.4.cs)
+-- step 122 (UpdateDatabase.Versions68To74And122To138.cs)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(
     (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 5), N'مدیریت اعلان‌ها', 'eventNotifications', 17, null,0,null);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=17 and link='eventNotifications'), 0, N'مدیریت اعلان‌ها');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=17 and link='eventNotifications'), 1, N'Event Notifications');
 
--- step 127 (UpdateDatabase.4.cs)
+-- step 127 (UpdateDatabase.Versions68To74And122To138.cs)
 INSERT INTO [tbl_Menu_MenuCategory] (MenuId, MenuCategoryId, [order])
 select Id, menuCategoryId, [order] from tbl_Menus;
 
--- step 129 (UpdateDatabase.4.cs)
+-- step 129 (UpdateDatabase.Versions68To74And122To138.cs)
 update dbo.tbl_datasources set systemType = 6 where systemType=4 and name <>'logs';
 
--- step 132 (UpdateDatabase.4.cs)
+-- step 132 (UpdateDatabase.Versions68To74And122To138.cs)
 Insert Into [dbo].[tbl_Menus] ([MenuCategoryId],[Name],[Link],[Type],[Detail],[Order],[Owner]) values(0, N'مدیریت متغیرهای کاربری', 'userVariables', 18, null,0,null);
 Insert Into [dbo].[tbl_Menu_MenuCategory] (MenuId, [MenuCategoryId], [Order]) values(((select top 1 Id from [dbo].[tbl_Menus] where [type]=18 and link='userVariables')), (select top 1 Id from [dbo].[tbl_MenuCategories] where [type] = 2), 0);
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=18 and link='userVariables'), 0, N'مدیریت متغیرهای کاربری');
 Insert Into [dbo].[tbl_Messages] ([ObjectType],[ObjectId],[Lang],[Message]) values (0, (select top 1 Id from [dbo].[tbl_Menus] where [type]=18 and link='userVariables'), 1, N'User Variables');
 
--- step 154 (UpdateDatabase.35.cs)
+-- step 154 (UpdateDatabase.Versions147To159.cs)
 INSERT INTO [dbo].[tbl_MenuCategories] ( [MainMenuId], [Type], [Name]) VALUES (3, 7, N'ارزیابی عملکرد');
 INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 7) , 0, N'ارزیابی عملکرد');
 INSERT INTO [dbo].[tbl_Messages] ( [ObjectType], [ObjectId], [Lang], [Message]) VALUES (1, (select top 1 Id from tbl_MenuCategories where [Type] = 7) , 1, N'Kpi Management');
