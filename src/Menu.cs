@@ -95,7 +95,7 @@ namespace BLL
 
                 using (DashboardAppDataEntities db = new DashboardAppDataEntities())
                 {
-                    var auth = Security.Permissions.HasPermissionForAction(2, ids, 4, routeInfo?.username, null);
+                    var auth = Security.Permissions.HasPermissionForAction(Security.Permissions.Types.Menu, ids, Security.Permissions.Actions.Delete, routeInfo?.username, null);
 
                     ids = ids.Where(m => auth.Contains(m)).ToList();
                     var menus = db.tbl_Menus.Where(m => ids.Contains(m.Id)).ToList();
@@ -177,8 +177,8 @@ namespace BLL
 
                 if (menuCategory != -1)
                 {
-                    Security.Permissions.HasPermissionForActionWithException(MenuCategory.TypeDashboard, menuCategory, 2, username, routeInfo);
-                    Security.Permissions.HasFunctionalPermissionWithException(5, username, routeInfo);
+                    Security.Permissions.HasPermissionForActionWithException(MenuCategory.TypeDashboard, menuCategory, Security.Permissions.Actions.Edit, username, routeInfo);
+                    Security.Permissions.HasFunctionalPermissionWithException(Security.Permissions.Permission.MenuAdd, username, routeInfo);
 
                     DashboardAppDataEntities db = new DashboardAppDataEntities();
 
@@ -205,7 +205,7 @@ namespace BLL
                 }
                 if (mainMenu != -1)
                 {
-                    Security.Permissions.HasFunctionalPermissionWithException(5, username, routeInfo);
+                    Security.Permissions.HasFunctionalPermissionWithException(Security.Permissions.Permission.MenuAdd, username, routeInfo);
                     DashboardAppDataEntities db = new DashboardAppDataEntities();
 
 
@@ -236,7 +236,7 @@ namespace BLL
                 Menus.Clear();
                 foreach (var Menu in DashboardMenus)
                 {
-                    if (Security.Permissions.HasPermissionForAction(2, Menu.Id, Permission, UserName))
+                    if (Security.Permissions.HasPermissionForAction(Security.Permissions.Types.Menu, Menu.Id, Permission, UserName))
                         Menus.Add(Menu);
                 }
                 return Menus;

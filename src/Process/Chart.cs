@@ -415,9 +415,8 @@ namespace BLL.Process
             var dbApp = new EDMs.DashboardAppDataEntities();
             var c = dbApp.tbl_Charts.Find(Id);
             if (c == null) return;
-            // Action 4 is the delete right on object type 1. The check runs only after the chart
-            // is found, so a missing Id returns silently.
-            if (!Permissions.HasPermissionForAction(1, Id, 4, username, null))
+            // The check runs only after the chart is found, so a missing Id returns silently.
+            if (!Permissions.HasPermissionForAction(Permissions.Types.Chart, Id, Permissions.Actions.Delete, username, null))
             {
                 throw new Exception(string.Format("شما مجوز پاک کردن نمودار <b>{0}</b> را ندارید", c.Name));
             }
@@ -426,7 +425,7 @@ namespace BLL.Process
                 // A permanent delete also removes the chart's role permissions. A soft delete only
                 // sets Trash and keeps them.
                 dbApp.tbl_Charts.Remove(c);
-                var perList = dbApp.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == 1).ToList();
+                var perList = dbApp.security_PermissionsInRoles.Where(r => r.ObjectId == Id && r.ObjectType == Permissions.Types.Chart).ToList();
                 if (perList != null)
                 {
                     dbApp.security_PermissionsInRoles.RemoveRange(perList);
@@ -458,7 +457,7 @@ namespace BLL.Process
         {
             var dbApp = new EDMs.DashboardAppDataEntities();
             var c = dbApp.tbl_Charts.Find(id);
-            var perList = dbApp.security_PermissionsInRoles.Where(r => r.ObjectId == id && r.ObjectType == 1).ToList();
+            var perList = dbApp.security_PermissionsInRoles.Where(r => r.ObjectId == id && r.ObjectType == Permissions.Types.Chart).ToList();
 
             tbl_Charts newChart = new tbl_Charts();
             // Any existing copy suffix, with or without a trailing number, is removed first, so

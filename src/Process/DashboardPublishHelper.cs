@@ -8,6 +8,7 @@ using BLL.Log;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using BLL.Process.DataProvider;
+using BLL.Security;
 
 namespace BLL.Process
 {
@@ -137,26 +138,26 @@ namespace BLL.Process
             var pirs = new List<security_PermissionsInRoles>();
             #region Type_Form permissions
             var form_types = new List<int>();
-            form_types.Add(23);
+            form_types.Add(Permissions.Permission.FormView);
 
             foreach (var val in form_types)
             {
-                pirs.Add(new security_PermissionsInRoles() { RoleId = role.Id , ObjectType = 5 , Action = val });
+                pirs.Add(new security_PermissionsInRoles() { RoleId = role.Id , ObjectType = Permissions.Types.Functional , Action = val });
             }
 
             pirs.Add(new security_PermissionsInRoles()
             {
                 RoleId = role.Id ,
                 ObjectId = id ,
-                Action = 5 ,
-                ObjectType = 8
+                Action = Permissions.Actions.From_AddRecord ,
+                ObjectType = Permissions.Types.Form
             });
             pirs.Add(new security_PermissionsInRoles()
             {
                 RoleId = role.Id ,
                 ObjectId = id ,
-                Action = 1 ,
-                ObjectType = 8
+                Action = Permissions.Actions.View ,
+                ObjectType = Permissions.Types.Form
             });
 
             #endregion
@@ -165,7 +166,7 @@ namespace BLL.Process
         }
 
         /// <summary>
-        /// Returns null when Role is null; otherwise global actions 2, 6 and 23 plus rights on
+        /// Returns null when Role is null; otherwise global actions ChartView, MenuView and FormView plus rights on
         /// charts, forms, the menu and a category, with charts and forms limited to those the
         /// publisher can use.
         /// </summary>
@@ -181,12 +182,12 @@ namespace BLL.Process
 
             var global_types = new List<int>();
 
-            global_types.Add(2);
-            global_types.Add(6);
-            global_types.Add(23);
+            global_types.Add(Permissions.Permission.ChartView);
+            global_types.Add(Permissions.Permission.MenuView);
+            global_types.Add(Permissions.Permission.FormView);
             foreach (var val in global_types)
             {
-                pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectType = 5 , Action = val });
+                pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectType = Permissions.Types.Functional , Action = val });
             }
 
             #endregion
@@ -217,29 +218,29 @@ namespace BLL.Process
 
             var user = BLL.Security.Users.getUserByUserId(userId);
 
-            // Only charts the publisher holds action 1 on are passed on, so publishing never
+            // Only charts the publisher holds View on are passed on, so publishing never
             // grants more than the publisher has.
-            var chart_has = BLL.Security.Permissions.HasPermissionForAction(1 , charts , 1 , user.Username);
+            var chart_has = BLL.Security.Permissions.HasPermissionForAction(Permissions.Types.Chart , charts , Permissions.Actions.View , user.Username);
 
-            // Each permitted chart gets actions 1, 11 and 9, three rows per chart.
-            chart_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = 1 , ObjectType = 1 }));
-            chart_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = 11 , ObjectType = 1 }));
-            chart_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = 9 , ObjectType = 1 }));
+            // Each permitted chart gets View, Chart_Description and Chart_Excel_Export, three rows per chart.
+            chart_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = Permissions.Actions.View , ObjectType = Permissions.Types.Chart }));
+            chart_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = Permissions.Actions.Chart_Description , ObjectType = Permissions.Types.Chart }));
+            chart_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = Permissions.Actions.Chart_Excel_Export , ObjectType = Permissions.Types.Chart }));
 
             var forms = db.tbl_Menu_Form.Where(m => m.MenuId == menuId)
                 .Select(m => m.FormId).Distinct().ToList();
 
-            var form_has = BLL.Security.Permissions.HasPermissionForAction(8 , forms , 1 , user.Username);
+            var form_has = BLL.Security.Permissions.HasPermissionForAction(Permissions.Types.Form , forms , Permissions.Actions.View , user.Username);
 
-            form_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = 1 , ObjectType = 8 }));
-            form_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = 5 , ObjectType = 8 }));
-            pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = menuId , Action = 1 , ObjectType = 2 });
+            form_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = Permissions.Actions.View , ObjectType = Permissions.Types.Form }));
+            form_has.ForEach(m => pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = m , Action = Permissions.Actions.From_AddRecord , ObjectType = Permissions.Types.Form }));
+            pirs.Add(new security_PermissionsInRoles() { RoleId = Role.Id , ObjectId = menuId , Action = Permissions.Actions.View , ObjectType = Permissions.Types.Menu });
             pirs.Add(new security_PermissionsInRoles()
             {
                 RoleId = Role.Id ,
                 ObjectId = db.tbl_Menus.FirstOrDefault(m=>m.Id==menuId)?.MenuCategoryId??0 ,
-                Action = 1 ,
-                ObjectType = 3
+                Action = Permissions.Actions.View ,
+                ObjectType = Permissions.Types.MenuCategory
             });
 
             #endregion

@@ -879,8 +879,8 @@ new { condition="les", parameter= "5"}
         public async Task<String> GetChart(int Id, String Username, BLL.Log.LogManager.RouteInfo routeInfo)
         {
             JavaScriptSerializer JavaScriptSerializer = new JavaScriptSerializer();
-            bool permission = Security.Permissions.HasPermissionForAction(1, Id, 1, Username);
-            Security.Permissions.HasPermissionForAction(1, Id, 2, Username);
+            bool permission = Security.Permissions.HasPermissionForAction(Security.Permissions.Types.Chart, Id, Security.Permissions.Actions.View, Username);
+            Security.Permissions.HasPermissionForAction(Security.Permissions.Types.Chart, Id, Security.Permissions.Actions.Edit, Username);
             if (!permission)
             {
                 return JavaScriptSerializer.Serialize(new { result = "false", msg = "Access Denied!" });

@@ -138,7 +138,7 @@ namespace BLL.Process
             {
                 // The whole folder fails with no deletion if even one item lacks delete
                 // permission. The message lists every item that was refused.
-                var ids1 = Permissions.HasPermissionForAction(1, ids, 4, username, null); // delete
+                var ids1 = Permissions.HasPermissionForAction(Permissions.Types.Chart, ids, Permissions.Actions.Delete, username, null);
                 if (ids1.Count != ids.Count)
                 {
                     var names = ids.Where(m => !ids1.Contains(m)).Select(m => db.tbl_Charts.FirstOrDefault(c => c.Id == m)?.Name).ToList();
@@ -172,7 +172,7 @@ namespace BLL.Process
             else if (scope == 2)
             {
 
-                var ids1 = Permissions.HasPermissionForAction(1, ids, 4, username, null); // delete
+                var ids1 = Permissions.HasPermissionForAction(Permissions.Types.Chart, ids, Permissions.Actions.Delete, username, null);
                 if (ids1.Count != ids.Count)
                 {
                     var names = ids.Where(m => !ids1.Contains(m)).Select(m => db.tbl_DataSources.FirstOrDefault(c => c.Id == m)?.Name).ToList();

@@ -234,11 +234,11 @@ namespace BLL.Security
                 // read-only user for ChartEdit always fails.
                 Actions = Actions.Intersect(new List<int>()
                 {
-                    2,//ChartView
-                    10, //DataSourceView
-                    23,//FormView
-                    6,//MenuView
-                    35,//ThemeView
+                    Permission.ChartView,
+                    Permission.DataSourceView,
+                    Permission.FormView,
+                    Permission.MenuView,
+                    Permission.ThemeView,
                 }).ToArray();
             }
             if (userRoles != null)

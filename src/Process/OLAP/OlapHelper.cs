@@ -660,8 +660,8 @@ namespace BLL.Process.OLAP
         public static object addCalculatedTableImpl(AddColumnModel model,string username,LogManager.RouteInfo routeInfo)
         {
             checkModule();
-            Security.Permissions.HasPermissionForActionWithException(6, model.datasourceId, 1,routeInfo?.username, routeInfo);
-            Security.Permissions.HasFunctionalPermissionWithException(9, routeInfo?.username, routeInfo);
+            Security.Permissions.HasPermissionForActionWithException(Security.Permissions.Types.DataSource, model.datasourceId, Security.Permissions.Actions.View,routeInfo?.username, routeInfo);
+            Security.Permissions.HasFunctionalPermissionWithException(Security.Permissions.Permission.DataSourceAdd, routeInfo?.username, routeInfo);
 
             Debugger.LogString("### [addCalculatedTableImpl] "+JsonConvert.SerializeObject( model));
             using (DashboardAppDataEntities db = new DashboardAppDataEntities())
