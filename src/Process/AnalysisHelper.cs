@@ -43,7 +43,7 @@ namespace BLL.Process
 
             user = Security.Users.getUserByUsername(username);
 
-            if (datasource.Type == 1 && model.Query == null)
+            if (datasource.Type == DataSources.Types.MsOlap && model.Query == null)
             {
                 BLL.Process.DataSources.GetImpersonateConnection(model.Username, model.Password);
                 userDetail = new Security.Users.EditUserModel(user);
@@ -91,7 +91,7 @@ namespace BLL.Process
         }
         public bool IsOlapCube()
         {
-            return model.Type == 1 && model.Query == null;
+            return model.Type == DataSources.Types.MsOlap && model.Query == null;
         }
         public string getCubeCaption(string cubeName, AdomdConnection con)
         {
@@ -278,7 +278,7 @@ namespace BLL.Process
 
         public bool IsNumeric(string CubeName, string Uniquename)
         {
-            if (this.model.Type == 1 && model.Query == null)
+            if (this.model.Type == DataSources.Types.MsOlap && model.Query == null)
             {
                 return false;
             }
@@ -322,7 +322,7 @@ namespace BLL.Process
 
         public List<DataObjects.Member> GetMember(string CubeName, string Uniquename, int MaxCount = 500, string query = null, string orderby = null, string orderType = null, List<GetTableResult.whereResult> chartFilters = null, List<String[]> expParam = null)
         {
-            if (this.model.Type == 1 && model.Query == null)
+            if (this.model.Type == DataSources.Types.MsOlap && model.Query == null)
             {
                 using (AdomdConnection conn = new AdomdConnection(olapCs))
                 {

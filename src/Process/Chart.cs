@@ -257,7 +257,7 @@ namespace BLL.Process
 
 
             if (c == null) return null;
-            var isOlap= (c.tbl_DataSources?.FirstOrDefault()?.Type == 1);
+            var isOlap= (c.tbl_DataSources?.FirstOrDefault()?.Type == DataSources.Types.MsOlap);
 
             // A layout change is any difference in series levels, hierarchies or provisions,
             // compared as sets after sorting. Measures, KPIs, type and detail changes alone never

@@ -119,7 +119,7 @@ namespace BLL.Security
         static bool isGuest(security_Users user)
         {
             // Users named "Guest" in any letter case, and users of Type 2, count as guests.
-            return user.Username.Equals("Guest", StringComparison.InvariantCultureIgnoreCase) || user.Type == 2;
+            return user.Username.Equals("Guest", StringComparison.InvariantCultureIgnoreCase) || user.Type == Users.TYPE_SYSTEM_USERS;
         }
 
         /// <summary>

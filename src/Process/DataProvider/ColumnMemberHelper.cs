@@ -57,7 +57,7 @@ namespace BLL.Process.DataProvider
             DataSourceAddMsOlap datasourceInfo = new DataSourceAddMsOlap(data.ChartInfo.DataSourceId,routeInfo);
             List<string> GlobalVariableInChart = GetGlobalVariableInChart(data.ChartInfo, datasourceInfo);
             string keepfilteringUnivesal = data.ChartInfo.Hierarchies[0].Name;
-            bool isOlap = (datasourceInfo.Type == 1) && datasourceInfo.Query == null;
+            bool isOlap = (datasourceInfo.Type == DataSources.Types.MsOlap) && datasourceInfo.Query == null;
             bool disbaleFilter = false;
             List<UsersProperty> gf = new List<UsersProperty>();
             var filterException = serializer.Deserialize<FilterException>(data.ChartInfo.Detail);

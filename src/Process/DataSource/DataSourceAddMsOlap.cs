@@ -29,7 +29,7 @@ namespace BLL.Process.DataSource
                     throw new UserErrorException("منبع داده\u200Cای که انتخاب کرده\u200Cاید پاک شده است");
                 }
 
-                if (ds.Type == 6)
+                if (ds.Type == DataSources.Types.JoinDatasource)
                 {
                     var jsDetail=  new JavaScriptSerializer().Deserialize<JoinDatasourseModel>(ds.Detail);
                     // A stored script takes precedence; only an empty one is rebuilt from the join
@@ -163,7 +163,7 @@ namespace BLL.Process.DataSource
         public string GetConnectionString(int lang = 0)
         {
             string con = "";
-            if (Type == 2)
+            if (Type == DataSources.Types.MSSQL)
             {
                 // A SQL Server source whose metainfo asks for the default database skips every
                 // stored field and returns the application's own connection string. A null
@@ -173,7 +173,7 @@ namespace BLL.Process.DataSource
                     return AppSettings.defaultConnectionString();
                 }
             }
-            if (Type == 1)
+            if (Type == DataSources.Types.MsOlap)
             {
                 con += !string.IsNullOrEmpty(Host) ? "data source=" + QuoteConnectionValue(Host) + ";" : "";
                 con += !string.IsNullOrEmpty(Database) ? "initial catalog=" + QuoteConnectionValue(Database) + ";" : "";
@@ -181,7 +181,7 @@ namespace BLL.Process.DataSource
                 // server's default locale in place.
                 con += "Integrated Security=SSPI;" + (lang == 0 ? "localeidentifier=1065;" : "");
             }
-            else if (Type == 2)
+            else if (Type == DataSources.Types.MSSQL)
             {
                 con += !string.IsNullOrEmpty(Host) ? "Data Source=" + QuoteConnectionValue(Host) + ";" : "";
                 con += !string.IsNullOrEmpty(Database) ? "Database=" + QuoteConnectionValue(Database) + ";" : "";
@@ -202,7 +202,7 @@ namespace BLL.Process.DataSource
                     con += secureConnectionToDb;
                 }
             }
-            else if (Type == 3)
+            else if (Type == DataSources.Types.MySQL)
             {
                 con += !string.IsNullOrEmpty(Host) ? "server=" + QuoteConnectionValue(Host) + ";" : "";
                 // A Port of 0 omits the key, so the MySQL provider's default port is used.
@@ -223,13 +223,13 @@ namespace BLL.Process.DataSource
         public string GetConnectionStringUID()
         {
             string con = "";
-            if (Type == 1)
+            if (Type == DataSources.Types.MsOlap)
             {
                 con += !string.IsNullOrEmpty(Host) ? "data source=" + QuoteConnectionValue(Host) + ";" : "";
                 con += !string.IsNullOrEmpty(Database) ? "initial catalog=" + QuoteConnectionValue(Database) + ";" : "";
                 con += "Integrated Security=SSPI;localeidentifier=1065;";
             }
-            else if (Type == 2)
+            else if (Type == DataSources.Types.MSSQL)
             {
                 con += !string.IsNullOrEmpty(Host) ? "Server=" + QuoteConnectionValue(Host) + ";" : "";
                 con += !string.IsNullOrEmpty(Database) ? "Database=" + QuoteConnectionValue(Database) + ";" : "";
@@ -237,7 +237,7 @@ namespace BLL.Process.DataSource
                 con += !string.IsNullOrEmpty(Password) ? "PWD=" + QuoteConnectionValue(Password) + ";" : "";
                 con = con ?? "";
             }
-            else if (Type == 3)
+            else if (Type == DataSources.Types.MySQL)
             {
                 con += !string.IsNullOrEmpty(Host) ? "server=" + QuoteConnectionValue(Host) + ";" : "";
                 con += Port != 0 ? "port=" + Port + ";" : "";

@@ -966,7 +966,7 @@ namespace BLL.Process.OLAP
             // A type-2 source with interval fetch turned on is built partition by partition
             // through AddPartition, so it is skipped here unless the caller passes
             // ignoreIntervalFetchCheck.
-            if (ds.Type == 2 && !ignoreIntervalFetchCheck)
+            if (ds.Type == DataSources.Types.MSSQL && !ignoreIntervalFetchCheck)
             {
                 if (new DataSourceAddMsOlap(ds, null)?.intervalFetch?.enable == true)
                 {
