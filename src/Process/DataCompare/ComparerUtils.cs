@@ -404,25 +404,20 @@ namespace BLL.Process.DataCompare
         /// </summary>
         public static DataTable getChecksum(SqlConnection sConn, string table, SqlTransaction sTrans, out DataTable schema)
         {
+            return getChecksum(sConn, null, table, sTrans, out schema);
+        }
+
+        /// <summary>
+        /// As above, with the table qualified by schema when one is given.
+        /// </summary>
+        private static DataTable getChecksum(SqlConnection sConn, string schema, string table, SqlTransaction sTrans, out DataTable columnsSchema)
+        {
             SqlCommand sCmd = sConn.CreateCommand();
-            sCmd.CommandText = "select  * from " + quoteName(table);
+            sCmd.CommandText = "select  * from " + (schema == null ? "" : quoteName(schema) + ".") + quoteName(table);
             sCmd.Transaction = sTrans;
             var rd = sCmd.ExecuteReader();
             // The schema is taken before Load, because the reader is consumed and closed after
             // that.
-            schema = rd.GetSchemaTable();
-            var dataTable = new DataTable();
-            dataTable.Load(rd);
-            rd.Close();
-            return dataTable;
-        }
-
-        private static DataTable getChecksum(SqlConnection sConn, string schema, string table, SqlTransaction sTrans, out DataTable columnsSchema)
-        {
-            SqlCommand sCmd = sConn.CreateCommand();
-            sCmd.CommandText = "select  * from " + quoteName(schema) + "." + quoteName(table);
-            sCmd.Transaction = sTrans;
-            var rd = sCmd.ExecuteReader();
             columnsSchema = rd.GetSchemaTable();
             var dataTable = new DataTable();
             dataTable.Load(rd);
