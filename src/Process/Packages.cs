@@ -205,7 +205,12 @@ namespace BLL.Process
             }
             else if (scope == 3)
             {
-                var ids1 = Permissions.HasPermissionForAction(PriorityDataSource.DataSource, ids, 4, username, null); // delete
+                // A relation may be deleted by a user who may edit every data source it joins.
+                var ids1 = ids.Where(m =>
+                {
+                    var tables = db.tbl_DatasourceInterRelation.Where(r => r.DatasourceInterRelationMetaId == m).ToList().SelectMany(r => new[] { r.LeftDatasourceId, r.RightDatasourceId }).Distinct().ToList();
+                    return Permissions.HasPermissionForAction(PriorityDataSource.DataSource, tables, Actions.Edit, username, null).Count == tables.Count;
+                }).ToList();
                 if (ids1.Count != ids.Count)
                 {
                     var names = ids.Where(m => !ids1.Contains(m)).Select(m => db.tbl_DatasourceInterRelationMeta.FirstOrDefault(c => c.Id == m)?.Name).ToList();
@@ -264,8 +269,8 @@ namespace BLL.Process
         public static void hasEditPermission(int id, int scope, LogManager.RouteInfo routeInfo)
         {
             var db = new DashboardAppDataEntities();
-            // Scope 1 selects charts and scope 4 selects forms. Every other scope, including 3,
-            // falls through to data sources.
+            // Scope 1 selects charts and scope 4 selects forms. Every other scope falls through to
+            // data sources; for relations (scope 3) these are not used.
             var childs = scope == 1 ? db.tbl_Charts.Where(m => m.PackageId == id)
                                                    .Select(m => m.Id).ToList()
                        : scope == 4 ? db.tbl_Forms.Where(m => m.PackageId == id)
@@ -274,17 +279,15 @@ namespace BLL.Process
                                                         .Select(m => (int)m.Id).ToList();
             int type = scope == 1 ? PriorityDataSource.Chart
                      : scope == 4 ? PriorityDataSource.Form
+                     : scope == 3 ? PriorityDataSource.Relation
                                   : PriorityDataSource.DataSource;
-            // type can only be Chart, Form or DataSource here, so this branch runs only if
-            // Relation shares one of those values.
             if (type == PriorityDataSource.Relation)
             {
                 var cIds = db.tbl_DatasourceInterRelationMeta.Where(m => m.PackageId == id)
                                                              .Select(m => m.Id).ToList();
 
-                // This filters on childs, the data source ids, not on cIds. It gathers both the
-                // left and right data sources of each matching relation.
-                var tables = db.tbl_DatasourceInterRelation.Where(m => childs.Contains((int)m.DatasourceInterRelationMetaId))
+                // Gathers both the left and right data sources of each relation in the folder.
+                var tables = db.tbl_DatasourceInterRelation.Where(m => cIds.Contains(m.DatasourceInterRelationMetaId))
                                                            .Select(m => new { meta = m.DatasourceInterRelationMetaId, m.LeftDatasourceId, m.RightDatasourceId })
                                                            .ToList()
                                                            .Select(m => new List<int>() { m.LeftDatasourceId, m.RightDatasourceId })
