@@ -250,7 +250,8 @@ namespace BLL.Process
                     Ids.ForEach(m => {
                         try
                         {
-                            Security.Permissions.HasPermissionForActionWithException((int)Security.Permissions.Types.DataSource, m, (int)Security.Permissions.Actions.Edit, routeInfo.username, routeInfo);
+                            // A relation may be deleted by a user who may edit every data source it joins.
+                            Security.Permissions.HasPermissionForActionWithException((int)Security.Permissions.Types.DataSource, db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == m).ToList().SelectMany(k => new[] { k.LeftDatasourceId, k.RightDatasourceId }).Distinct().ToList(), (int)Security.Permissions.Actions.Edit, routeInfo.username, routeInfo);
                             deleterelation_impl(m, db);
                             var item = db.tbl_DatasourceInterRelationMeta.Find(m);
                             db.tbl_DatasourceInterRelationMeta.Remove(item);
@@ -360,7 +361,7 @@ namespace BLL.Process
             {
                 var value = line.Select(c =>
                                {
-                                   if (c.Contains(",") || c.Contains("\r\n"))
+                                   if (c.Contains(",") || c.Contains("\"") || c.Contains("\n"))
                                        return "\"" + Regex.Replace(c.Replace("\"", "\"\""), @"\r\n", "##") + "\"";
                                    else
                                        return c;
@@ -484,7 +485,7 @@ namespace BLL.Process
             GetImpersonateConnection(model.Username, model.Password);
             var user = BLL.Security.Users.getUserByUsername(model.Username);
             var userModel = new BLL.Security.Users.EditUserModel(user);
-            AdomdConnection con = new AdomdConnection(model.GetConnectionString(userModel.Lang));
+            using AdomdConnection con = new AdomdConnection(model.GetConnectionString(userModel.Lang));
             con.Open();
             AdomdCommand cmd = con.CreateCommand();
             cmd.CommandText = model.Query = ValidateQueryGloabalVariables(model.Query, username);
@@ -667,7 +668,7 @@ namespace BLL.Process
         {
             var value0 = line.Select(c =>
             {
-                if (c.Contains(",") || c.Contains("\r\n"))
+                if (c.Contains(",") || c.Contains("\"") || c.Contains("\n"))
                     return "\"" + c.Replace("\"", "\"\"").Replace("\r\n", "\n") + "\"";
                 else
                     return c;

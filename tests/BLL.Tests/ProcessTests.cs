@@ -56,6 +56,10 @@ namespace BLL.Tests
             Assert.Equal(3, rows.Count);
             Assert.Equal(new[] { "Tehran, North", "12" }, rows[1]);
             Assert.Equal(rows, DataSources.GetListOfCsvString(DataSources.ConvertListToCsv(rows)));
+            // Quotes and a lone line break, with no comma, are quoted too.
+            var quoted = new List<List<string>> { new List<string> { "\"North\" branch", "line\nbreak" } };
+            Assert.Equal(quoted, DataSources.GetListOfCsvString(DataSources.ConvertListToCsv(quoted)));
+            Assert.Equal(quoted, DataSources.GetListOfCsvString(DataSources.getCsvLine(quoted[0])));
         }
 
         [Fact]
