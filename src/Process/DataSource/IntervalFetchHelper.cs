@@ -238,12 +238,12 @@ namespace BLL.Process.DataSource
 
             // Closing brackets in names are doubled so each identifier stays inside its [ ]
             // quoting.
+            tableName = "[" + Helper.schema + "].[" + tableName?.Replace("]", "]]") + "]";
             if (mIntervalFetchParameter.hasId)
             {
                 if (mIntervalFetchParameter.FieldId?.Count > 0)
                 {
                     //get all fieldid to merge
-                    tableName = "[" + Helper.schema + "].[" + tableName?.Replace("]", "]]") + "]";
                     var fieldsIdFirst = string.Join(", ", mIntervalFetchParameter.FieldId.Select(m => "[" + m?.Replace("]", "]]") + "]").ToList());
                     var fieldsId = string.Join(" AND ", mIntervalFetchParameter.FieldId.Select(m => String.Format("{0}.[{1}] = a.[{1}]", tableName, m?.Replace("]", "]]"))).ToList());
                     // A row that shares its id fields with any other row is deleted unless it
@@ -264,8 +264,6 @@ namespace BLL.Process.DataSource
                     command.ExecuteNonQuery();
                 }
             }
-            // tableName is only schema-qualified and quoted when the id branch ran. Otherwise the
-            // raw name passed in is used here.
             if (mIntervalFetchParameter.hasTrash && !string.IsNullOrEmpty(mIntervalFetchParameter.FieldTrash))
             {
                 var deleteTrash = string.Format(@"DELETE
