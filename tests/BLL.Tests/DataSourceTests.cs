@@ -32,6 +32,8 @@ namespace BLL.Tests
         [InlineData("nvarchar(50)", "String")]
         [InlineData("decimal(18,2)", "Double")]
         [InlineData("bigint", "Int64")]
+        [InlineData("char", "String")]
+        [InlineData("money", "Decimal")]
         [InlineData("bool", "Unknown")]
         public void SqlTypesMapToModelTypes(string sqlType, string daxType)
         {

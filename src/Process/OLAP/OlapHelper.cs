@@ -294,10 +294,6 @@ namespace BLL.Process.OLAP
             {
                 return;
             }
-            if (ds.ModelType != 1)
-            {
-                return;
-            }
             using (Server srv = new Server())
             {
                 var odb = getDatabase(srv, db);
@@ -442,10 +438,7 @@ namespace BLL.Process.OLAP
             using (Server srv = new Server())
             {
                 connect(srv);
-                // The default name is used here, not getDatabaseName, so the database that gets
-                // dropped can differ from the one that getDatabase creates when "daxModelBbName"
-                // is set.
-                Database odb = srv.Databases.FindByName(database);
+                Database odb = srv.Databases.FindByName(getDatabaseName());
                 if (odb != null)
                 {
                     // Dependent objects are dropped too, so the whole model is removed and rebuilt
@@ -1162,7 +1155,7 @@ namespace BLL.Process.OLAP
             { "binary",  DataType.Int64},
             { "bit",  DataType.Boolean},
 
-            { "char",  DataType.Int64},
+            { "char",  DataType.String},
             { "date",  DataType.DateTime},
             { "datetime", DataType.DateTime},
             { "datetime2",  DataType.DateTime},
@@ -1177,17 +1170,17 @@ namespace BLL.Process.OLAP
 
             { "image",  DataType.Variant},
             { "int",  DataType.Int64},
-            { "money",  DataType.Int64},
+            { "money",  DataType.Decimal},
             { "nchar",  DataType.String},
 
             { "ntext",  DataType.String},
-            { "numeric",  DataType.Int64},
+            { "numeric",  DataType.Double},
             { "nvarchar", DataType.String},
             { "real", DataType.Double},
 
             { "smalldatetime",  DataType.DateTime},
             { "smallint",  DataType.Int64},
-            { "smallmoney",  DataType.Int64},
+            { "smallmoney",  DataType.Decimal},
             { "sql_variant", DataType.Variant},
 
             { "sysname", DataType.String},
