@@ -190,8 +190,9 @@ namespace BLL.Forms
             var regex = new System.Text.RegularExpressions.Regex("(?i)@(field-\\d+)");
             return regex.Replace(smsBody, m => {
                 var field = FormModelHelper.FindControl(controls, m.Groups[1].Value);
-                // An unknown field makes field null here and throws out of Replace, aborting the
-                // whole message.
+                // An unknown field leaves its placeholder in the text.
+                if (field == null)
+                    return m.Value;
                 string format = field.format;
                 if (format == "custom")
                     format = field.customFormat;
