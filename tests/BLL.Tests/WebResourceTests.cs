@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
 using System.IO;
 using BLL.Process.DataSource;
 using BLL.WebResource;
@@ -54,6 +55,15 @@ namespace BLL.Tests
                 Assert.Equal("South", info.reader.GetString(0));
                 Assert.False(info.reader.Read());
             }
+        }
+
+        [Fact]
+        public void DataSourceFormWithoutAUrlIsRefused()
+        {
+            var form = new WebResourceModel { name = "orders" };
+            var errors = new List<ValidationResult>();
+            Assert.False(Validator.TryValidateObject(form, new ValidationContext(form), errors, true));
+            Assert.Equal("آدرس URL را وارد کنید", Assert.Single(errors).ErrorMessage);
         }
 
         [Theory]

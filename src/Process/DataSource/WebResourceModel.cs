@@ -143,9 +143,9 @@ namespace BLL.Process.DataSource
         [Display(Name = "نام")]
         [Required(ErrorMessage = "یک نام برای منبع داده انتخاب کنید")]
         public string name { get; set; }
+        public int ModelType { get; set; }
         [Display(Name = "آدرس URL")]
         [Required(ErrorMessage = "آدرس URL را وارد کنید")]
-        public int ModelType { get; set; }
         public string url { get; set; }
         public string type { get; set; }
         public string method { get; set; }
