@@ -44,8 +44,8 @@ namespace BLL.Process
                         if (control.type == Model.CONTROL_TYPE_MULTI_ROW)
                         {
                             // Only the first row of a multi-row form is updated. If there are no
-                            // rows, FirstOrDefault gives null and there is nothing to update.
-                            var firstRow = control.multiRowForm.rows.FirstOrDefault();
+                            // rows, or no rows list, firstRow is null and there is nothing to update.
+                            var firstRow = control.multiRowForm.rows?.FirstOrDefault();
                             if (firstRow == null) continue;
                             foreach (var ctrl in firstRow)
                             {

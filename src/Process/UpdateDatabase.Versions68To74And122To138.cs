@@ -539,9 +539,9 @@ namespace BLL.Process
                         if (control.type == Forms.Model.CONTROL_TYPE_MULTI_ROW)
                         {
                             // Only the first row of a multirow control is used as the column
-                            // template for the child table. A null or empty rows list throws here
-                            // and aborts the whole upgrade.
-                            foreach (var item in control.multiRowForm.rows.FirstOrDefault())
+                            // template for the child table. A control with no rows has no columns
+                            // to convert.
+                            foreach (var item in control.multiRowForm.rows?.FirstOrDefault() ?? Enumerable.Empty<Forms.Control>())
                             {
                                 // Child rows of a multirow form live in their own table, whose
                                 // name comes from the parent table and the control. Each numeric
@@ -595,7 +595,7 @@ namespace BLL.Process
 
                         if (control.type == Forms.Model.CONTROL_TYPE_MULTI_ROW)
                         {
-                            foreach (var item in control.multiRowForm.rows.FirstOrDefault())
+                            foreach (var item in control.multiRowForm.rows?.FirstOrDefault() ?? Enumerable.Empty<Forms.Control>())
                             {
                                 changeTableType(item, Forms.Tables.getTablenameBaseOnMultiRowForm(TableName, control), conn, t);
                             }
