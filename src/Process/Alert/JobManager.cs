@@ -381,6 +381,14 @@ namespace BLL.Process.Alert
 
                     var _ts_trig = (MonthlyTrigger)ts_trig;
                     _ts_trig.MonthsOfYear = MonthsOfTheYear.AllMonths;
+                    if (schedule.monthlyRecurs > 1)
+                    {
+                        // The trigger has no month interval: every monthlyRecurs-th month from this
+                        // one is set, which repeats exactly when monthlyRecurs divides 12.
+                        _ts_trig.MonthsOfYear = 0;
+                        for (int month = (DateTime.Now.Month - 1) % schedule.monthlyRecurs; month < 12; month += schedule.monthlyRecurs)
+                            _ts_trig.MonthsOfYear |= (MonthsOfTheYear)(1 << month);
+                    }
                 }
 
                 if (schedule.occure.Equals("once"))
