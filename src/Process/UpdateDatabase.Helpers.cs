@@ -127,22 +127,25 @@ namespace BLL.Process
                         CLOSE db_cursor;
                         DEALLOCATE db_cursor;";
 
-            // Runs on the caller's connection with no transaction set on the command, so each
-            // statement commits on its own and a failure part way leaves the database half
-            // converted.
+            // The conversion, delete, drops and renames run in one transaction on the caller's
+            // connection, so a failure part way leaves the old tables as they were.
+            var tran = conn.BeginTransaction();
             var convertSourceCmd = conn.CreateCommand();
+            convertSourceCmd.Transaction = tran;
             convertSourceCmd.CommandText = convertingSrc;
             convertSourceCmd.ExecuteNonQuery();
 
             // Old rows are emptied before the DROP; the new rows already live in
             // tbl_DataSourcesNew and tbl_DataSourceNew_Chart at this point.
             var dbCmd = conn.CreateCommand();
+            dbCmd.Transaction = tran;
             dbCmd.CommandText = "DELETE FROM tbl_DataSources";
             dbCmd.ExecuteNonQuery();
 
             // tbl_DataSource_Chart and tbl_DataSourceDatas are dropped ahead of tbl_DataSources,
             // which is the order a reference to tbl_DataSources would require.
             var dbCmd2 = conn.CreateCommand();
+            dbCmd2.Transaction = tran;
             dbCmd2.CommandText = @"DROP TABLE tbl_DataSource_Chart
                                     DROP TABLE tbl_DataSourceDatas
                                     DROP TABLE tbl_DataSources";
@@ -151,14 +154,17 @@ namespace BLL.Process
             // The new tables take over the old names, so every later query in this class,
             // including the chart script in ConvertChartToVersion31, reads the converted layout.
             var dbCmd1 = conn.CreateCommand();
+            dbCmd1.Transaction = tran;
             dbCmd1.CommandText = "sp_rename tbl_DataSourcesNew, tbl_DataSources";
 
             dbCmd1.ExecuteNonQuery();
 
             var dbCmd3 = conn.CreateCommand();
+            dbCmd3.Transaction = tran;
             dbCmd3.CommandText = "sp_rename tbl_DataSourceNew_Chart, tbl_DataSource_Chart";
 
             dbCmd3.ExecuteNonQuery();
+            tran.Commit();
 
             // The context is queried only after the renames, so the entity set maps onto the new
             // tbl_DataSources.
