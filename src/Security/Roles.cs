@@ -30,6 +30,8 @@ namespace BLL.Security
 
         public static List<int> getSubRoleAdmin(DashboardAppDataEntities db, List<int> userRoles)
         {
+            if (userRoles == null || userRoles.Count == 0)
+                return new List<int>();
             var roleIds = $@"   select pr.RoleId from dbo.security_PermissionsInRoles pr where 
                                 pr.roleId in ({string.Join(",", userRoles)}) 
                                 and pr.Action = {38}";
@@ -126,7 +128,7 @@ namespace BLL.Security
         {
             if (list == null)
                 return;
-            list.Select(m => m.Split('-')).Where(m => m != null && m.Length >= 2).Select(m => new { action = int.Parse(m[0]), objectId = int.Parse(m[1]) }).ToList()
+            list.Select(m => m.Split('-')).Where(m => m != null && m.Length >= 2 && m[0] != "null" && m[1] != "null").Select(m => new { action = int.Parse(m[0]), objectId = int.Parse(m[1]) }).ToList()
                 .ForEach(m => AddPermissionToRole(m.action, m.objectId, prefix, newrole));
         }
         private static void appPermisionToRoleV2(security_Roles newrole, List<string> list, int prefix)
