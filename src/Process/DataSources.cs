@@ -239,6 +239,14 @@ namespace BLL.Process
             db.tbl_DatasourceInterRelation.RemoveRange(related);
             db.SaveChanges();
         }
+        /// <summary>
+        /// The data sources that a relation joins, each once. A user may delete or edit the
+        /// relation when they may edit all of them.
+        /// </summary>
+        public static List<int> getRelationDatasources(int metaId, DashboardAppDataEntities db)
+        {
+            return db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == metaId).ToList().SelectMany(k => new[] { k.LeftDatasourceId, k.RightDatasourceId }).Distinct().ToList();
+        }
         public static DeleteItemInfo DeleteRelation(List<int> Ids, DashboardAppDataEntities db , BLL.Log.LogManager.RouteInfo routeInfo)
         {
             List<PackageInfoModel.Item> deleted = new List<PackageInfoModel.Item>();
@@ -250,8 +258,7 @@ namespace BLL.Process
                     Ids.ForEach(m => {
                         try
                         {
-                            // A relation may be deleted by a user who may edit every data source it joins.
-                            Security.Permissions.HasPermissionForActionWithException((int)Security.Permissions.Types.DataSource, db.tbl_DatasourceInterRelation.Where(k => k.DatasourceInterRelationMetaId == m).ToList().SelectMany(k => new[] { k.LeftDatasourceId, k.RightDatasourceId }).Distinct().ToList(), (int)Security.Permissions.Actions.Edit, routeInfo.username, routeInfo);
+                            Security.Permissions.HasPermissionForActionWithException((int)Security.Permissions.Types.DataSource, getRelationDatasources(m, db), (int)Security.Permissions.Actions.Edit, routeInfo.username, routeInfo);
                             deleterelation_impl(m, db);
                             var item = db.tbl_DatasourceInterRelationMeta.Find(m);
                             db.tbl_DatasourceInterRelationMeta.Remove(item);

@@ -208,7 +208,7 @@ namespace BLL.Process
                 // A relation may be deleted by a user who may edit every data source it joins.
                 var ids1 = ids.Where(m =>
                 {
-                    var tables = db.tbl_DatasourceInterRelation.Where(r => r.DatasourceInterRelationMetaId == m).ToList().SelectMany(r => new[] { r.LeftDatasourceId, r.RightDatasourceId }).Distinct().ToList();
+                    var tables = DataSources.getRelationDatasources(m, db);
                     return Permissions.HasPermissionForAction(PriorityDataSource.DataSource, tables, Actions.Edit, username, null).Count == tables.Count;
                 }).ToList();
                 if (ids1.Count != ids.Count)
