@@ -370,9 +370,11 @@ namespace BLL.Process
         public static List<tbl_Packages> getParentsPath(int? id)
         {
             var db = new DashboardAppDataEntities();
-            // An id of 0 is treated as no folder. Find(null) then returns null, and package.Parent
-            // throws.
+            // An id of 0 is treated as no folder. Find(null) then returns null, and no folder, like
+            // an id that names none, has an empty path.
             var package = db.tbl_Packages.Find(id == 0 ? null : id);
+            if (package == null)
+                return new List<tbl_Packages>();
             var packages = new List<tbl_Packages>() { package };
             while (package.Parent != null)
             {
